@@ -12,24 +12,8 @@ using System.Windows.Forms.DataVisualization.Charting;
 
 namespace WaterRocketGroundStation
 {
-    public class MainFormV2 : StationForm
+    public partial class MainFormV2 : StationForm
     {
-        private const int MaxMultiTeeFiles = 64;
-        private const int MultiTeeTitlePixelHeight = 54;
-        private const int MultiTeeHeaderGapPixels = 18;
-        private const int MultiTeeSlotGapPixels = 70;
-        private const int WaveChannelCount = 31;
-        private Color bg;
-        private Color panel;
-        private Color cyan;
-        private readonly Panel content;
-        private readonly StationWaveChart waveChart;
-        private readonly ParameterRangeSelectionGrid boardParameterGrid;
-        private Button themeToggleButton;
-        private readonly bool smoothUi;
-        private bool lightThemeActive;
-        private readonly Dictionary<Control, string> visibleLayoutStamps;
-        private Chart nnInferChart;
         /// <summary>
         /// Picks the text, border, hover and pressed colours from the theme, the smooth flag and a
         /// state key read from AccessibleDescription. The classic colours are always computed

@@ -15,7 +15,7 @@ using System.Windows.Forms.DataVisualization.Charting;
 using IoPath=System.IO.Path;
 namespace WaterRocketGroundStation
 {
-    public class MainFormV2 : StationForm
+    public partial class MainFormV2 : StationForm
     {
         private void SetupMetricGrid()
         {

@@ -19,18 +19,6 @@ using System.Windows.Forms.DataVisualization.Charting;
 namespace WaterRocketGroundStation {
     public partial class MainFormV2 : StationForm {
         CamTx cameraTx;
-        string[] pwmDisplayNames = { "PE9", "PE11", "PD12", "PD13" };
-        Dictionary<string, WaveAppearance> waveAppearances = new Dictionary<string, WaveAppearance>();
-        Dictionary<string, WaveAppearance> waveDefaults = new Dictionary<string, WaveAppearance>();
-        string cursorSchemePath = "";
-        object nnLock = new object();
-        List<KeyValuePair<string, double>> nnCollectConsts = new List<KeyValuePair<string, double>>();
-        HashSet<string> nnTelemetrySeen = new HashSet<string>(StringComparer.Ordinal);
-        Dictionary<string, NnMetadataCacheEntry> nnMetadataCache = new Dictionary<string, NnMetadataCacheEntry>(StringComparer.OrdinalIgnoreCase);
-        List<KeyValuePair<string, double>> nnExtraConsts = new List<KeyValuePair<string, double>>();
-        TextBox[] nnInputBoxes = new TextBox[0];
-        int[] nnInputColIdx = new int[0];
-        List<NnSessionInfo> nnSessions = new List<NnSessionInfo>();
         Panel nnSessionsList;
 
         // ========================================================================

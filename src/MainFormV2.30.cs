@@ -302,21 +302,6 @@ namespace WaterRocketGroundStation {
             return encoding.GetBytes(text + "\r\n");
         }
 
-        private async void SendCustomBoardText(object sender, EventArgs e) {
-            try {
-                // The bytes are used for validation and the logged count; the text itself goes
-                // through SendBoardCommand.
-                byte[] data = EncodeCustomBoardText(customCommand.Text);
-                if (!SendBoardCommand(customCommand.Text)) return;
-                AppendCommunicationLog("发送文字 " + EncodedByteCount(data) + " 字节：" + customCommand.Text);
-                customCommand.Clear();
-            }
-            catch (Exception ex) {
-                StationDiagnostics.RecordException("await", ex);
-                ShowLargeMessage("文字发送失败", ex.Message);
-            }
-        }
-
         private bool SendBoardCommand(string command) {
             try {
                 // GET may be sent before the channel is confirmed, because it is the probe whose

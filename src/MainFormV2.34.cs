@@ -25,27 +25,6 @@ parameterSendBusy=false;parameterSendCancelRequested=false;
 foreach(Button button in parameterOperationButtons)if(!button.IsDisposed)button.Enabled=true;
 if(!boardParameterGrid.IsDisposed)boardParameterGrid.Enabled=true;
 }
-async Task<bool> SendBoardParameterCommands(List<string> commands,string description)
-{
-// Old values are read before the backup and STOP, so history holds the state before the write. The
-// name is the text before the first '='.
-string[] before=commands.Select(c=>c.Split('=')[0]).ToArray();double[] oldValues=before.Select(ReadCurrentNamingValue).ToArray();
-string backup=await Task.Run(()=>BackupSystemRocClmParameters("before-"+description));
-if(!SendBoardCommand("STOP")){ShowFailure("指令发送失败。请确认板卡已连接，板卡软件处于发送指令模式，然后重新发送。");return false;}
-AppendCommunicationLog(description+"开始：正式参数写入前已先发送 STOP，并已保存数据。下一行写入通讯指令。");
-await Task.Delay(100);
-// The write timeout is never below 25000 ms. The size hint grows by 24 per parameter, so 10
-// parameters give 640.
-int writeTimeout=Math.Max(SerialPortChoice.TimeoutForExpectedMs(3000,before.Length*24+400),25000);
-if(!await SendCommandsFromAsyncMainThread(commands,writeTimeout)){ShowFailure(description+"发送失败或发送超时。请确认JDY双向串口正常，板卡仍处于安全等待状态，然后重新发送。");return false;}
-// If the old values summed non-zero and the new ones sum to zero, the write counts as unconfirmed.
-// History is then not recorded. A NaN anywhere in the old values makes the sum NaN and skips this
-// check.
-double[]newValues=before.Select(ReadCurrentNamingValue).ToArray();if(!double.IsNaN(oldValues.Sum()) && oldValues.Sum()!=0&&newValues.Sum()==0){ShowFailure("地面站已发出写入，但未读取到确认值。原状态仍通过写前快照保存；不要飞行，请确认未知为零的参数安全后再同步。");return false;}
-for(int i=0;i<before.Length;i++)History.Record("系统ROC_CLM",before[i],oldValues[i].ToString(CultureInfo.InvariantCulture),newValues[i].ToString(CultureInfo.InvariantCulture),backup);
-SaveHistory();UpdateParameterHistoryComparison();ShowBoardEffect("写入已发送并已尝试确认；新值前后和写前备份已记录");
-AppendCommunicationLog(description+"已写入；地面站已按飞控回传值同步。");return true;
-}
 void SyncNamingParameters(IEnumerable<DataGridViewRow> rows)
 {
 foreach(DataGridViewRow row in rows)

@@ -16,14 +16,6 @@ using System.Windows.Forms.DataVisualization.Charting;
 
 namespace WaterRocketGroundStation {
 public partial class MainFormV2 : StationForm {
-private async Task BuildAnalysisObservationsAsync(List<Sample> data, string[] names, double low, double high, int ticket) {
-    // Runs on a worker thread; results and failures are applied only while the ticket still equals
-    // analysisTicket, so a newer range request is never overwritten by an older, slower run, and
-    // only the latest request clears the busy flag and re-enables the button.
-    try { await Task.Run(() => BuildAnalysisObservations(data, names, low, high)); }
-    catch (Exception ex) { if (ticket == analysisTicket) { SafeText(analysisObservations, "观测分析失败：" + ex.Message); SafeText(analysisDistribution, "分布分析失败：" + ex.Message); SafeText(analysisActuators, "执行器分析失败：" + ex.Message); } }
-    finally { if (ticket == analysisTicket) { analysisBusy = false; branchAnalysisButton.Enabled = true; } }
-}
 
 internal bool V13616InteractionSelfTest(string directory) {
     Directory.CreateDirectory(directory);

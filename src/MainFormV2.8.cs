@@ -16,19 +16,8 @@ using System.Windows.Forms.DataVisualization.Charting;
 
 namespace WaterRocketGroundStation
 {
- public class MainFormV2 : StationForm
+ public partial class MainFormV2 : StationForm
  {
-  private const int MultiTeeHeaderGapPixels = 18;
-  private const int WaveChannelCount = 31;
-  private Color bg=Color.FromArgb(5,13,29),panel=Color.FromArgb(10,25,45),cyan=Color.FromArgb(0,230,255);
-  private readonly Panel navigation;
-
-  // New field to hold the Python executable path
-  private string pythonPath;
-  // Switches the dataset tab headers to the unified tab drawing.
-  private readonly bool smoothUi = false;
-  // is added here for the offline dataset analysis page
-  private string datasetFolder;
 
   // Determine if a CSV file contains only analysis metrics rather than raw
   // simulation or telemetry data. Metrics files are exported after PSO

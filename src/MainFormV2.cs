@@ -455,7 +455,7 @@ private readonly Label gpsPathText;
         private long monitorAngleAt, monitorRateAt, monitorAccelerationAt, monitorPositionAt, monitorPwmAt;
         private bool savedMonitorMotion;
         private Button monitorMotionToggle;
-        private readonly string[] pwmDisplayNames;
+        private readonly string[] pwmDisplayNames = { "PE9", "PE11", "PD12", "PD13" };
         private TextBox[] pwmNameEditors;
         private StationMonitorCurtain monitorCurtain;
         private Action monitorHandoff;
@@ -481,15 +481,15 @@ private readonly Label gpsPathText;
         private Size monitorLegacyFrameSize;
         private readonly Dictionary<string, WaveAppearance> waveAppearances = new Dictionary<string, WaveAppearance>();
         private readonly Dictionary<string, WaveAppearance> waveDefaults = new Dictionary<string, WaveAppearance>();
-        private string cursorSchemePath;
+        private string cursorSchemePath = "";
         private bool waveAppearancePreviewForTest;
         /// <summary>
         /// Guards neural-network session and model state, which training work touches off the UI
         /// thread.
         /// </summary>
         private readonly object nnLock = new object();
-        private Button nnPackButton; private Label nnSessionLabel; private CheckedListBox nnInputList, nnOutputList; private TextBox nnDatasetNameBox; private NumericUpDown nnHzBox; private Button nnCollectButton; private Button nnAddInputConst, nnDelInputConst, nnRefreshList, nnRefreshParams, nnDeleteDataset, nnImportCsv, nnShareDataset, nnExportDataset; private FlowLayoutPanel nnDatasetActions; private Label nnStatus, nnCollectDetectLabel; private ListBox nnDatasetList, nnSharedDatasetList; private TabControl nnDatasetLibraryTabs; private Label nnCurrentLibraryPath, nnSharedLibraryPath, nnDatasetSummary; private readonly List<KeyValuePair<string, double>> nnCollectConsts;
-        private readonly HashSet<string> nnTelemetrySeen;
+        private Button nnPackButton; private Label nnSessionLabel; private CheckedListBox nnInputList, nnOutputList; private TextBox nnDatasetNameBox; private NumericUpDown nnHzBox; private Button nnCollectButton; private Button nnAddInputConst, nnDelInputConst, nnRefreshList, nnRefreshParams, nnDeleteDataset, nnImportCsv, nnShareDataset, nnExportDataset; private FlowLayoutPanel nnDatasetActions; private Label nnStatus, nnCollectDetectLabel; private ListBox nnDatasetList, nnSharedDatasetList; private TabControl nnDatasetLibraryTabs; private Label nnCurrentLibraryPath, nnSharedLibraryPath, nnDatasetSummary; private readonly List<KeyValuePair<string, double>> nnCollectConsts = new List<KeyValuePair<string, double>>();
+        private readonly HashSet<string> nnTelemetrySeen = new HashSet<string>(StringComparer.Ordinal);
         private bool nnCollectListDirty;
         private CheckedListBox nnTrainInputs, nnTrainOutputs, nnTrainSets;
         private bool nnTrainSetsUpdating;
@@ -501,7 +501,7 @@ private readonly Label gpsPathText;
         /// Cache of read dataset metadata. nnMetadataReadCount counts actual reads, so cache hits
         /// can be told apart.
         /// </summary>
-        private readonly Dictionary<string, NnMetadataCacheEntry> nnMetadataCache;
+        private readonly Dictionary<string, NnMetadataCacheEntry> nnMetadataCache = new Dictionary<string, NnMetadataCacheEntry>(StringComparer.OrdinalIgnoreCase);
         private NumericUpDown nnEpochs, nnValGroups, nnEnsembles, nnLayers, nnWidth1, nnWidth2, nnWidth3, nnLearningRate, nnWeightDecay, nnPatience, nnSeed,
             nnFilterTimeMin, nnFilterTimeMax, nnFilterSigma;
         private ComboBox nnValStrategy;
@@ -510,18 +510,18 @@ private readonly Label gpsPathText;
         private Label nnTrainSummary;
         private TextBox nnTrainOutput;
         private MethodInvoker nnTrainLayout;
-        private readonly List<KeyValuePair<string, double>> nnExtraConsts;
+        private readonly List<KeyValuePair<string, double>> nnExtraConsts = new List<KeyValuePair<string, double>>();
         private ComboBox nnModelBox; private Button nnRefreshModels; private Label nnModelInfo;
         private Panel nnInputPanel; private Label nnInputCaption, nnDtCaption, nnPointHint, nnTraceHint;
-        private TextBox[] nnInputBoxes;
-        private int[] nnInputColIdx;
+        private TextBox[] nnInputBoxes = new TextBox[0];
+        private int[] nnInputColIdx = new int[0];
         private TextBox nnDtQueryBox, nnPredictionBox;
         private Button nnPredictButton, nnTraceButton; private NumericUpDown nnTraceStart, nnTraceEnd;
         private Chart nnInferChart;
         private NnModel nnLoadedModel;
         private ToolTip nnInputTip;
         private Sample latestSample;
-        private readonly List<NnSessionInfo> nnSessions;
+        private readonly List<NnSessionInfo> nnSessions = new List<NnSessionInfo>();
         private NnSessionInfo nnCurrentSession;
         private ListBox nnSessionList; private Button nnNewModelButton;
         private Button nnDeleteSessionButton; private Button nnInterruptButton;

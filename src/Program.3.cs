@@ -12,7 +12,7 @@ using System.Diagnostics;
 
 namespace WaterRocketGroundStation
 {
-    public class MainFormV2 : StationForm
+    public partial class MainFormV2 : StationForm
     {
         private async void _sendSelectedParameters_Click(object sender, EventArgs e)
         {
