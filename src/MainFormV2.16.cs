@@ -108,11 +108,11 @@ namespace WaterRocketGroundStation
             checks.Add("invalidEditPointerNavigationPreservesEditorAndRecovery=" + invalidNavigationOk);
             string colorName = Convert.ToString(integerRow.Cells["Parameter"].Value);
             parameterRowColors[colorName] = Color.FromArgb(215, 60, 85);
-            StyleBoardParameterGrid();
+            StyleBoardParameterGrid(lightThemeActive);
             // In normal styling the row shows ParameterDisplayColor of the override, not the raw
             // colour. The Value cell's own style must match it so it does not mask the row colour.
             bool dynamicRowOk = integerRow.DefaultCellStyle.BackColor == ParameterDisplayColor(
-                parameterRowColors[colorName]) && integerRow.Cells["Value"].Style.BackColor ==
+                parameterRowColors[colorName], lightThemeActive) && integerRow.Cells["Value"].Style.BackColor ==
                 integerRow.DefaultCellStyle.BackColor;
             // The colour must survive a serialize/parse round trip as the sixth field, an
             // invariant-culture signed ARGB integer. Color.FromArgb(215, 60, 85) is 0xFFD73C55,
@@ -126,7 +126,7 @@ namespace WaterRocketGroundStation
             dynamicRowOk = dynamicRowOk && integerRow.DefaultCellStyle.BackColor ==
                                      parameterRowColors[colorName];
             parameterRowColors.Remove(colorName);
-            StyleBoardParameterGrid();
+            StyleBoardParameterGrid(lightThemeActive);
             dynamicRowOk = dynamicRowOk && integerRow.DefaultCellStyle.BackColor !=
                                      Color.FromArgb(215, 60, 85);
             checks.Add("rowColorPersistenceAndReset=" + dynamicRowOk);
@@ -183,7 +183,7 @@ namespace WaterRocketGroundStation
                 !parameterRowColors.ContainsKey(batchParameters[1]) &&
                 parameterRowColors[batchParameters[2]] == Color.FromArgb(120, 80, 160);
             parameterRowColors.Remove(batchParameters[2]);
-            StyleBoardParameterGrid();
+            StyleBoardParameterGrid(lightThemeActive);
             dynamicRowOk = dynamicRowOk && batchColorOk;
             checks.Add("batchColorSelectionApplyReset=" + batchColorOk);
             string oldStorageRoot = storageRootPath;

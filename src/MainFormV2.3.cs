@@ -242,11 +242,7 @@ namespace WaterRocketGroundStation {
             // The filter sends keys to HandleGlobalShortcut across the whole application and
             // reports whether they were handled. It is removed on Disposed so that it does not
             // outlive the form.
-            navigationFilter = new StationNavigationFilter(this, key => {
-                KeyEventArgs shortcut = new KeyEventArgs(key);
-                HandleGlobalShortcut(this, shortcut);
-                return shortcut.Handled;
-            }, null);
+            navigationFilter = new StationNavigationFilter(this, CanNavigateFromKeyboard, null);
             Application.AddMessageFilter(navigationFilter);
             Disposed += delegate { Application.RemoveMessageFilter(navigationFilter); };
             Activated += delegate {

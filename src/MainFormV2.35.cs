@@ -388,7 +388,7 @@ namespace WaterRocketGroundStation
             try { return string.IsNullOrEmpty(value) ? fallback : System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value)); }
             catch { return fallback; }
         }
-        private void RestoreValues(string[] lines, string key, IEnumerable<NumericUpDown> controls)
+        private void RestoreValues(string[] lines, string key, params NumericUpDown[] controls)
         {
             string value = ConfigValue(lines, key);
             if (string.IsNullOrWhiteSpace(value)) { return; }
@@ -409,6 +409,6 @@ namespace WaterRocketGroundStation
         /// <summary>
         /// This is the inverse of RestoreValues: the values are comma-joined in control order.
         /// </summary>
-        private string Values(IEnumerable<NumericUpDown> controls) { return string.Join(",", controls.Select(x => V(x.Value))); }
+        private string Values(params NumericUpDown[] controls) { return string.Join(",", controls.Select(x => V(x.Value))); }
     }
 }

@@ -225,7 +225,7 @@ namespace WaterRocketGroundStation
             catch (Exception exception) { SetConnectionUi("已断开", ThemePalette.Neutral, "状态：关闭重连时失败 " + exception.Message, "连接 " + serial.PortName, ThemePalette.Muted); }
         }
 
-        private void SetRecordingFeedback(string message, bool error)
+        private void SetRecordingFeedback(string message, bool error = false)
         {
             if ((formClosing || IsDisposed)) return;
             // Re-enter on the UI thread; BeginInvoke failing during shutdown is ignored.
