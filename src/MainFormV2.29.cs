@@ -92,7 +92,7 @@ namespace WaterRocketGroundStation
                 double firstTime = snapshot[0].T;
                 StationAtomicFile.Write(file, writer =>
                 {
-                    writer.WriteLine("# WELLEVAN WRW 1");
+                    writer.WriteLine("# WATERPOCKET WRW 1");
                     WriteRawDataHeader(writer, true);
                     foreach (Sample sample in snapshot) writer.WriteLine(TeeLine(CloneSampleAtTime(sample, Math.Max(0d, sample.T - firstTime))));
                 });

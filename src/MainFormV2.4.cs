@@ -58,7 +58,7 @@ namespace WaterRocketGroundStation {
             // The station is revealed only after the animation has completed, every queued view
             // has been prepared and the user has asked to enter.
             if (startupStation && startupAnimation.Completed && startupAnimation.Prepared && startupAnimation.EnterRequested) {
-                PageTransitionLayer.CommitTarget(this, hidePrevious: false, restoreContent: true);
+                PageTransitionLayer.CommitTarget(this, false, true);
                 Opacity = 1.0;
                 startupRevealed = true;
                 StartupAnimationSession finishing = startupAnimation;
