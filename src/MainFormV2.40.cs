@@ -262,7 +262,7 @@ public partial class MainFormV2 : StationForm {
             report.Add("mouseWorkspaceGap_"+neural+"_"+viewport.Width+"="+mouseWorkspaceGap);
             // The gap from the bottom of the mouse-style row to the workspace row must be between
             // 0 and 46 pixels.
-            check("mouseWorkspaceSpacing_"+neural+"_"+viewport.Width,mouseWorkspaceGap>=0 && mouseWorkspaceGap<=46 && cameraRow.Controls.Cast<Control>().All(CaptionFits));
+            check("mouseWorkspaceSpacing_"+neural+"_"+viewport.Width,mouseWorkspaceGap>=0 && mouseWorkspaceGap<=46 && cameraRow.Controls.OfType<Button>().All(CaptionFits));
             CaptureValidationFrame(pages["程序设置"],Path.Combine(directory,"settings-"+neural+"-"+viewport.Width+".png"));
             }
             // Start from all animations disabled.

@@ -36,12 +36,7 @@ namespace WaterRocketGroundStation {
         if (names.Any(x => x.Length == 0)) { MessageBox.Show("四个 PWM 通道都需要显示名称。", "通道名称", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         Array.Copy(names, pwmDisplayNames, 4);
         StationSettings.SavePwmNames(names);
-        autoCsv.ChannelNamingChanged();
         ApplyPwmDisplayNames();
-        // Renaming series can reset the chart view, so the view is saved first and put back
-        // afterwards.
-        if (liveChart != null) { var saved = liveChart.SavedView; for (int i=0;i<4;i++) liveChart.UpdateSeriesName(i,pwmDisplayNames[i]); liveChart.ApplyView(saved); }
-        if (windChart != null) { windChart.LegendUpdated(); var savedWave = windChart.SavedView; windChart.ApplyView(savedWave); }
       });
       apply.Name = "ApplyPwmDisplayNames";
       apply.SetBounds(16, 154, 210, 44);

@@ -74,6 +74,12 @@ namespace WaterRocketGroundStation
             return shortcut.Handled;
         }
 
+        /// <summary>Shows the last rows of the parameter grid, where new parameters are added.</summary>
+        private void ScrollParameterGridToBottom()
+        {
+            if (boardParameterGrid.Rows.Count > 0) boardParameterGrid.FirstDisplayedScrollingRowIndex = boardParameterGrid.Rows.Count - 1;
+        }
+
         private bool UnifiedNavigationFrameRendered { get { return IsNavigationIdle(); } }
 
         /// <summary>

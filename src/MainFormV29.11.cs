@@ -22,7 +22,7 @@ namespace WaterRocketGroundStation
             ShowNeuralTestWindow(Handle,4);
             FinishPageTransitions();ClientSize=new Size(1900,1080);
             try{
-                Sample survivor=null;
+                TeeComparisonWave survivor=null;
                 EnsurePage("数据波形");ShowPage("数据波形",true);
                 waveMode.SelectedIndex=2;teeComparisonWaves.Clear();
                 for(int index=0;index<4;index++){

@@ -297,7 +297,7 @@ namespace WaterRocketGroundStation
             nnRefreshList = B("刷新列表", (obj, itemArgs) => { NnRefreshInputList(); NnRefreshDatasetList(); });
             nnRefreshParams = B("刷新参数列表", (obj, itemArgs) => NnRefreshInputList());
             nnDeleteDataset = B("删除选中数据集", NnDeleteDataset);
-            nnImportCsv = B("导入 CSV 到共享库", NnImportSharedCsv);
+            nnImportCsv = B("导入 CSV 到共享库", (obj, itemArgs) => NnImportSharedCsv());
             nnShareDataset = B("发布到共享库", NnShareSelectedDataset);
             nnExportDataset = B("导出本地副本", NnExportSelectedDataset);
             nnDatasetActions = new FlowLayoutPanel { WrapContents = true, AutoScroll = false, Margin = Padding.Empty, Padding = Padding.Empty, BackColor = Color.Transparent };
