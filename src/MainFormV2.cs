@@ -59,7 +59,7 @@ namespace WaterRocketGroundStation
         /// uses the short P_/R_/Y_ keys rather than the att_ keys above.
         /// </summary>
         private const string LegacyDefaultNamingTemplate = "P-Kp{P_Kp}_Ki{P_Ki}_Kd{P_Kd}_DB{P_DB}__R-Kp{R_Kp}_Ki{R_Ki}_Kd{R_Kd}_DB{R_DB}__Y-Kp{Y_Kp}_Ki{Y_Ki}_Kd{Y_Kd}_DB{Y_DB}__N{n}";
-        private readonly Dictionary<string, Color> parameterRowColors;
+        private readonly Dictionary<string, Color> parameterRowColors = new Dictionary<string, Color>();
         /// <summary>
         /// Base colours for the light theme, as ARGB with full alpha.
         /// </summary>
@@ -71,25 +71,25 @@ namespace WaterRocketGroundStation
         /// request replaces an older one still waiting. The generation counter lets late callbacks
         /// detect that the selection has moved on.
         /// </summary>
-        private readonly Panel content; private readonly Panel navigation; private readonly Panel mainBody; private PageTransitionLayer pageTransitionCurtain; private PageTransitionLayer pageTransitionSpare; private readonly Dictionary<TabControl, TabTransitionState> tabTransitions; private string queuedNavigation; private bool navigationDispatchQueued; private bool navigationPreparing; private int navigationSelectionGeneration; private long deferWarmupUntil;
+        private readonly Panel content = new Panel(); private readonly Panel navigation = new Panel(); private readonly Panel mainBody = new Panel(); private PageTransitionLayer pageTransitionCurtain = new PageTransitionLayer(); private PageTransitionLayer pageTransitionSpare = new PageTransitionLayer(); private readonly Dictionary<TabControl, TabTransitionState> tabTransitions = new Dictionary<TabControl, TabTransitionState>(); private string queuedNavigation; private bool navigationDispatchQueued; private bool navigationPreparing; private int navigationSelectionGeneration; private long deferWarmupUntil;
         /// <summary>
         /// Pending awaiters released when the yield message comes back. Each queued completion
         /// source must be completed exactly once, or the code awaiting it never resumes.
         /// </summary>
-        private int openDropdowns; private readonly Stopwatch navigationClock; private StationNavigationFilter navigationFilter; private readonly Queue<System.Threading.Tasks.TaskCompletionSource<bool>> navigationYields;
+        private int openDropdowns; private readonly Stopwatch navigationClock = Stopwatch.StartNew(); private StationNavigationFilter navigationFilter; private readonly Queue<System.Threading.Tasks.TaskCompletionSource<bool>> navigationYields = new Queue<System.Threading.Tasks.TaskCompletionSource<bool>>();
         /// <summary>
         /// Pages are created lazily from pageFactories and cached in pages. Warmup queues prebuild
         /// them in the background, and the prepared size maps record the size a page or tab was
         /// laid out at, so a later layout can be skipped when the size matches.
         /// </summary>
-        private readonly Dictionary<string, Panel> pages; private readonly Dictionary<string, Func<Panel>> pageFactories; private readonly Queue<string> pageWarmupQueue; private Panel incrementalWarmupPage; private IEnumerator<Control> incrementalWarmupControls; private Size incrementalWarmupSize; private bool waveTransitionRenderPending; private readonly Queue<TabPage> tabWarmupQueue; private readonly Dictionary<TabPage, Size> preparedTabSizes; private readonly StartupAnimationSession startupAnimation; private bool startupRevealed;
-        private readonly CheckBox startupAnimationBox;
+        private readonly Dictionary<string, Panel> pages = new Dictionary<string, Panel>(); private readonly Dictionary<string, Func<Panel>> pageFactories = new Dictionary<string, Func<Panel>>(); private readonly Queue<string> pageWarmupQueue = new Queue<string>(); private Panel incrementalWarmupPage; private IEnumerator<Control> incrementalWarmupControls; private Size incrementalWarmupSize; private bool waveTransitionRenderPending; private readonly Queue<TabPage> tabWarmupQueue = new Queue<TabPage>(); private readonly Dictionary<TabPage, Size> preparedTabSizes = new Dictionary<TabPage, Size>(); private readonly StartupAnimationSession startupAnimation; private bool startupRevealed;
+        private readonly CheckBox startupAnimationBox = new StationCheckBox { Text = "启动时播放开场动画", Checked = true };
         /// <summary>
         /// Standard Win32 message and button-state values used to drive another program's windows:
         /// set or read text, click a button, and read or set a check box. BST_CHECKED and
         /// BST_UNCHECKED are the values BM_GETCHECK returns and BM_SETCHECK expects.
         /// </summary>
-        private readonly List<Button> navigationButtons; private readonly Dictionary<Control, float> baseFontSizes; private readonly Dictionary<Button, float> buttonDesignFontSizes; private readonly HashSet<Button> fittingButtons; private readonly Dictionary<Button, ButtonFitState> buttonFitStates; private const uint WM_SETTEXT = 0x000C; private const uint WM_GETTEXT = 0x000D; private const uint WM_GETTEXTLENGTH = 0x000E; private const uint BM_CLICK = 0x00F5; private const uint BM_GETCHECK = 0x00F0; private const uint BM_SETCHECK = 0x00F1; private const int BST_UNCHECKED = 0; private const int BST_CHECKED = 1;
+        private readonly List<Button> navigationButtons = new List<Button>(); private readonly Dictionary<Control, float> baseFontSizes = new Dictionary<Control, float>(); private readonly Dictionary<Button, float> buttonDesignFontSizes = new Dictionary<Button, float>(); private readonly HashSet<Button> fittingButtons = new HashSet<Button>(); private readonly Dictionary<Button, ButtonFitState> buttonFitStates = new Dictionary<Button, ButtonFitState>(); private const uint WM_SETTEXT = 0x000C; private const uint WM_GETTEXT = 0x000D; private const uint WM_GETTEXTLENGTH = 0x000E; private const uint BM_CLICK = 0x00F5; private const uint BM_GETCHECK = 0x00F0; private const uint BM_SETCHECK = 0x00F1; private const int BST_UNCHECKED = 0; private const int BST_CHECKED = 1;
         /// <summary>
         /// Video for Windows capture messages. They are offsets from WM_CAP_START (0x0400, the
         /// WM_USER base), so for example DRIVER_CONNECT is 0x0400 + 10. The values must match
@@ -107,23 +107,23 @@ namespace WaterRocketGroundStation
         /// separate lists keep live, wave, analysis and simulation data apart so that clearing one
         /// view leaves the others intact.
         /// </summary>
-        private readonly Dictionary<string, int> boardParameterOriginalOrder = new Dictionary<string, int>(); private readonly Queue<Sample> pending; private readonly List<Sample> uiBatch; private readonly List<Sample> telemetry; private readonly List<Sample> waveTelemetry; private readonly List<Sample> analysisData; private readonly List<Sample> simulation; private readonly List<TeeComparisonWave> teeComparisonWaves = new List<TeeComparisonWave>(); private readonly List<WaveTimeBar> waveMultiTimeBars = new List<WaveTimeBar>(); private bool multiTeeChartReady;
+        private readonly Dictionary<string, int> boardParameterOriginalOrder = new Dictionary<string, int>(); private readonly Queue<Sample> pending = new Queue<Sample>(); private readonly List<Sample> uiBatch = new List<Sample>(); private readonly List<Sample> telemetry = new List<Sample>(); private readonly List<Sample> waveTelemetry = new List<Sample>(); private readonly List<Sample> analysisData = new List<Sample>(); private readonly List<Sample> simulation = new List<Sample>(); private readonly List<TeeComparisonWave> teeComparisonWaves = new List<TeeComparisonWave>(); private readonly List<WaveTimeBar> waveMultiTimeBars = new List<WaveTimeBar>(); private bool multiTeeChartReady;
         /// <summary>
         /// serialCommandLock serialises writes to the port. serialGeneration is bumped per
         /// connection so work tied to an old port can tell it is stale. The two volatile flags are
         /// read across threads without the lock, which gives visibility only, not atomic
         /// check-then-set.
         /// </summary>
-        private readonly AnoParser parser; private readonly TelemetryDataHub telemetryHub; private string latestTelemetrySource; private SerialPort serial; private readonly object serialCommandLock = new object(); private int serialGeneration; private volatile bool parameterSendBusy; private volatile bool parameterSendCancelRequested; private readonly Stopwatch parameterSetClock = Stopwatch.StartNew(); private long lastParameterSetMs;
-        private readonly System.Windows.Forms.Timer uiTimer;
-        private readonly Label connectionState; private readonly Label frameState; private readonly Label topLinkStatus; private readonly Label topFrameStatus; private readonly Label topRecordStatus; private readonly Label topDataMode; private readonly Label topAlertStatus; private readonly Label boardIdentityState; private readonly Label simLamp; private readonly Label liveRoll; private readonly Label livePitch; private readonly Label liveYaw; private readonly Label liveRate; private readonly Label liveAccel; private readonly Label liveTorque; private readonly DataGridView statusGrid; private readonly DataGridView statusDetailGrid; private readonly MiniTrendControl[] statusTrends; private readonly Label gpsText; private readonly Label flightInfo;
-        private readonly Label liveFlightMode;
-        private readonly Label analysisFlightMode;
-private readonly Label gpsPathText;
- private readonly HorizonControl liveHorizon; private readonly RocketModelControl statusModel; private readonly RocketModelControl simModel; private readonly FlightPathControl path; private readonly FlightPathControl guidancePath; private readonly StationWaveChart waveChart; private readonly Chart analysisChart; private readonly Chart simChart; private readonly Panel waveChartViewport; private FlowLayoutPanel waveSettingsPanel; private Button waveEdgeToggle; private MethodInvoker wavePageLayout; private readonly DataGridView metricGrid; private readonly ComboBox portBox; private readonly ComboBox baudBox; private readonly ComboBox protocolBox; private readonly ComboBox parserModeBox; private readonly ComboBox connectionModeBox; private readonly CheckBox alertsEnabledBox; private readonly CheckBox alertSoundEnabledBox; private readonly Button connectButton;
-        private readonly Button liveWaveButton;
-        private readonly Button teeRecordButton;
-        private readonly Button waveReadButton;
+        private readonly AnoParser parser = new AnoParser(); private readonly TelemetryDataHub telemetryHub = new TelemetryDataHub(); private string latestTelemetrySource; private SerialPort serial = new SerialPort(); private readonly object serialCommandLock = new object(); private int serialGeneration; private volatile bool parameterSendBusy; private volatile bool parameterSendCancelRequested; private readonly Stopwatch parameterSetClock = Stopwatch.StartNew(); private long lastParameterSetMs;
+        private readonly System.Windows.Forms.Timer uiTimer = new System.Windows.Forms.Timer();
+        private readonly Label connectionState = new Label(); private readonly Label frameState = new Label(); private readonly Label topLinkStatus = new BufferedLabel(); private readonly Label topFrameStatus = new TelemetryStatusLabel(); private readonly Label topRecordStatus = new BufferedLabel(); private readonly Label topDataMode = new BufferedLabel(); private readonly Label topAlertStatus = new BufferedLabel(); private readonly Label boardIdentityState = new Label(); private readonly Label simLamp = new Label { Text = "● 仿真待机" }; private readonly Label liveRoll = new Label(); private readonly Label livePitch = new Label(); private readonly Label liveYaw = new Label(); private readonly Label liveRate = new Label(); private readonly Label liveAccel = new Label(); private readonly Label liveTorque = new Label(); private readonly DataGridView statusGrid = new DataGridView(); private readonly DataGridView statusDetailGrid = new DataGridView(); private readonly MiniTrendControl[] statusTrends = new[] { new MiniTrendControl("姿态角 Roll (°)"), new MiniTrendControl("姿态角 Pitch (°)"), new MiniTrendControl("姿态角 Yaw (°)"), new MiniTrendControl("角速度 X (°/s)"), new MiniTrendControl("角速度 Y (°/s)"), new MiniTrendControl("角速度 Z (°/s)"), new MiniTrendControl("加速度 X (m/s²)"), new MiniTrendControl("加速度 Y (m/s²)"), new MiniTrendControl("加速度 Z (m/s²)") }; private readonly Label gpsText = new Label(); private readonly Label flightInfo = new Label();
+        private readonly Label liveFlightMode = new Label();
+        private readonly Label analysisFlightMode = new Label();
+private readonly Label gpsPathText = new Label { Text = "无差分 GPS 数据" };
+ private readonly HorizonControl liveHorizon = new HorizonControl(); private readonly RocketModelControl statusModel = new RocketModelControl(); private readonly RocketModelControl simModel = new RocketModelControl(); private readonly FlightPathControl path = new FlightPathControl(); private readonly FlightPathControl guidancePath = new FlightPathControl(); private readonly StationWaveChart waveChart = new StationWaveChart(); private readonly Chart analysisChart = new Chart(); private readonly Chart simChart = new Chart(); private readonly Panel waveChartViewport = new BufferedPanel(); private FlowLayoutPanel waveSettingsPanel; private Button waveEdgeToggle; private MethodInvoker wavePageLayout; private readonly DataGridView metricGrid = new DataGridView(); private readonly ComboBox portBox = new StationEditableComboBox(); private readonly ComboBox baudBox = new StationEditableComboBox(); private readonly ComboBox protocolBox = new ComboBox(); private readonly ComboBox parserModeBox = new ComboBox(); private readonly ComboBox connectionModeBox = new ComboBox(); private readonly CheckBox alertsEnabledBox = new StationCheckBox { Text = "启用事件告警" }; private readonly CheckBox alertSoundEnabledBox = new StationCheckBox { Text = "故障告警提示音" }; private readonly Button connectButton = new Button();
+        private readonly Button liveWaveButton = new Button();
+        private readonly Button teeRecordButton = new Button();
+        private readonly Button waveReadButton = new Button();
         /// <summary>
         /// Number of wave channels. Visibility lists and per-channel arrays are expected to hold
         /// this many entries.
@@ -135,11 +135,11 @@ private readonly Label gpsPathText;
         /// keep it in step with whatever the custom parser accepts.
         /// </summary>
         private const string CustomParserHelp = "解析模式1：原始遥测及用户数据，不含PWM和磁力计。\r\n解析模式2：额外解析四路PWM与三轴磁力计。\r\n\r\n自定义模式\r\n1. 点击“导出解析模板”，按实际回传字节格式修改JSON，再导入。只解析接收数据，不发送任何板端命令。导入失败保留原模式。\r\n2. Format固定为 WRGS-TELEMETRY 1。HeaderHex为十六进制帧头。IdOffset/LengthOffset/PayloadOffset均从整帧第0字节计数，长度字段值只表示数据区长度。ID为1字节，LengthBytes为1或2，LengthEndian为big或little。\r\n3. Checksum为sum8（全帧除尾字节逐字节求和低8位）、sum8add8（逐字节和与累加和，尾部两字节）、xor8（异或）、none（不校验）。校验范围从帧头开始，校验码固定在末尾。不支持加密、压缩、转义、CRC、自定义脚本、文本协议和任意固定长度协议。\r\n4. Frames中Id须唯一；PayloadLength为该ID数据长度。Fields的Offset相对于数据区；Type支持i8/u8/i16/u16/i32/u32/f32/f64，Endian为big/little，实际值=原数值×Scale+Bias。\r\n5. Target为Angle/Rate/Acceleration/Torque/Position/Velocity/Mag.0～2、Pwm.0～3、UserData.0～11。角度顺序为横滚/俯仰/偏航，其他三轴为X/Y/Z。单位依次为°、°/s、m/s²、现有力矩单位、m、m/s、磁力计原始量、μs、用户自定义单位。模板不改变地面站物理量定义。\r\n6. 每个模式最多64种帧、256个映射字段，单帧数据最多4096字节。接收时间由电脑生成；更新掩码继续只表示本帧字段。未包含的量不会伪造为有回传。模式切换丢弃未完成帧；重启可恢复本机保存的自定义模板。只有本模式声明的帧ID输出遥测。\r\n7. 导入只替换当前保留的一份自定义模式；切回模式1/2不会删除模板。模拟报文验证不能替代真实板端联调。";
-        private readonly Button waveMultiImportButton; private readonly Panel waveMultiImportStatus; private readonly ProgressBar waveMultiImportProgress; private readonly Label waveMultiImportState;
- private readonly Panel cameraPreviewHost;
-        private readonly ComboBox cameraDeviceBox; private readonly Button cameraConnectButton; private readonly Button cameraRecordButton; private readonly CheckBox cameraWaveSync; private readonly CheckBox cameraLegacyMode;
-        private readonly Label cameraState;
-        private readonly Label cameraFileState;
+        private readonly Button waveMultiImportButton = new Button(); private readonly Panel waveMultiImportStatus = new Panel(); private readonly ProgressBar waveMultiImportProgress = new ProgressBar(); private readonly Label waveMultiImportState = new Label();
+ private readonly Panel cameraPreviewHost = new Panel();
+        private readonly ComboBox cameraDeviceBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 }; private readonly Button cameraConnectButton = new Button(); private readonly Button cameraRecordButton = new Button(); private readonly CheckBox cameraWaveSync = new StationCheckBox { Text = "开始实时绘图时同步开始录像" }; private readonly CheckBox cameraLegacyMode = new StationCheckBox { Text = "兼容模式（旧式 VFW 采集驱动）" };
+        private readonly Label cameraState = new Label();
+        private readonly Label cameraFileState = new Label();
         /// <summary>
         /// Capture device state. cameraDriverIndices maps list positions to driver indices, because
         /// the two need not match one to one.
@@ -153,18 +153,18 @@ private readonly Label gpsPathText;
         private bool cameraRecording;
         private bool cameraRecordingStartedWithWave;
         private string cameraRecordingFile;
-        private readonly Label serialDetail;
-        private readonly TextBox communicationSoftwarePath;
+        private readonly Label serialDetail = new Label();
+        private readonly TextBox communicationSoftwarePath = new TextBox();
  private System.Windows.Forms.Button autoStartCommunicationSoftware;
-        private readonly Label communicationSoftwareState;
-        private readonly Label commandState;
-        private readonly Label externalIoState;
-        private readonly TextBox communicationLog;
-        private readonly TextBox communicationLogSearch;
-        private readonly TextBox customBoardText;
-        private readonly Label customBoardTextState;
+        private readonly Label communicationSoftwareState = new Label();
+        private readonly Label commandState = new Label();
+        private readonly Label externalIoState = new Label();
+        private readonly TextBox communicationLog = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        private readonly TextBox communicationLogSearch = new TextBox();
+        private readonly TextBox customBoardText = new TextBox { MaxLength = 256 };
+        private readonly Label customBoardTextState = new Label();
         private bool customBoardTextSending;
-        private readonly ParameterRangeSelectionGrid boardParameterGrid;
+        private readonly ParameterRangeSelectionGrid boardParameterGrid = new ParameterRangeSelectionGrid();
         private TextBox parameterValueEditor;
         private string parameterValueEditorValidText;
         private bool restoringParameterEditor;
@@ -241,54 +241,54 @@ private readonly Label gpsPathText;
         private bool calibrationRunning;
         private int externalRxLines;
         private int externalTxLines;
-        private readonly ComboBox modelBox; private readonly ComboBox modelView; private readonly ComboBox waveQuantity; private readonly ComboBox waveMode; private readonly ComboBox simQuantity; private readonly ComboBox analysisQuantity; private readonly ComboBox themeBox;
+        private readonly ComboBox modelBox = new ComboBox(); private readonly ComboBox modelView = new ComboBox(); private readonly ComboBox waveQuantity = new ComboBox(); private readonly ComboBox waveMode = new ComboBox(); private readonly ComboBox simQuantity = new ComboBox(); private readonly ComboBox analysisQuantity = new ComboBox(); private readonly ComboBox themeBox = new ComboBox();
         private Button themeToggleButton;
-        private readonly CheckedListBox waveCompareQuantities; private readonly CheckedListBox waveCompareCurves; private readonly Label waveSingleQuantityCaption; private readonly Label waveVisibilityCaption; private readonly Label waveTimeSpanCaption; private readonly Label waveManualYCaption; private readonly Label waveCompareQuantityCaption; private readonly Label waveCompareCurveCaption; private readonly Label waveCompareXTickCaption; private readonly Label waveCompareYTickCaption; private readonly Label waveLineWidthCaption; private Control[] waveSettingsCanonicalOrder;
-        private readonly ListBox waveMultiFiles; private readonly ComboBox waveMultiAllQuantity; private readonly ComboBox waveMultiQuantity; private readonly CheckedListBox waveMultiVisibility; private readonly FlowLayoutPanel waveMultiActions; private readonly Label waveMultiFilesCaption; private readonly Label waveMultiAllQuantityCaption; private readonly Label waveMultiQuantityCaption; private readonly Label waveMultiVisibilityCaption; private readonly Label waveMultiAutoScaleHint; private readonly Label waveMultiDeleteHint;
-        private readonly ComboBox simDisplayMode;
-        private readonly ComboBox simulationType;
-        private readonly ComboBox calculationProgram;
-        private readonly Label customScriptLabel;
-        private readonly Label modelPathLabel;
+        private readonly CheckedListBox waveCompareQuantities = new StationCheckedListBox(); private readonly CheckedListBox waveCompareCurves = new StationCheckedListBox(); private readonly Label waveSingleQuantityCaption = new Label { Text = "显示物理量", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveVisibilityCaption = new Label { Text = "需要显示的曲线", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveTimeSpanCaption = new Label { Text = "显示时长 (s)", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveManualYCaption = new Label { Text = "手动 Y 轴范围 (±)", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveCompareQuantityCaption = new Label { ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveCompareCurveCaption = new Label { Text = "多波形显示曲线", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveCompareXTickCaption = new Label { Text = "X 轴刻度间隔 (s，0 为自动)", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveCompareYTickCaption = new Label { Text = "Y 轴刻度间隔（0 为自动）", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveLineWidthCaption = new Label { Text = "曲线线宽", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private Control[] waveSettingsCanonicalOrder;
+        private readonly ListBox waveMultiFiles = new ListBox(); private readonly ComboBox waveMultiAllQuantity = new ComboBox(); private readonly ComboBox waveMultiQuantity = new ComboBox(); private readonly CheckedListBox waveMultiVisibility = new StationCheckedListBox(); private readonly FlowLayoutPanel waveMultiActions = new FlowLayoutPanel(); private readonly Label waveMultiFilesCaption = new Label { Text = "对比波形文件", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveMultiAllQuantityCaption = new Label { Text = "全部文件显示量", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveMultiQuantityCaption = new Label { Text = "选中文件显示量", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveMultiVisibilityCaption = new Label { Text = "选中文件显示曲线", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) }; private readonly Label waveMultiAutoScaleHint = new Label { Text = "各文件子图的 Y 轴按其显示曲线自动缩放。", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 10.5f) }; private readonly Label waveMultiDeleteHint = new Label();
+        private readonly ComboBox simDisplayMode = new ComboBox();
+        private readonly ComboBox simulationType = new ComboBox();
+        private readonly ComboBox calculationProgram = new ComboBox();
+        private readonly Label customScriptLabel = new Label { Text = "尚未选择外部计算文件" };
+        private readonly Label modelPathLabel = new Label();
         private string customScriptPath;
         private string pythonPath;
         private string matlabPath;
-        private readonly NumericUpDown duration, r0, p0, y0; private readonly NumericUpDown[] desiredAngle; private readonly NumericUpDown[] targetPosition, positionKp, positionKi, positionKd, velocityKp, velocityKi, velocityKd; private readonly NumericUpDown simulationRate, modelFaceLimit;
-        private readonly List<PerturbationEvent> perturbations = new List<PerturbationEvent>(); private readonly Label perturbationSummary;
-        private readonly NumericUpDown[] kp, ki, kd, deadband, currentKp, currentKi, currentKd, currentDb;
-        private readonly NumericUpDown xSpan, manualY, waveLineWidth, waveCompareXTick, waveCompareYTick, waveSingleXTick, waveSingleYTick;
-        private readonly Label waveSingleXTickCaption;
-        private readonly Label waveSingleYTickCaption;
-        private readonly CheckBox autoY; private readonly CheckedListBox waveVisibility, simVisibility, analysisVisibility;
-        private readonly WaveTimeBar waveScroll;
+        private readonly NumericUpDown duration = new NumericUpDown { Minimum = 1m, Maximum = 300m, DecimalPlaces = 0, Increment = 1m, Value = 10m }, r0 = new NumericUpDown { Minimum = -90m, Maximum = 90m, DecimalPlaces = 1, Increment = 1m, Value = 10m }, p0 = new NumericUpDown { Minimum = -90m, Maximum = 90m, DecimalPlaces = 1, Increment = 1m, Value = -8m }, y0 = new NumericUpDown { Minimum = -180m, Maximum = 180m, DecimalPlaces = 1, Increment = 1m, Value = 5m }; private readonly NumericUpDown[] desiredAngle = new[] { new NumericUpDown { Minimum = -90m, Maximum = 90m, DecimalPlaces = 1, Increment = 1m, Value = 0m }, new NumericUpDown { Minimum = -90m, Maximum = 90m, DecimalPlaces = 1, Increment = 1m, Value = 0m }, new NumericUpDown { Minimum = -180m, Maximum = 180m, DecimalPlaces = 1, Increment = 1m, Value = 0m } }; private readonly NumericUpDown[] targetPosition = new[] { new NumericUpDown { Minimum = -1000m, Maximum = 1000m, DecimalPlaces = 2, Increment = 0.5m, Value = 3m }, new NumericUpDown { Minimum = -1000m, Maximum = 1000m, DecimalPlaces = 2, Increment = 0.5m, Value = 0m }, new NumericUpDown { Minimum = -1000m, Maximum = 1000m, DecimalPlaces = 2, Increment = 0.5m, Value = 5m } }, positionKp = new[] { new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 1m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 1m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 1m } }, positionKi = new[] { new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m } }, positionKd = new[] { new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m } }, velocityKp = new[] { new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 2m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 2m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 2m } }, velocityKi = new[] { new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m } }, velocityKd = new[] { new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 20m, DecimalPlaces = 2, Increment = 0.05m, Value = 0m } }; private readonly NumericUpDown simulationRate = new NumericUpDown { Minimum = 1m, Maximum = 20m, DecimalPlaces = 0, Increment = 1m, Value = 1m }, modelFaceLimit = new NumericUpDown { Minimum = 500m, Maximum = 200000m, DecimalPlaces = 0, Increment = 500m, Value = 20000m };
+        private readonly List<PerturbationEvent> perturbations = new List<PerturbationEvent>(); private readonly Label perturbationSummary = new Label { Text = "未设置微扰" };
+        private readonly NumericUpDown[] kp = new[] { new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 1m }, new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 1m }, new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 1m } }, ki = new[] { new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 0.1m }, new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 0.1m }, new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 0.1m } }, kd = new[] { new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 0.2m }, new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 0.2m }, new NumericUpDown { Minimum = 0m, Maximum = 100m, DecimalPlaces = 2, Increment = 0.05m, Value = 0.15m } }, deadband = new[] { new NumericUpDown { Minimum = 0m, Maximum = 30m, DecimalPlaces = 1, Increment = 0.1m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 30m, DecimalPlaces = 1, Increment = 0.1m, Value = 0m }, new NumericUpDown { Minimum = 0m, Maximum = 30m, DecimalPlaces = 1, Increment = 0.1m, Value = 0m } }, currentKp = new[] { new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 10m }, new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 120m }, new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m } }, currentKi = new[] { new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m }, new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m }, new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m } }, currentKd = new[] { new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m }, new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m }, new NumericUpDown { Minimum = -100000m, Maximum = 100000m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m } }, currentDb = new[] { new NumericUpDown { Minimum = 0m, Maximum = 180m, DecimalPlaces = 3, Increment = 0.1m, Value = 0.5m }, new NumericUpDown { Minimum = 0m, Maximum = 180m, DecimalPlaces = 3, Increment = 0.1m, Value = 2m }, new NumericUpDown { Minimum = 0m, Maximum = 180m, DecimalPlaces = 3, Increment = 0.1m, Value = 0m } };
+        private readonly NumericUpDown xSpan = new NumericUpDown { Minimum = 1m, Maximum = 86400m, DecimalPlaces = 0, Increment = 1m, Value = 10m }, manualY = new NumericUpDown { Minimum = 1m, Maximum = 100000m, DecimalPlaces = 0, Increment = 5m, Value = 30m }, waveLineWidth = new NumericUpDown { Minimum = 1m, Maximum = 10m, DecimalPlaces = 0, Increment = 1m, Value = 2m }, waveCompareXTick = new NumericUpDown { Minimum = 0m, Maximum = 3600m, DecimalPlaces = 1, Increment = 0.5m, Value = 0m }, waveCompareYTick = new NumericUpDown { Minimum = 0m, Maximum = 100000m, DecimalPlaces = 1, Increment = 1m, Value = 0m }, waveSingleXTick = new NumericUpDown { Minimum = 0m, Maximum = 3600m, DecimalPlaces = 1, Increment = 0.5m, Value = 0m }, waveSingleYTick = new NumericUpDown { Minimum = 0m, Maximum = 100000m, DecimalPlaces = 1, Increment = 1m, Value = 0m };
+        private readonly Label waveSingleXTickCaption = new Label { Text = "X 轴刻度间隔 (s，0 为自动)", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) };
+        private readonly Label waveSingleYTickCaption = new Label { Text = "Y 轴刻度间隔（0 为自动）", ForeColor = ThemePalette.MutedDark, Font = new Font("Microsoft YaHei UI", 11f) };
+        private readonly CheckBox autoY = new StationCheckBox { Text = "自动调整 Y 轴范围", Checked = true }; private readonly CheckedListBox waveVisibility = new StationCheckedListBox(), simVisibility = new StationCheckedListBox(), analysisVisibility = new StationCheckedListBox();
+        private readonly WaveTimeBar waveScroll = new WaveTimeBar();
         private bool waveFollowTail = true;
-        private readonly Panel waveScrollPanel;
-        private readonly TrackBar simProgress;
-        private readonly NumericUpDown csvFrequency;
-        private readonly TextBox namingTemplate;
-        private readonly TextBox namingParameters;
-        private readonly Label namingPreview;
-        private readonly Button csvRecordButton;
-        private readonly Label recordingStatus;
-        private readonly StationCheckBox autoReconnectBox;
-        private readonly System.Windows.Forms.ToolTip shortcutToolTip;
-        private readonly TextBox[] userDataNames;
-        private readonly System.Windows.Forms.Timer userNameRefreshTimer;
+        private readonly Panel waveScrollPanel = new Panel();
+        private readonly TrackBar simProgress = new StationTrackBar { Maximum = 1000, TickStyle = TickStyle.None };
+        private readonly NumericUpDown csvFrequency = new NumericUpDown { Minimum = 0.1m, Maximum = 1000m, DecimalPlaces = 1, Increment = 1m, Value = 20m };
+        private readonly TextBox namingTemplate = new TextBox { Text = DefaultNamingTemplate };
+        private readonly TextBox namingParameters = new TextBox();
+        private readonly Label namingPreview = new Label();
+        private readonly Button csvRecordButton = new Button();
+        private readonly Label recordingStatus = new Label();
+        private readonly StationCheckBox autoReconnectBox = new StationCheckBox { Text = "遥测中断后自动重连", Checked = true };
+        private readonly System.Windows.Forms.ToolTip shortcutToolTip = new System.Windows.Forms.ToolTip();
+        private readonly TextBox[] userDataNames = new TextBox[12];
+        private readonly System.Windows.Forms.Timer userNameRefreshTimer = new System.Windows.Forms.Timer { Interval = 500 };
         private bool userNamesDirty;
         private bool applyingRecordedNames;
         private int userNameRefreshCount;
-        private readonly CheckBox[] userDataEnabled;
+        private readonly CheckBox[] userDataEnabled = new CheckBox[12];
         /// <summary>
         /// Timers created on the UI thread. Their ticks run on the message loop, so they must not
         /// block. The Stopwatches give monotonic times that are unaffected by clock changes.
         /// </summary>
-        private readonly System.Windows.Forms.Timer simulationTimer; private readonly System.Windows.Forms.Timer resizeTimer; private readonly System.Windows.Forms.Timer serialReconnectTimer; private int responsiveLayoutTier; private readonly System.Windows.Forms.Timer buttonMotionTimer; private readonly System.Windows.Forms.Timer toastMotionTimer; private readonly System.Windows.Forms.Timer pageWarmupTimer; private readonly Stopwatch simulationPlaybackClock; private readonly Stopwatch uiRefreshClock; private readonly Stopwatch uiWorkClock; private readonly Stopwatch toastMotionClock; private readonly Dictionary<Button, ButtonMotionState> buttonMotions = new Dictionary<Button, ButtonMotionState>(); private readonly HashSet<ComboBox> ownerDrawnCombos = new HashSet<ComboBox>(); private readonly HashSet<Panel> smoothLaidOutPages = new HashSet<Panel>(); private readonly Dictionary<Panel, Size> preparedPageSizes = new Dictionary<Panel, Size>(); private int pageTypographyPasses; private int pageConstructionDepth; internal int buttonTextMeasurements;
+        private readonly System.Windows.Forms.Timer simulationTimer = new System.Windows.Forms.Timer(); private readonly System.Windows.Forms.Timer resizeTimer = new System.Windows.Forms.Timer(); private readonly System.Windows.Forms.Timer serialReconnectTimer = new System.Windows.Forms.Timer(); private int responsiveLayoutTier; private readonly System.Windows.Forms.Timer buttonMotionTimer = new System.Windows.Forms.Timer(); private readonly System.Windows.Forms.Timer toastMotionTimer = new System.Windows.Forms.Timer(); private readonly System.Windows.Forms.Timer pageWarmupTimer = new System.Windows.Forms.Timer(); private readonly Stopwatch simulationPlaybackClock = new Stopwatch(); private readonly Stopwatch uiRefreshClock = Stopwatch.StartNew(); private readonly Stopwatch uiWorkClock = new Stopwatch(); private readonly Stopwatch toastMotionClock = new Stopwatch(); private readonly Dictionary<Button, ButtonMotionState> buttonMotions = new Dictionary<Button, ButtonMotionState>(); private readonly HashSet<ComboBox> ownerDrawnCombos = new HashSet<ComboBox>(); private readonly HashSet<Panel> smoothLaidOutPages = new HashSet<Panel>(); private readonly Dictionary<Panel, Size> preparedPageSizes = new Dictionary<Panel, Size>(); private int pageTypographyPasses; private int pageConstructionDepth; internal int buttonTextMeasurements;
         private bool pageSwitching; private string pendingPage; private int pageRequestGeneration; private readonly List<Button> parameterOperationButtons = new List<Button>(); private readonly Dictionary<string, long> pageCreationTimesMs = new Dictionary<string,long>();
         private Button activeNavigationButton;
         private Action simulationToggleSettings;
         private Action simulationToggleModel;
         private Action simulationToggleChart;
-        private readonly Panel smoothToast; private readonly Label smoothToastText; private readonly bool smoothUi; private bool smoothUiReady; private bool startupPreparing; private bool startupFirstFrameReady; private Rectangle startupPreparedBounds;
+        private readonly Panel smoothToast = new Panel(); private readonly Label smoothToastText = new Label(); private readonly bool smoothUi; private bool smoothUiReady; private bool startupPreparing; private bool startupFirstFrameReady; private Rectangle startupPreparedBounds;
         private int simulationIndex;
         private double simulationPlaybackBaseTime;
         private double liveWaveStartTime;
@@ -297,7 +297,7 @@ private readonly Label gpsPathText;
         private DateTime csvRecordingOriginUtc;
         private DateTime csvLastRecordedUtc;
         private string csvRecordingFile;
-        private readonly StationRecordingPairs recordingPairs;
+        private readonly StationRecordingPairs recordingPairs = new StationRecordingPairs();
         private long lastFrameStatusUpdateMs;
         private long lastWaveScaleUpdateMs;
         private long lastWaveRenderRebuildMs;
@@ -316,7 +316,7 @@ private readonly Label gpsPathText;
         private string boardCapabilities;
         private string boardSerialNumber;
         private readonly object eventLogLock = new object();
-        private SerialSignalMonitor serialSignal;
+        private SerialSignalMonitor serialSignal = new SerialSignalMonitor();
         private SerialPort serialSignalPort;
         private StreamWriter csvWriter;
         private bool csvRecording;
@@ -343,7 +343,7 @@ private readonly Label gpsPathText;
         /// Guards the CSV writer and recording state across the receive and UI threads. Any access
         /// to csvWriter should hold it.
         /// </summary>
-        private readonly object csvLock;
+        private readonly object csvLock = new object();
         private double csvHz;
         private double csvStartTime;
         private double lastCsvSampleT;
@@ -354,7 +354,7 @@ private readonly Label gpsPathText;
         private Point waveMarkerLocation;
         private string datasetFolder;
         private string activeModelPath;
-        private string currentPageName;
+        private string currentPageName = "";
         private string dataDir;
         private string simulationDir;
         private string modelLibraryDir;
@@ -382,7 +382,7 @@ private readonly Label gpsPathText;
         private readonly object namingWriteLock = new object(); private long namingWriteGeneration;
         private bool savedChoiceWheelSelection;
         private Button choiceWheelToggle;
-        private List<StationCommandDefinition> configuredCommandButtons;
+        private List<StationCommandDefinition> configuredCommandButtons = DefaultCommandButtons();
         /// <summary>
         /// Command buttons looked up by name, compared case-insensitively.
         /// </summary>
@@ -420,7 +420,7 @@ private readonly Label gpsPathText;
         private StationCheckBox achievementsEnabled;
         private BufferedLabel achievementSummary;
         private AchievementProgressRail achievementRail;
-        private readonly List<Label> achievementStates;
+        private readonly List<Label> achievementStates = new List<Label>();
         private TabPage achievementTab;
         private string achievementExploreTarget;
         private int achievementExploreTicket;
@@ -430,13 +430,13 @@ private readonly Label gpsPathText;
         private bool cameraConfiguring;
         private int cameraSettingsGeneration;
         private string csvRecordingFailure;
-        private readonly Label analysisExportStatus;
+        private readonly Label analysisExportStatus = new Label();
         private bool nnRefreshingSessions;
         internal int simulationLayoutCommits;
         private StationCsvRecorder csvRecorder;
-        private readonly double[] csvLastFieldTimes;
+        private readonly double[] csvLastFieldTimes = new double[22];
         private bool csvStopping, csvClosing;
-        private readonly List<Sample> analysisSource;
+        private readonly List<Sample> analysisSource = new List<Sample>();
         private NumericUpDown analysisRangeStart, analysisRangeEnd;
         private Label analysisRangeStatus;
         private RichTextBox analysisDistribution, analysisActuators;
@@ -449,7 +449,7 @@ private readonly Label gpsPathText;
         /// <summary>
         /// Check states per simulation choice group and item. The first index is the group.
         /// </summary>
-        private readonly bool[,] simulationChoiceChecks;
+        private readonly bool[,] simulationChoiceChecks = new bool[,] { { true, true, true }, { true, true, true }, { true, true, true }, { true, true, true } };
         private StationMonitorSurface monitorSurface;
         private Sample monitorAngles, monitorRates, monitorAcceleration, monitorPosition, monitorPwm;
         private long monitorAngleAt, monitorRateAt, monitorAccelerationAt, monitorPositionAt, monitorPwmAt;
