@@ -36,20 +36,20 @@ namespace WaterRocketGroundStation
             // Scroll so the third plot is in view; its slot begins at the header height plus two
             // slot heights.
             waveChartViewport.AutoScrollPosition = new Point(0, waveChart.StackHeaderHeight + waveChart.StackSlotHeight * 2);
-            waveChart.Refresh(); Application.DoEvents(); int afterIdlePaints = waveChart.PlotPaintCount("_" + MultiAreaName(last));
+            waveChart.Refresh(); Application.DoEvents(); int afterIdlePaints = waveChart.PlotPaintCount(MultiAreaName(last));
             report.Add("beforeDelete=" + afterIdlePaints + ";view=" + last.ViewStart + "/" + last.ViewSpan);
-            report.Add("stateBefore=" + waveChart.PlotState("_" + MultiAreaName(last)));
+            report.Add("stateBefore=" + waveChart.PlotState(MultiAreaName(last)));
             RemoveMultiTeeAt(1); waveChartViewport.AutoScrollPosition = new Point(0, waveChart.StackHeaderHeight + waveChart.StackSlotHeight); waveChart.Refresh(); Application.DoEvents();
-            report.Add("afterDelete=" + waveChart.PlotPaintCount("_" + MultiAreaName(last)) + ";view=" + last.ViewStart + "/" + last.ViewSpan + ";seriesRetained=" + ReferenceEquals(persistent, waveChart.Series.First(s => s.Name.EndsWith("_value_0"))));
-            report.Add("stateAfter=" + waveChart.PlotState("_" + MultiAreaName(last)));
+            report.Add("afterDelete=" + waveChart.PlotPaintCount(MultiAreaName(last)) + ";view=" + last.ViewStart + "/" + last.ViewSpan + ";seriesRetained=" + ReferenceEquals(persistent, waveChart.Series.First(s => s.Name.EndsWith("_value_0"))));
+            report.Add("stateAfter=" + waveChart.PlotState(MultiAreaName(last)));
             // Deleting the middle wave must move the last plot without painting it again and must
             // keep the same first Series object.
-            assert("deleteMiddleMovesRetainedPlotWithoutRenderingItAgain", waveChart.PlotPaintCount("_" + MultiAreaName(last)) == afterIdlePaints && ReferenceEquals(persistent, waveChart.Series.First(s => s.Name.EndsWith("_value_0"))));
-            afterIdlePaints = waveChart.PlotPaintCount("_" + MultiAreaName(last));
+            assert("deleteMiddleMovesRetainedPlotWithoutRenderingItAgain", waveChart.PlotPaintCount(MultiAreaName(last)) == afterIdlePaints && ReferenceEquals(persistent, waveChart.Series.First(s => s.Name.EndsWith("_value_0"))));
+            afterIdlePaints = waveChart.PlotPaintCount(MultiAreaName(last));
             // Appending a copy of the first wave must keep the existing series and tiles, so the
             // paint count of the last plot stays unchanged.
             teeComparisonWaves.Add(new TeeComparisonWave { Name = "新增图", Samples = new List<Sample>(first.Samples) }); RefreshMultiTeeFileList(2); RebuildMultiTeeChart(); waveChart.Refresh(); Application.DoEvents();
-            assert("batchAppendRetainsExistingSeriesAndTiles", ReferenceEquals(persistent, waveChart.Series.First(s => s.Name.EndsWith("_value_0"))) && waveChart.PlotPaintCount("_" + MultiAreaName(last)) == afterIdlePaints);
+            assert("batchAppendRetainsExistingSeriesAndTiles", ReferenceEquals(persistent, waveChart.Series.First(s => s.Name.EndsWith("_value_0"))) && waveChart.PlotPaintCount(MultiAreaName(last)) == afterIdlePaints);
             CaptureValidationFrame(pages["数据波形"], Path.Combine(directory, "incremental-wave.png"));
             EnsurePage("神经网络训练"); ShowPage("神经网络训练", true); FinishPageTransitions(); NnSelectParameters(nnInputList, true, false); Application.DoEvents(); bool collectionAll = nnInputList.CheckedItems.Count == nnInputList.Items.Count; NnSelectParameters(nnInputList, false, true); Application.DoEvents();
             assert("collectionAllInvertClearAndViewport", collectionAll && nnInputList.CheckedItems.Count == 0);
@@ -117,6 +117,9 @@ namespace WaterRocketGroundStation
             else SetRecordingFeedback(message, error);
         }
 
+        /// <summary>The data file whose samples are in teeAnalysis, paired with a video imported later.</summary>
+        private string analysisDataPath = "";
+
         private async void ImportAnalysis(object sender, EventArgs e)
         {
             using (OpenFileDialog dialog = new OpenFileDialog { Filter = "支持的遥测或视频(*.csv;*.json;*.bin;*.tee;*.avi)|*.csv;*.json;*.bin;*.tee;*.avi|CSV(*.csv)|*.csv|JSON(*.json)|*.json|BIN(*.bin)|*.bin|TEE 记录(*.tee)|*.tee|AVI 视频(*.avi)|*.avi|所有文件(*.*)|*.*" })
@@ -136,8 +139,9 @@ namespace WaterRocketGroundStation
                     using (StationDiagnostics.Measure("文件/导入", 1)) await Task.Run(delegate { LoadAnalysis(selectedFile); });
                     // Pairing is written only after the load succeeds, so a failed import leaves
                     // the existing manifest untouched.
+                    if (restoreTeeManifest) analysisDataPath = selectedFile;
                     if (restoreTeeManifest && !string.IsNullOrEmpty(analysisVideoPath)) StationRecordingPairs.WriteImportedSelection(selectedFile, analysisVideoPath);
-                    if (restoreVideoManifest && teeAnalysis.Count > 0) StationRecordingPairs.WriteImportedSelection(analysisVideoPath, selectedFile);
+                    if (restoreVideoManifest && teeAnalysis.Count > 0) StationRecordingPairs.WriteImportedSelection(analysisDataPath, selectedFile);
                 }
                 catch (Exception exception)
                 {

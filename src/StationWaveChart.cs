@@ -235,14 +235,11 @@ namespace WaterRocketGroundStation
             return new RectangleF(position.X * width / 100f, position.Y * height / 100f, position.Width * width / 100f, position.Height * height / 100f);
         }
 
-        /// <summary>Looks a tile up by area name; a name given with a leading '_' is also found without it.</summary>
+        /// <summary>Looks a tile up by area name.</summary>
         private PlotTile Tile(string areaName)
         {
-            if (areaName == null) return null;
             PlotTile tile;
-            if (tiles.TryGetValue(areaName, out tile)) return tile;
-            if (areaName.StartsWith("_", StringComparison.Ordinal) && tiles.TryGetValue(areaName.Substring(1), out tile)) return tile;
-            return null;
+            return areaName != null && tiles.TryGetValue(areaName, out tile) ? tile : null;
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
