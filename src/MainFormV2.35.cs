@@ -285,6 +285,7 @@ namespace WaterRocketGroundStation
                 serial = candidate; serialGeneration++;
             }
             finally { if (lockTaken) { System.Threading.Monitor.Exit(serialCommandLock); } }
+            SerialEventPump.Attach(candidate);
             SetConnectionUi("● 串口已打开\n" + portName + " · 等待 ANO", Color.FromArgb(0, 150, 190), "状态：COM 已成功打开，正在等待 ANO 帧", "断开 " + portName, Color.FromArgb(0, 126, 160));
             int before = parser.ValidFrames;
             // This is a one-shot 400 ms check that disposes its own timer. If the same port is

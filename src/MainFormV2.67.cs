@@ -136,9 +136,11 @@ namespace WaterRocketGroundStation {
 				}
 				SetConnectionUi("● 正在连接\n" + targetPort, Color.DeepSkyBlue,
 							    "状态：正在打开蓝牙串口…", "正在连接…", Color.FromArgb(20, 105, 160));
+				// ReceivedBytesThreshold stays at its default of 1: Mono's setter throws
+				// NotImplementedException.
 				var candidate = new SerialPort(targetPort, baud, Parity.None, 8, StopBits.One) {
 					Handshake = Handshake.None, DtrEnable = false, RtsEnable = false,
-					ReadTimeout = 250, WriteTimeout = 250, ReceivedBytesThreshold = 1,
+					ReadTimeout = 250, WriteTimeout = 250,
 					ReadBufferSize = 262144
 				};
 				candidate.DataReceived += SerialData;
