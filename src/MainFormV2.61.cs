@@ -214,10 +214,14 @@ namespace WaterRocketGroundStation
             // commas removed.
             sb.Append(" --inputs ").Append(NnQuoteArg(string.Join(",", inputs.ToArray())));
             sb.Append(" --outputs ").Append(NnQuoteArg(string.Join(",", outputs.ToArray())));
+            // The values of the constants added on this page ("name=value", comma-separated like
+            // the inputs); the script fills their const_ columns in every dataset.
+            if (nnExtraConsts.Count > 0) sb.Append(" --consts ").Append(NnQuoteArg(string.Join(",", nnExtraConsts.Select(kv => kv.Key + "=" + kv.Value.ToString("R", CultureInfo.InvariantCulture)).ToArray())));
             sb.Append(" --epochs ").Append(((int)nnEpochs.Value).ToString(CultureInfo.InvariantCulture));
             sb.Append(" --layers ").Append(((int)nnLayers.Value).ToString(CultureInfo.InvariantCulture));
             sb.Append(" --width1 ").Append(((int)nnWidth1.Value).ToString(CultureInfo.InvariantCulture));
             sb.Append(" --width2 ").Append(((int)nnWidth2.Value).ToString(CultureInfo.InvariantCulture));
+            sb.Append(" --width3 ").Append(((int)nnWidth3.Value).ToString(CultureInfo.InvariantCulture));
             sb.Append(" --lr ").Append(((double)nnLearningRate.Value).ToString("G", CultureInfo.InvariantCulture));
             sb.Append(" --wd ").Append(((double)nnWeightDecay.Value).ToString("G", CultureInfo.InvariantCulture));
             sb.Append(" --patience ").Append(((int)nnPatience.Value).ToString(CultureInfo.InvariantCulture));
@@ -314,12 +318,11 @@ namespace WaterRocketGroundStation
                 captured.Progress = pct;
                 try
                 {
-                    // BeginInvoke needs a created handle. The post goes through the UI thread's
-                    // message queue.
-                    if (nnProgressBar != null && !nnProgressBar.IsDisposed && nnProgressBar.IsHandleCreated)
+                    // BeginInvoke needs a created handle: the form's, since the hidden bar never
+                    // gets one. The post goes through the UI thread's message queue.
+                    if (nnProgressBar != null && !nnProgressBar.IsDisposed && IsHandleCreated)
                     {
-                        ProgressBar bar = nnProgressBar;
-                        bar.BeginInvoke((MethodInvoker)(() =>
+                        BeginInvoke((MethodInvoker)(() =>
                         {
                             // Checked again because the bar can be disposed between the post and
                             // its run.

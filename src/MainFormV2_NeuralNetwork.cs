@@ -114,6 +114,8 @@ namespace WaterRocketGroundStation
         private void NnRefreshSessions()
         {
             NnSynchronizeSessions(false);
+            // The label above the tabs shows the current model's state and training percent.
+            NnUpdateSessionLabel();
         }
 
         /// <summary>输入/输出列表变动 → 延后保存。用 BeginInvoke 把保存挪到事件返回后，

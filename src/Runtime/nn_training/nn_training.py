@@ -5,13 +5,16 @@
 The page (MainFormV2.NnTrain) starts this script as
 
     nn_training.py --dataset-dir DIR [--files "a.csv;b.csv"] --inputs "time,x,..."
-        --outputs "y,..." --epochs N --layers L --width1 W1 --width2 W2 --lr LR --wd WD
+        --outputs "y,..." [--consts "name=value,..."] --epochs N --layers L --width1 W1
+        --width2 W2 --width3 W3 --lr LR --wd WD
         --patience P --seed S --ensembles E (--kfold 1 | --val-groups G)
         [--time-range MIN:MAX] [--outlier-sigma SIGMA] --model model.json --metrics metrics.json
 
 Each dataset is a CSV written by the collection page or the CSV import (header "time,...",
 UTF-8 with BOM) with a metadata .json beside it. Every dataset is one group; groups that lack a
-column or have too little data are skipped with a "[警告]" line.
+column or have too little data are skipped with a "[警告]" line. A const_NAME column that a dataset
+lacks is filled from its metadata's constant_columns, else from --consts (the constants added on
+the training page).
 
 Two modes, chosen from the columns:
   direct       no input is also an output: the network maps (time, inputs) to the outputs of
@@ -55,10 +58,12 @@ def parse_args(argv):
     p.add_argument("--files", default="", help="CSV files separated by ';' (default: all CSVs of --dataset-dir)")
     p.add_argument("--inputs", required=True, help="input columns separated by ','")
     p.add_argument("--outputs", required=True, help="output columns separated by ','")
+    p.add_argument("--consts", default="", help="NAME=VALUE pairs separated by ',': column const_NAME of every dataset")
     p.add_argument("--epochs", type=int, default=3000)
     p.add_argument("--layers", type=int, default=3, help="hidden layers")
     p.add_argument("--width1", type=int, default=0, help="width of hidden layer 1 (0 = automatic)")
-    p.add_argument("--width2", type=int, default=0, help="width of the further hidden layers (0 = automatic)")
+    p.add_argument("--width2", type=int, default=0, help="width of hidden layer 2 (0 = automatic)")
+    p.add_argument("--width3", type=int, default=0, help="width of hidden layer 3 and further (0 = automatic)")
     p.add_argument("--lr", type=float, default=0.001)
     p.add_argument("--wd", type=float, default=0.0001)
     p.add_argument("--patience", type=int, default=300)
@@ -123,8 +128,9 @@ def read_dataset(path):
     return name, header, values, constants
 
 
-def load_groups(files, inputs, outputs, incremental, time_range, sigma):
-    """One (name, X, Y, dt) per usable dataset; dt is None in direct mode."""
+def load_groups(files, inputs, outputs, extra, incremental, time_range, sigma):
+    """One (name, X, Y, dt) per usable dataset; dt is None in direct mode. extra holds the
+    --consts values by column name."""
     features = [c for c in inputs if c != "time"]
     needed = list(dict.fromkeys(features + outputs))
     groups, skipped = [], []
@@ -134,6 +140,8 @@ def load_groups(files, inputs, outputs, incremental, time_range, sigma):
             skipped.append(os.path.splitext(os.path.basename(path))[0])
             continue
         name, header, values, constants = read_dataset(path)
+        for c, v in extra.items():
+            constants.setdefault(c, v)
         t_index = find_column(header, "time")
         columns, missing = {}, []
         for c in needed:
@@ -219,7 +227,7 @@ def hidden_sizes(args, n_in, n_out):
     auto = int(min(128, max(16, 4 * (n_in + n_out))))
     sizes = []
     for i in range(max(1, args.layers)):
-        width = args.width1 if i == 0 else args.width2
+        width = args.width1 if i == 0 else args.width2 if i == 1 else args.width3
         sizes.append(width if width > 0 else auto)
     return sizes
 
@@ -275,7 +283,8 @@ def train_run(x, y, xv, yv, sizes, args, seed, epochs, progress, checkpoint):
     has_val = xv is not None and len(xv) > 0
     best, best_loss, best_epoch, wait = copy_net(layers), math.inf, 0, 0
     report_every = max(1, epochs // 100)
-    last_save = time.time()
+    # The first checkpoint comes after epoch 1, so even a run interrupted at once leaves a model.
+    last_save = 0.0
     n = len(x)
     for epoch in range(1, epochs + 1):
         order = rng.permutation(n)
@@ -424,7 +433,11 @@ def run(args):
     say("模式：%s（%s）" % (mode, "输入中的输出列作为上一时刻状态，学习每步变化量后积分" if incremental else "由时间与输入直接映射输出"))
     say("数据集：%d 个" % len(files))
 
-    groups, skipped = load_groups(files, inputs, outputs, incremental, time_range, max(0.0, args.outlier_sigma))
+    extra = {}
+    for pair in split_list(args.consts, ","):
+        name, _, value = pair.rpartition("=")
+        extra["const_" + name.strip()] = float(value)
+    groups, skipped = load_groups(files, inputs, outputs, extra, incremental, time_range, max(0.0, args.outlier_sigma))
     if not groups:
         raise Refusal("训练失败：没有可用的数据集（%d 个全部被跳过，见上方[警告]）。" % len(files))
 
