@@ -83,7 +83,7 @@ namespace WaterRocketGroundStation
             // below runs instead.
             if(!guided&&calculationProgram.SelectedIndex>0&&!string.IsNullOrEmpty(customScriptPath))
                 try{ simulation.AddRange(calculationProgram.SelectedIndex==2?RunMatlabSimulation():RunPythonSimulation()); }
-                catch(Exception ex){ StationDiagnostics.RecordException("IsNullOrEmpty",ex); StationMessageBox.Show("Python 计算失败，将回退内置程序：\n"+ex.Message,Text); }
+                catch(Exception ex){ StationDiagnostics.RecordException("IsNullOrEmpty",ex); StationMessageBox.Show((calculationProgram.SelectedIndex==2?"MATLAB/Octave":"Python")+" 计算失败，将回退内置程序：\n"+ex.Message,Text); }
             // This is also reached when a script succeeds but returns no rows.
             if(simulation.Count==0){
                 double[] dis={(double)r0.Value,(double)p0.Value,(double)y0.Value};
@@ -174,9 +174,11 @@ namespace WaterRocketGroundStation
             string perturbationArgs=string.Join(";",perturbations.OrderBy(x=>x.Time).Select(x=>x.Time.ToString(CultureInfo.InvariantCulture)+":"+JoinArgs(x.Angles)));
             // The script gets 120 s and is then killed. A non-zero exit code turns the script's
             // stderr text into the exception message, which the caller shows before falling back.
+            // Both streams are drained while the script runs, so a chatty script cannot fill a
+            // pipe and stall until the timeout.
             using(Process process=Process.Start(new ProcessStartInfo(pythonPath,string.Format("\"{0}\" --model \"{1}\" --output \"{2}\" --duration {3} --initial {4} --setpoint {5} --gains {6} --deadband 0,0,0 --perturbations \"{7}\"",bridge,customScriptPath,result,((double)duration.Value).ToString(CultureInfo.InvariantCulture),JoinArgs(new[]{(double)r0.Value,(double)p0.Value,(double)y0.Value}),JoinArgs(desiredAngle.Select(x=>(double)x.Value).ToArray()),JoinArgs(gains),perturbationArgs))
             {UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true}))
-            { if(!process.WaitForExit(120000)){try{process.Kill();}catch{} throw new Exception("Python 计算超过 120 秒");} string error=process.StandardError.ReadToEnd(); if(process.ExitCode!=0)throw new Exception(error); return LoadTable(result); }
+            { var error=process.StandardError.ReadToEndAsync(); process.StandardOutput.ReadToEndAsync(); if(!process.WaitForExit(120000)){try{process.Kill();}catch{} throw new Exception("Python 计算超过 120 秒");} if(process.ExitCode!=0)throw new Exception(error.Result); return LoadTable(result); }
         }
     }
 }

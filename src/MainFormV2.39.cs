@@ -61,8 +61,9 @@ namespace WaterRocketGroundStation
             sb.AppendLine("if ~exist(wrgs.output_csv,'file') && ~isempty(wrgs_result)");
             // A numeric result needs at least 4 columns, and only columns 1 to 4 are written under
             // a time,roll,pitch,yaw header. The header is written with fprintf first, then
-            // dlmwrite appends the data rows.
-            sb.AppendLine(" if istable(wrgs_result), writetable(wrgs_result,wrgs.output_csv); elseif isnumeric(wrgs_result) && size(wrgs_result,2)>=4, fid=fopen(wrgs.output_csv,'w'); fprintf(fid,'time,roll,pitch,yaw\\n'); fclose(fid); dlmwrite(wrgs.output_csv,wrgs_result(:,1:4),'-append','delimiter',',','precision','%.12g'); else, error('wrgs_result must be a table or numeric matrix with time,roll,pitch,yaw columns'); end");
+            // dlmwrite appends the data rows. Octave has no table type (no istable), hence the
+            // exist('istable') guard.
+            sb.AppendLine(" if exist('istable') && istable(wrgs_result), writetable(wrgs_result,wrgs.output_csv); elseif isnumeric(wrgs_result) && size(wrgs_result,2)>=4, fid=fopen(wrgs.output_csv,'w'); fprintf(fid,'time,roll,pitch,yaw\\n'); fclose(fid); dlmwrite(wrgs.output_csv,wrgs_result(:,1:4),'-append','delimiter',',','precision','%.12g'); else, error('wrgs_result must be a table or numeric matrix with time,roll,pitch,yaw columns'); end");
             sb.AppendLine("end");
             sb.AppendLine("if ~exist(wrgs.output_csv,'file'), error('The .m program did not create output CSV or wrgs_result'); end");
             File.WriteAllText(wrapper,sb.ToString(),new UTF8Encoding(false));
@@ -71,15 +72,14 @@ namespace WaterRocketGroundStation
             // a run() command, so quotes in the wrapper path are doubled to keep that command one
             // valid string.
             string args = isOctave ? "--quiet --no-gui \""+wrapper+"\"" : "-batch \"run('"+wrapper.Replace("'","''")+"')\"";
-            var info=new ProcessStartInfo(executable,args){UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true,WorkingDirectory=directory};
+            var info=new ProcessStartInfo(executable,args){UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true,WorkingDirectory=Path.GetDirectoryName(customScriptPath)};
             using(var process=Process.Start(info)){
-                // Both streams are read to the end before the wait. Because reading blocks until
-                // the process closes its output, the 120 s timeout only takes effect after the
-                // output has ended.
-                string output=process.StandardOutput.ReadToEnd(), error=process.StandardError.ReadToEnd();
+                // Both streams are drained while the program runs, so neither pipe can fill and
+                // stall it, and the 120 s timeout holds however much it prints.
+                var output=process.StandardOutput.ReadToEndAsync(); var error=process.StandardError.ReadToEndAsync();
                 if(!process.WaitForExit(120000)){try{process.Kill();}catch{}throw new Exception("MATLAB/Octave 计算超过 120 秒");}
                 // A non-zero exit surfaces stderr followed by stdout as the exception message.
-                if(process.ExitCode!=0) throw new Exception((error+Environment.NewLine+output).Trim());
+                if(process.ExitCode!=0) throw new Exception((error.Result+Environment.NewLine+output.Result).Trim());
             }
             if(!File.Exists(csv)) throw new Exception(".m 程序没有生成 CSV。函数可接收 wrgs 结构并返回 table/数值矩阵，脚本可设置 wrgs_result；也兼容 函数(outputCsv,duration)。");
             return LoadTable(csv);

@@ -296,7 +296,7 @@ namespace WaterRocketGroundStation
             var saveCsv = B("保存本次仿真 CSV", SaveSimulationCsv); saveCsv.Width = 280; run.Controls.Add(saveCsv);
             var saveTee = B("保存仿真 WRW", SaveSimulationTee); saveTee.Width = 210; run.Controls.Add(saveTee);
             var loadTee = B("读取仿真数据", LoadSimulationFile); loadTee.Width = 250; run.Controls.Add(loadTee);
-            var hideSettings = B("", null); var hideModel = B("", null); var hideChart = B("", null);
+            var hideSettings = B("隐藏设置", null); var hideModel = B("隐藏模型", null); var hideChart = B("隐藏图像", null);
             hideSettings.Width = hideModel.Width = hideChart.Width = 150;
             foreach (var cmd in new[] { start, resume, stop, saveCsv, saveTee, loadTee, hideSettings, hideModel, hideChart })
             {

@@ -162,26 +162,21 @@ def main():
     options = read_options(sys.argv[1:])
     script = options.get("model", "")
     output = options.get("output", "")
-    module_stdout = sys.stdout
-    # The page reads neither output stream until the script ends, so the user's prints go
-    # nowhere rather than filling the pipe.
-    sys.stdout = open(os.devnull, "w")
-    try:
-        module = load_module(script)
-        missing = [name for name in REQUIRED if not hasattr(module, name)]
-        if missing:
-            sys.stderr.write("仿真脚本缺少接口：%s（见“虚拟仿真计算说明”）\n" % ", ".join(missing))
-            return 1
-        rows = simulate(module,
-                        float(options.get("duration", "10")),
-                        numbers(options.get("initial", ""), 3),
-                        numbers(options.get("setpoint", ""), 3),
-                        numbers(options.get("gains", ""), 9),
-                        numbers(options.get("deadband", ""), 3),
-                        perturbation_list(options.get("perturbations", "")))
-    finally:
-        sys.stdout.close()
-        sys.stdout = module_stdout
+    if not os.path.isfile(script):
+        sys.stderr.write("找不到仿真脚本：%s\n" % script)
+        return 1
+    module = load_module(script)
+    missing = [name for name in REQUIRED if not hasattr(module, name)]
+    if missing:
+        sys.stderr.write("仿真脚本缺少接口：%s（见“虚拟仿真计算说明”）\n" % ", ".join(missing))
+        return 1
+    rows = simulate(module,
+                    float(options.get("duration", "10")),
+                    numbers(options.get("initial", ""), 3),
+                    numbers(options.get("setpoint", ""), 3),
+                    numbers(options.get("gains", ""), 9),
+                    numbers(options.get("deadband", ""), 3),
+                    perturbation_list(options.get("perturbations", "")))
     with open(output, "w", encoding="utf-8", newline="") as f:
         f.write(",".join(COLUMNS) + "\n")
         for row in rows:
