@@ -246,8 +246,9 @@ namespace WaterRocketGroundStation
          namingActions.Controls.Add(batchParameters);
          namingActions.Controls.Add(namingGuide);
          namingForm.Controls.Add(namingActions, 1, 3);
-         namingTemplate.TextChanged += delegate { UpdateNamingPreview(); };
-         namingParameters.TextChanged += delegate { UpdateNamingPreview(); };
+         // Each edit is saved off the message thread; a later edit supersedes an earlier write.
+         namingTemplate.TextChanged += delegate { UpdateNamingPreview(); SaveAnimationPreferencesAsync(); };
+         namingParameters.TextChanged += delegate { UpdateNamingPreview(); SaveAnimationPreferencesAsync(); };
          // The initial preview runs once, because the TextChanged handlers fire only on later
          // edits.
          UpdateNamingPreview();
@@ -280,7 +281,7 @@ namespace WaterRocketGroundStation
          }
          // ItemCheck fires before the list updates its checked state. Posting the update with
          // BeginInvoke lets UpdateAnalysisVisibility read the new state.
-         analysisVisibility.ItemCheck += delegate { BeginInvoke(new MethodInvoker(UpdateAnalysisVisibility)); };
+         analysisVisibility.ItemCheck += delegate { BeginInvoke(new MethodInvoker(delegate { UpdateAnalysisVisibility(); SaveNamingSettings(); })); };
 
          metrics.Controls.Add(mh); metrics.Controls.Add(formulaGuide); metrics.Controls.Add(analysisVisibility);
          Panel users = new Panel { BackColor = Color.FromArgb(10, 32, 52) };
@@ -304,7 +305,7 @@ namespace WaterRocketGroundStation
             // The frame IDs run from 0xF1 for index 0 up to 0xFC for index 11.
             userForm.Controls.Add(Caption("0x" + (0xF1 + index).ToString("X2")), gridColumnBase + 1, row);
             userDataNames[index].Anchor = AnchorStyles.Left | AnchorStyles.Right; userForm.Controls.Add(userDataNames[index], gridColumnBase + 2, row);
-            userDataEnabled[index].CheckedChanged += delegate { RefreshWaveCurveChoices(); RefreshWaveCompareCurveChoices(); };
+            userDataEnabled[index].CheckedChanged += delegate { RefreshWaveCurveChoices(); RefreshWaveCompareCurveChoices(); SaveNamingSettings(); };
             userDataNames[index].TextChanged += delegate {
                 // Edits made while recorded names are being applied are ignored, so that loading
                 // names does not mark them dirty.

@@ -372,7 +372,7 @@ namespace WaterRocketGroundStation
         void SelectPython(object sender, EventArgs e)
         {
             var d=new OpenFileDialog{Filter="Python 解释器|python.exe|可执行程序|*.exe"};
-            if(d.ShowDialog()==DialogResult.OK){ pythonPath=d.FileName; ShowSuccessNotice("已选择 Python：\n"+pythonPath+"\n需安装 numpy；matplotlib 可选。"); }
+            if(d.ShowDialog()==DialogResult.OK){ pythonPath=d.FileName; SaveNamingSettings(); ShowSuccessNotice("已选择 Python：\n"+pythonPath+"\n需安装 numpy；matplotlib 可选。"); }
         }
         void ExportWorkspaceProfile(object sender, EventArgs e)
         { var d=new SaveFileDialog{Filter="地面站工作区方案|*.wrworkspace",FileName="工作区_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".wrworkspace"};
@@ -409,7 +409,7 @@ namespace WaterRocketGroundStation
         void SelectMatlab(object sender, EventArgs e)
         {
             var d=new OpenFileDialog{Filter="MATLAB / GNU Octave|matlab.exe;octave-cli.exe;octave.exe|可执行程序|*.exe"};
-            if(d.ShowDialog()==DialogResult.OK){ matlabPath=d.FileName; ShowSuccessNotice("已选择 MATLAB 兼容环境：\n"+matlabPath);}
+            if(d.ShowDialog()==DialogResult.OK){ matlabPath=d.FileName; SaveNamingSettings(); ShowSuccessNotice("已选择 MATLAB 兼容环境：\n"+matlabPath);}
         }
         void OpenPythonSetup(object sender, EventArgs e)
         {

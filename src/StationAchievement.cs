@@ -16,8 +16,8 @@ namespace WaterRocketGroundStation
 
         internal static readonly StationAchievement[] Items =
         {
-            new StationAchievement("navigation", "初次导航", "用左侧导航切换到另一个页面。"),
-            new StationAchievement("tabs", "快捷切换", "用键盘快捷键切换页面。"),
+            new StationAchievement("navigation", "快捷导航", "用 Alt+数字键切换到另一个页面。"),
+            new StationAchievement("tabs", "标签切换", "用 Q / E 键切换页面内的标签页。"),
             new StationAchievement("explore_status", "飞控状态", "打开飞控状态页面。"),
             new StationAchievement("explore_wave", "数据波形", "打开数据波形页面。"),
             new StationAchievement("explore_video", "视频跟踪", "打开视频跟踪页面。"),

@@ -49,7 +49,7 @@ string addedName="V13622_Selected_"+(light?"L":"D");var parsed=ParseImportedBoar
 var comparisonRows=parsed.Select(p=>Tuple.Create(p.Name,"当前",p.Value,"变化")).ToList();bool previewVisited=false;EventHandler dismissPreview=null;var timer=new Timer{Interval=100};
 // The timer closes the preview window by its title every 100 ms, because ShowParameterDiffPreview
 // blocks until that window is dismissed.
-try{timer.Tick+=dismissPreview=delegate{previewVisited=true;foreach(Form window in Application.OpenForms)if(window.Text=="批量复制预览"&&!window.IsDisposed){window.DialogResult=DialogResult.Cancel;break;}};timer.Start();
+try{timer.Tick+=dismissPreview=delegate{previewVisited=true;foreach(Form window in Application.OpenForms)if(window.Text=="参数方案差异预览"&&!window.IsDisposed){window.DialogResult=DialogResult.Cancel;break;}};timer.Start();
 // The timer is stopped before the checks so it cannot close a later window.
 bool apply=ShowParameterDiffPreview("测试方案.wrparam",comparisonRows,parsed);timer.Stop();check("previewFiltersOnlyConfirmedSelection_"+light,previewVisited&&apply&&parsed.Count==2&&parsed.All(p=>p.Name==twoNames[0]||p.Name==addedName));
 }finally{if(timer!=null)timer.Dispose();}ApplyImportedParameters(parsed);

@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using WaterRocketGroundStation;
+using Xunit;
+using static MainWindowTests;
+
+/// <summary>
+/// Program settings: one that must survive a restart, the command-button limit, and the
+/// self-test start of the program.
+/// </summary>
+public class SettingsTests
+{
+    static object Call(object owner, string name, params object[] arguments)
+    {
+        return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, arguments);
+    }
+
+    [Fact]
+    public void TheChosenStorageLocationIsRememberedAfterARestart()
+    {
+        string chosen = Path.Combine(Path.GetTempPath(), "wrgs-storage-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(chosen);
+        try
+        {
+            using (MainFormV2 form = OpenMainWindow())
+            {
+                // 更改数据存储位置… hands the picked folder to ChangeStorageLocation.
+                Call(form, "ChangeStorageLocation", chosen);
+                form.Close();
+                Pump(300);
+            }
+            using (var restarted = new MainFormV2("飞控状态", true))
+            {
+                restarted.Show();
+                Pump(300);
+                Tree(restarted).OfType<Button>().Single(b => (b.Tag as string) == "程序设置").PerformClick();
+                Pump(4000, () => Field<TextBox>(restarted, "storageLocationDisplay") != null);
+                string root = Path.Combine(chosen, "WATERPOCKET");
+                Assert.Equal(root, Field<string>(restarted, "storageRootPath"));
+                Assert.Equal(root, Field<TextBox>(restarted, "storageLocationDisplay").Text);
+                restarted.Close();
+                Pump(300);
+            }
+        }
+        finally { Directory.Delete(chosen, true); }
+    }
+
+    [Fact]
+    public void TheCommandButtonEditorRefusesASixteenthCustomButton()
+    {
+        using (MainFormV2 form = OpenMainWindow())
+        using (var editor = (Form)Call(form, "CreateCommandButtonEditor"))
+        {
+            // 设置发送命令按钮 shows this editor as a dialog.
+            editor.Show(form);
+            Pump(200);
+            Button add = Tree(editor).OfType<Button>().Single(b => b.Name == "AddCustomCommand");
+            for (int i = 0; i < 16; i++) { add.PerformClick(); Pump(20); }
+            DataGridView grid = Tree(editor).OfType<DataGridView>().Single(g => g.Name == "CommandButtonDefinitions");
+            Assert.Equal(15, grid.Rows.Cast<DataGridViewRow>().Count(r => Convert.ToString(r.Cells["Kind"].Value) == "自定义发送"));
+            Assert.Contains(Tree(editor).OfType<Label>(), l => l.Text == "自定义按钮已达到 15 个上限。");
+            editor.Close();
+            form.Close();
+            Pump(300);
+        }
+    }
+
+    [Fact]
+    public void TheSelfTestStartRunsOneNamedSelfTestAndExitsWithItsResult()
+    {
+        string output = Path.Combine(Path.GetTempPath(), "wrgs-self-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            string exe = typeof(MainFormV2).Assembly.Location;
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            string arguments = "--self-test CursorSchemeSelfTest \"" + output + "\"";
+            var start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + arguments : arguments) { UseShellExecute = false };
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(output, "settings");
+            using (Process run = Process.Start(start))
+            {
+                Assert.True(run.WaitForExit(60000));
+                Assert.Equal(0, run.ExitCode);
+                Assert.Contains("importedArrowAlsoUsedOnButtons_False=True", File.ReadAllLines(Path.Combine(output, "validation.txt")));
+            }
+        }
+        finally { if (Directory.Exists(output)) Directory.Delete(output, true); }
+    }
+}
