@@ -88,6 +88,7 @@ namespace WaterRocketGroundStation
         /// </summary>
         private void PresentStartup()
         {
+            startupAnimation.Raise();
             startupFirstFrameReady = true;
             QueueViewWarmup();
         }

@@ -77,6 +77,12 @@ namespace WaterRocketGroundStation
         }
 
         /// <summary>The main window calls this once every queued view has been prepared.</summary>
+        /// <summary>Puts the intro window back above the main window once that is shown behind it.</summary>
+        public void Raise()
+        {
+            if (!window.IsDisposed) window.BringToFront();
+        }
+
         public void SetPrepared()
         {
             if (Prepared) return;
