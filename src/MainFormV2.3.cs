@@ -277,10 +277,8 @@ namespace WaterRocketGroundStation {
                 FinishPageTransitions();
                 // Camera recording is finished before the CSV writer thread is joined. The join
                 // blocks the UI thread until the writer ends.
-                if (csvAsyncWriter != null) {
-                    FinishCameraRecording(needsLock: false);
-                    csvAsyncWriter.Join();
-                }
+                FinishCameraRecording(needsLock: false);
+                if (csvAsyncWriter != null) csvAsyncWriter.Join();
                 simulationTimer.Stop();
                 uiTimer.Stop();
                 MainFormAnimationLifetime.Stop();

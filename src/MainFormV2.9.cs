@@ -178,9 +178,9 @@ private void RefreshCameraDevices(){if(CameraConnected)return;cameraDeviceBox.It
 }
 /// <summary>
 /// If the mobile-devices settings page cannot be opened, the camera privacy page is tried; a second
-/// failure is ignored.
+/// failure is reported.
 /// </summary>
-private void ShowPhoneCameraHelp(){string help="地面站会读取 Windows 已注册的摄像头，手机不能只处于‘充电’或‘文件传输’状态。\r\n\r\nUSB 有线方式：若手机支持 UVC 摄像头模式，请连接支持数据传输的 USB 线，在手机的 USB 用途通知中选择‘摄像头 / Webcam’，等待 Windows 安装摄像头驱动后再刷新。\r\n\r\nWindows 11 Android 方式：进入‘设置 → 蓝牙和设备 → 移动设备 → 管理设备’，关联手机并启用‘用作连接的摄像头’，同时允许手机端‘连接至 Windows’使用相机。\r\n\r\n当前系统只检测到："+(cameraDeviceBox.Items.Count==0?"无摄像头":string.Join("、",cameraDeviceBox.Items.Cast<object>().Select(Convert.ToString).ToArray()))+"。\r\n\r\n是否打开 Windows 移动设备设置？";if(StationMessageBox.Show(help,"手机摄像头设置",MessageBoxButtons.YesNo,MessageBoxIcon.Information)==DialogResult.Yes)try{System.Diagnostics.Process.Start("ms-settings:mobile-devices");}catch{try{System.Diagnostics.Process.Start("ms-settings:privacy-webcam");}catch{}}}
+private void ShowPhoneCameraHelp(){string help="地面站会读取 Windows 已注册的摄像头，手机不能只处于‘充电’或‘文件传输’状态。\r\n\r\nUSB 有线方式：若手机支持 UVC 摄像头模式，请连接支持数据传输的 USB 线，在手机的 USB 用途通知中选择‘摄像头 / Webcam’，等待 Windows 安装摄像头驱动后再刷新。\r\n\r\nWindows 11 Android 方式：进入‘设置 → 蓝牙和设备 → 移动设备 → 管理设备’，关联手机并启用‘用作连接的摄像头’，同时允许手机端‘连接至 Windows’使用相机。\r\n\r\n当前系统只检测到："+(cameraDeviceBox.Items.Count==0?"无摄像头":string.Join("、",cameraDeviceBox.Items.Cast<object>().Select(Convert.ToString).ToArray()))+"。\r\n\r\n是否打开 Windows 移动设备设置？";if(StationMessageBox.Show(help,"手机摄像头设置",MessageBoxButtons.YesNo,MessageBoxIcon.Information)==DialogResult.Yes)try{System.Diagnostics.Process.Start("ms-settings:mobile-devices");}catch{try{System.Diagnostics.Process.Start("ms-settings:privacy-webcam");}catch(Exception ex){StationDiagnostics.RecordException("打开手机摄像头设置",ex);ShowLargeMessage("手机摄像头设置","无法打开 Windows 移动设备设置或相机权限设置："+ex.Message);}}}
 /// <summary>
 /// Clicks are ignored while camera dialogs are open; otherwise the button toggles between connect
 /// and disconnect.
