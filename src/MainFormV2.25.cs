@@ -387,7 +387,7 @@ namespace WaterRocketGroundStation
 
         void ImportWorkspaceProfile(object sender, EventArgs e)
         { var d=new OpenFileDialog{Filter="地面站工作区方案|*.wrworkspace"}; if(d.ShowDialog()!=DialogResult.OK) return;
-          var lines=File.ReadAllLines(d.FileName,Encoding.UTF8);
+          string[] lines; try{ lines=File.ReadAllLines(d.FileName,Encoding.UTF8); }catch(Exception ex){ ShowLargeMessage("工作区方案","无法读取文件："+ex.Message); return; }
           if(lines.Length==0||lines[0].Trim()!="WRGS-WORKSPACE 1"){ ShowLargeMessage("工作区方案","文件格式不正确。"); return; }
           // The first line whose key matches, ignoring case, wins. A missing key yields "".
           Func<string,string> value=key=>{var s=lines.FirstOrDefault(l=>l.StartsWith(key+"=",StringComparison.OrdinalIgnoreCase)); return s==null?"":s.Substring(key.Length+1);};

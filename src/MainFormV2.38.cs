@@ -69,7 +69,11 @@ namespace WaterRocketGroundStation
                 string metricHeader=string.Join("",metricGrid.Columns.Cast<DataGridViewColumn>().Select(x=>"<th>"+SecurityElement.Escape(x.HeaderText)+"</th>"));
                 string html=style+"<h1>水上火箭飞行数据分析报告</h1><p class='note'>生成时间："+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"　｜　报告依据当前上传的 CSV 自动生成</p><h2>一、飞行概览</h2>"+cards+"<h2>二、数据质量</h2><p>时间戳范围："+F(analysisData.First().T)+"～"+F(analysisData.Last().T)+" s；核心通道无效值合计："+invalidChannels+"。缺失数据不会中断分析，而以 NULL 写入结果。</p><h2>三、姿态统计</h2><table><tr><th>姿态轴</th><th>平均值 (°)</th><th>幅值 (°)</th><th>末值 (°)</th></tr>"+attitudeRows+"</table><h2>四、加速度统计</h2><table><tr><th>加速度轴</th><th>平均值 (m/s²)</th><th>幅值 (m/s²)</th><th>有效值 RMS (m/s²)</th></tr>"+accelRows+"</table><h2>五、控制与响应指标</h2><table><tr>"+metricHeader+"</tr>"+metricRows+"</table><h2>六、自动分析结论与建议</h2><ul>"+conclusionHtml+"</ul><p class='note'>自动结论用于快速筛查，最终判断应结合任务目标、传感器标定、飞行环境和原始波形。</p><h2>七、数据波形</h2><img src='"+Path.GetFileName(image)+"'>";
                 StationAtomicFile.Write(path,w=>w.Write(html));
-                SetExportFeedback("报告与图像已保存："+Path.GetFileName(path),false); Process.Start(new ProcessStartInfo(path){UseShellExecute=true});
+                SetExportFeedback("报告与图像已保存："+Path.GetFileName(path),false);
+                // The report is already saved; failing to open it (no program for HTML) is told on
+                // its own rather than as an export failure.
+                try{ Process.Start(new ProcessStartInfo(path){UseShellExecute=true}); }
+                catch(Exception openError){ StationDiagnostics.RecordException("GenerateReport",openError); ShowLargeMessage("飞行报告","报告已保存，但无法自动打开：\n"+path+"\n"+openError.Message); }
             }catch(Exception ex){ ExportFailure(ex); } }
 
         void RunSimulation(object sender,EventArgs e){
