@@ -239,12 +239,14 @@ namespace WaterRocketGroundStation
                     // 在线，不应把“通信软件路径未填写”误判为板卡不可用。
                     if(string.IsNullOrWhiteSpace(communicationSoftwarePath.Text))
                     {
-                        boardCommandChannelReady=true;
-                        if(!calibrationRunning)
+                        // The text is written when the channel becomes ready, so a command's
+                        // own result in commandState is not overwritten on the next tick.
+                        if(!boardCommandChannelReady&&!calibrationRunning)
                         {
                             commandState.Text="地面站串口：电路板连接成功，可收发参数或开始校准";
                             commandState.ForeColor=Color.LimeGreen;
                         }
+                        boardCommandChannelReady=true;
                     }
                     // The connected texts are written once rather than every tick, as long as the
                     // prefix still matches.

@@ -219,6 +219,8 @@ namespace WaterRocketGroundStation {
             // to probe.
             if (communicationSoftware == null || communicationSoftware.HasExited) StartCommunicationSoftware(false);
             if (communicationSoftware == null || communicationSoftware.HasExited) return;
+            // A window-driven tool whose window and controls are not found cannot take commands.
+            if (IsHcPcPath(communicationSoftwarePath.Text) && !hcPcAdapterActive && !TryAttachHcPc()) { commandState.Text = "未找到外部通讯软件的窗口或收发控件，命令仍经地面站串口发送"; commandState.ForeColor = Color.Orange; AppendCommunicationLog(commandState.Text); return; }
             externalProtocolReady = false; commandState.Text = "正在识别外部软件的连接状态与收发控件…"; commandState.ForeColor = Color.DeepSkyBlue; UpdateExternalIoState();
             if (SendBoardCommand("GET")) AppendCommunicationLog("协议检索：已通过外部软件发送 GET，等待 PARAM 参数回传。");
         }
@@ -281,12 +283,18 @@ namespace WaterRocketGroundStation {
                 // first success.
                 var attachTimer = new System.Windows.Forms.Timer { Interval = 700 };
                 int attempts = 0;
-                attachTimer.Tick += (s, e) => { attempts++; if (TryAttachHcPc() || attempts >= 30) attachTimer.Stop(); };
+                attachTimer.Tick += (s, e) => {
+                    attempts++;
+                    if (TryAttachHcPc()) attachTimer.Stop();
+                    else if (attempts >= 30) { attachTimer.Stop(); if (hcPcAdapter) { communicationSoftwareState.Text = "外部通讯软件：未找到其窗口或收发控件"; communicationSoftwareState.ForeColor = Color.Orange; } }
+                };
                 attachTimer.Start();
                 communicationSoftwareState.Text = "外部通讯软件：已启动，正在识别窗口、连接状态与收发控件"; communicationSoftwareState.ForeColor = Color.DeepSkyBlue;
                 AppendCommunicationLog((automatic ? "自动" : "手动") + "启动外部通讯软件。");
             } catch (Exception exception) {
                 StationDiagnostics.RecordException("IsNullOrEmpty", exception);
+                // The process that did not start is dropped, so later checks of the tool do not throw.
+                communicationSoftware = null;
                 communicationSoftwareState.Text = "外部通讯软件：启动失败"; communicationSoftwareState.ForeColor = Color.OrangeRed;
                 AppendCommunicationLog("启动失败：" + exception.Message);
             }
@@ -310,7 +318,8 @@ namespace WaterRocketGroundStation {
                 Process importedSoftware = FindImportedCommunicationProcess();
                 // An attachable imported tool takes priority over stdin and the serial port.
                 if (importedSoftware != null && (hcPcAdapterActive || TryAttachHcPc())) return SendViaHcPc(command);
-                if (communicationSoftware != null && !communicationSoftware.HasExited) {
+                // Only a tool started with redirected stdin takes commands there.
+                if (communicationSoftware != null && !communicationSoftware.HasExited && communicationSoftware.StartInfo.RedirectStandardInput) {
                     if (!externalProtocolReady && !allowUnconfirmedProbe) {
                         commandState.Text = "外部软件尚未识别自身连接协议，请先执行“检索协议并接管”";
                         commandState.ForeColor = Color.Orange;

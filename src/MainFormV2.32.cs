@@ -149,13 +149,12 @@ namespace WaterRocketGroundStation
             restore.Width = 200; tools.Controls.Add(restore);
             var hint = BL("右键按住框选多个参数，再左键拖动选中行一起移动；Ctrl 追加、Shift 连选。放置后保持当前视角，确认后保存顺序。",10.0F,Color.Silver); hint.AutoSize=false; hint.Dock=DockStyle.Fill;
             var apply = B("应用顺序", delegate {
-                var sources = boardParameterGrid.Rows.Cast<DataGridViewRow>().ToList();
+                var sources = boardParameterGrid.Rows.Cast<DataGridViewRow>().Select(r => Tuple.Create(Convert.ToString(r.Cells["Parameter"].Value), r)).ToList();
                 boardParameterGrid.Rows.Clear();
                 for (int i=0;i<grid.Rows.Count;i++) {
-                    var name = Convert.ToString(grid.Rows[i].Cells["Parameter"].Value); var source = sources.FirstOrDefault(r => String.Equals(Convert.ToString(r.Cells["Parameter"].Value), name, StringComparison.OrdinalIgnoreCase)); if (source == null) continue;
-                    var added = boardParameterGrid.Rows.Add(name, grid.Rows[i].Cells["Value"].Value, grid.Rows[i].Cells["Description"].Value, String.IsNullOrWhiteSpace(Convert.ToString(source.Tag)) ? "P" + (100 + i) : Convert.ToString(source.Tag));
-                    boardParameterGrid.Rows[added].Cells["Value"].Tag = source.Cells["Value"].Tag;
-                    if (bottomParameters.Contains(name)) MoveParameterToGroupBottom(boardParameterGrid.Rows[added]);
+                    var name = Convert.ToString(grid.Rows[i].Cells["Parameter"].Value); var source = sources.FirstOrDefault(r => String.Equals(r.Item1, name, StringComparison.OrdinalIgnoreCase)); if (source == null) continue;
+                    boardParameterGrid.Rows.Add(source.Item2);
+                    if (bottomParameters.Contains(name)) MoveParameterToGroupBottom(source.Item2);
                 }
                 CaptureBoardParameterOrder(); SaveNamingSettings(); dialog.DialogResult = DialogResult.OK;
             }); apply.Name = "ApplyParameterOrder"; apply.Width = 160; SetButtonState(apply, "positive");
@@ -357,7 +356,7 @@ namespace WaterRocketGroundStation
                 SetButtonState(confirm,"positive");
                 confirm.Click+=delegate {
                     try {
-                        int indexStart=boardParameterGrid.Rows.Count+1; var added=new List<DataGridViewRow>();
+                        var added=new List<DataGridViewRow>();
                         foreach (Control control in entries.Controls) {
                             var name=(TextBox)control.Tag.GetType().GetProperty("Name").GetValue(control.Tag,null); var type=(ComboBox)name.Tag; var valueBox=(TextBox)type.Tag; var remark=(TextBox)control.Tag.GetType().GetProperty("Remark").GetValue(control.Tag,null);
                             if (String.IsNullOrWhiteSpace(name.Text) || !System.Text.RegularExpressions.Regex.IsMatch(name.Text.Trim(),"^[A-Za-z][A-Za-z0-9_]{0,63}$"))
@@ -368,8 +367,8 @@ namespace WaterRocketGroundStation
                                 throw new FormatException("参数数值无效："+name.Text.Trim());
                             var valueText=type.Text=="整数" ? decimal.Truncate(number).ToString("0",CultureInfo.CurrentCulture) : type.Text=="小数" ? number.ToString("0.000",CultureInfo.CurrentCulture) : valueBox.Text.Trim();
                             if (type.Text=="字符" && String.IsNullOrWhiteSpace(valueText)) throw new FormatException("字符类型不能为空："+name.Text.Trim());
-                            int row=boardParameterGrid.Rows.Add(name.Text.Trim(),valueText,String.IsNullOrWhiteSpace(remark.Text) ? name.Text.Trim() : remark.Text.Trim(),"P"+(indexStart+added.Count));
-                            boardParameterGrid.Rows[row].Tag=type.Text=="整数" ? "int" : type.Text=="小数" ? "float" : "str"; added.Add(boardParameterGrid.Rows[row]);
+                            AddBoardParameterRow(name.Text.Trim(),valueText,String.IsNullOrWhiteSpace(remark.Text) ? name.Text.Trim() : remark.Text.Trim(),"自定义",type.Text=="整数" ? "int" : "float");
+                            added.Add(boardParameterGrid.Rows[boardParameterGrid.Rows.Count-1]);
                         }
                         CaptureBoardParameterOrder(); SaveNamingSettings();
                         ScrollParameterGridToBottom();

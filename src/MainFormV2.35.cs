@@ -49,7 +49,7 @@ namespace WaterRocketGroundStation
             // Every value is checked before any field is assigned, so a rejected template leaves
             // all thresholds unchanged. The floors are 100 ms for link loss and 250 ms for the
             // frame window. REPEAT_SUPPRESS_MS and NORMAL_WINDOW_MS may be 0.
-            if (link < 100 || frame < 250 || rate <= 0 || ang <= 0 || spd <= 0 || acc <= 0 || pmin < 0 || pmax <= pmin || mmin < 0 || mmax <= mmin || repeat < 0 || normal < 0)
+            if (link < 100 || frame < 250 || rate <= 0 || ang <= 0 || spd <= 0 || acc <= 0 || pmin < 0 || pmax <= pmin || mmax <= mmin || repeat < 0 || normal < 0)
             {
                 error = "模板范围无效：所有上限和时间必须为正，且 PWM_MAX_US、MAG_MAX_LSB 必须大于对应下限。"; return false;
             }

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+using WaterRocketGroundStation;
+using Xunit;
+using static MainWindowTests;
+
+/// <summary>
+/// Jobs of the serial page and the settings page that rest on the board's replies: alerts and
+/// their template, the parameter scheme, and calibration. The board tests need the modem-line
+/// shim preloaded: LD_PRELOAD=$(stubs/board/start-board.sh --shim).
+/// </summary>
+public class SerialJobsTests
+{
+    /// <summary>start-board.sh on a port of its own; disposing stops it, and it stops socat and the board.</summary>
+    sealed class Board : IDisposable
+    {
+        public readonly string Port = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        readonly Process process;
+
+        public Board(string options, [CallerFilePath] string testFile = "")
+        {
+            string script = Path.Combine(Path.GetDirectoryName(testFile), "..", "stubs", "board", "start-board.sh");
+            process = Process.Start(new ProcessStartInfo("bash", "\"" + script + "\" " + Port + " " + options)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            string first = process.StandardOutput.ReadLine();
+            if (first == null || !first.Contains(Port)) { Dispose(); throw new InvalidOperationException("board stand-in did not start: " + process.StandardError.ReadToEnd()); }
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) using (Process kill = Process.Start("kill", "-TERM " + process.Id)) kill.WaitForExit();
+            if (!process.WaitForExit(5000)) process.Kill();
+            process.Dispose();
+        }
+    }
+
+    static object Call(MainFormV2 form, string method, params object[] args)
+    {
+        return typeof(MainFormV2).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
+    }
+
+    static Button Visible(MainFormV2 form, string text)
+    {
+        Button button = Tree(form).OfType<Button>().First(b => b.Text == text && b.Parent != null);
+        for (Control c = button; c != null; c = c.Parent) if (c is TabPage && c.Parent is TabControl) ((TabControl)c.Parent).SelectedTab = (TabPage)c;
+        Pump(100);
+        return button;
+    }
+
+    static void ShowPage(MainFormV2 form, string page)
+    {
+        Tree(form).OfType<Button>().First(b => b.Tag as string == page).PerformClick();
+        Pump(4000, () => Field<string>(form, "currentPageName") == page && !Field<bool>(form, "navigationPreparing"));
+    }
+
+    static void Connect(MainFormV2 form, Board board)
+    {
+        Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("modemlines"), "run with LD_PRELOAD=$(stubs/board/start-board.sh --shim)");
+        ShowPage(form, "串口通讯");
+        ComboBox port = Field<ComboBox>(form, "portBox");
+        Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
+        Pump(3000, () => port.Items.Contains(board.Port));
+        port.SelectedItem = board.Port;
+        Field<ComboBox>(form, "baudBox").Text = "115200";
+        Field<Button>(form, "connectButton").PerformClick();
+        Label state = Field<Label>(form, "connectionState");
+        Pump(6000, () => state.Text.StartsWith("● ANO 帧正常接收", StringComparison.Ordinal));
+        Assert.StartsWith("● ANO 帧正常接收\n" + board.Port, state.Text);
+    }
+
+    [Fact]
+    public void AnExportedAlertTemplateImportsAndItsAngleLimitRaisesAnAlertThatTheEventViewerLists()
+    {
+        using (Board board = new Board("--amplitude 30"))
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            Connect(form, board);
+            // The exported template with a lower angle limit, read back as 导入告警模板 reads its file.
+            string exported = (string)Call(form, "CurrentAlertTemplateText");
+            string[] lines = exported.Replace("ANGLE_MAX_DEG=90", "ANGLE_MAX_DEG=5").Split(new[] { "\r\n" }, StringSplitOptions.None);
+            object[] args = { lines, null };
+            Assert.True((bool)Call(form, "TryApplyAlertTemplate", args), (string)args[1]);
+            Assert.Equal(5.0, Field<double>(form, "alertAngleMaximum"));
+
+            ShowPage(form, "程序设置");
+            Visible(form, "导入告警模板");
+            Field<CheckBox>(form, "alertsEnabledBox").Checked = true;
+            Label top = Field<Label>(form, "topAlertStatus");
+            Pump(4000, () => top.Text.Contains("传感器数值超出模板范围"));
+            Assert.Equal("告警\r\n故障 · 传感器数值超出模板范围", top.Text);
+
+            // 查看事件告警 opens the viewer modally; a timer reads its rows and closes it.
+            var rows = new List<string>();
+            var watch = new Timer { Interval = 100 };
+            watch.Tick += delegate
+            {
+                Form viewer = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "事件告警" && f.Visible);
+                if (viewer == null) return;
+                watch.Stop();
+                foreach (DataGridViewRow row in Tree(viewer).OfType<DataGridView>().First().Rows) rows.Add(row.Cells["Severity"].Value + "|" + row.Cells["Type"].Value + "|" + row.Cells["Message"].Value + "|" + row.Cells["Board"].Value);
+                viewer.Close();
+            };
+            watch.Start();
+            Visible(form, "查看事件告警").PerformClick();
+            watch.Dispose();
+            Assert.Contains("故障|SENSOR_RANGE|传感器数值超出模板范围|SIM", rows);
+            form.Close();
+            Pump(300);
+        }
+    }
+
+    [Fact]
+    public void AnExportedParameterSchemeImportedBackRestoresValuesTypesAndOrder()
+    {
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            ShowPage(form, "串口通讯");
+            DataGridView grid = Field<DataGridView>(form, "boardParameterGrid");
+            Func<string> table = () => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Parameter"].Value + "=" + r.Cells["Value"].Value + ":" + r.Cells["ValueType"].Value));
+            Call(form, "AddBoardParameterRow", "TEST_GAIN", "2.5", "test", "自定义", "float");
+            Call(form, "ApplyParameterOrder", (object)new[] { "TEST_GAIN" });
+            string before = table();
+            Assert.StartsWith("TEST_GAIN=2.500:浮点型,Kp_att_pitch=120.000:浮点型", before);
+            var scheme = (List<string>)Call(form, "BuildParameterSchemeLines");
+
+            // The table changes: a value, the order, and the added parameter goes.
+            grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Parameter"].Value == "Kp_att_pitch").Cells["Value"].Value = "1.000";
+            grid.Rows.RemoveAt(0);
+            Call(form, "ApplyParameterOrder", (object)new[] { "PWM_CENTER_PD13_US" });
+            Assert.NotEqual(before, table());
+
+            object parameters = Call(form, "ParseImportedBoardParameters", scheme);
+            Assert.Equal(1, Call(form, "ApplyImportedParameters", parameters));
+            Assert.Equal(before, table());
+            form.Close();
+            Pump(300);
+        }
+    }
+
+    [Fact]
+    public void TheBoardsCalibrationRepliesDriveTheCalibrationStateAndTheYawZeroNoticeStays()
+    {
+        using (Board board = new Board(""))
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            Connect(form, board);
+            Label command = Field<Label>(form, "commandState");
+            Visible(form, "开始零偏校准").PerformClick();
+            Pump(2000, () => command.Text == "物理指令：KEEP_LEVEL_AND_STILL");
+            Assert.Equal("物理指令：KEEP_LEVEL_AND_STILL", command.Text);
+            Assert.True(Field<bool>(form, "calibrationRunning"));
+            Pump(4000, () => command.Text == "零偏校准完成");
+            Assert.Equal("零偏校准完成", command.Text);
+            Assert.False(Field<bool>(form, "calibrationRunning"));
+
+            Visible(form, "偏航归中").PerformClick();
+            TextBoxBase log = Field<TextBoxBase>(form, "communicationLog");
+            Pump(2000, () => log.Text.Contains("接收：WRGS:YAWZERO_DONE"));
+            Assert.Contains("接收：WRGS:YAWZERO_DONE", log.Text);
+            // Telemetry keeps arriving; the notice of the command sent stays on the page.
+            Pump(500);
+            Assert.Equal("偏航归中指令 YAWZERO 已发送", command.Text);
+            form.Close();
+            Pump(300);
+        }
+    }
+}
