@@ -41,6 +41,21 @@ public class MainWindowTests
         foreach (Control child in root.Controls) foreach (Control c in Tree(child)) yield return c;
     }
 
+    /// <summary>Opens a page from its navigation button and waits until it is shown.</summary>
+    internal static void OpenPage(MainFormV2 form, string page)
+    {
+        Tree(form).OfType<Button>().First(b => (b.Tag as string) == page).PerformClick();
+        Pump(4000, () => Field<string>(form, "currentPageName") == page && !Field<bool>(form, "navigationPreparing"));
+        Assert.Equal(page, Field<string>(form, "currentPageName"));
+    }
+
+    /// <summary>Calls a private method of the window; its own exception reaches the test unwrapped.</summary>
+    internal static object Call(object owner, string name, params object[] args)
+    {
+        try { return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).Invoke(owner, args); }
+        catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+    }
+
     internal static void Key(MainFormV2 form, Keys key)
     {
         form.GetType().GetMethod("HandleGlobalShortcut", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { form, new KeyEventArgs(key) });

@@ -89,11 +89,6 @@ public class NeuralNetworkTests : IDisposable
         MainWindowTests.Pump(200);
     }
 
-    static object Call(MainFormV2 form, string name, params object[] args)
-    {
-        return form.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).Invoke(form, args);
-    }
-
     /// <summary>Answers every StationMessageBox that opens while it runs and keeps their texts.</summary>
     static Timer AnswerMessages(MainFormV2 form, List<string> texts)
     {
@@ -137,9 +132,9 @@ public class NeuralNetworkTests : IDisposable
             // 导入 CSV 到共享库: what the column dialog hands over (time column 0 in seconds,
             // input u, output y), then the page's refresh after the import.
             var headers = new List<string> { "time", "u", "y" };
-            Call(form, "NnImportCsvFile", csv, headers, 0, 1.0, new List<int> { 1 }, new List<int> { 2 }, null);
-            Call(form, "NnRefreshTrainSets");
-            Call(form, "NnPopulateTrainColumns");
+            MainWindowTests.Call(form, "NnImportCsvFile", csv, headers, 0, 1.0, new List<int> { 1 }, new List<int> { 2 }, null);
+            MainWindowTests.Call(form, "NnRefreshTrainSets");
+            MainWindowTests.Call(form, "NnPopulateTrainColumns");
             var inputs = MainWindowTests.Field<CheckedListBox>(form, "nnTrainInputs");
             var outputs = MainWindowTests.Field<CheckedListBox>(form, "nnTrainOutputs");
             Assert.Equal(new[] { "u" }, CheckedNames(inputs));
@@ -210,9 +205,9 @@ public class NeuralNetworkTests : IDisposable
         {
             MainWindowTests.Field<Button>(form, "nnNewModelButton").PerformClick();
             object session = MainWindowTests.Field<object>(form, "nnCurrentSession");
-            Call(form, "NnImportCsvFile", csv, new List<string> { "time", "u", "y" }, 0, 1.0, new List<int> { 1 }, new List<int> { 2 }, null);
-            Call(form, "NnRefreshTrainSets");
-            Call(form, "NnPopulateTrainColumns");
+            MainWindowTests.Call(form, "NnImportCsvFile", csv, new List<string> { "time", "u", "y" }, 0, 1.0, new List<int> { 1 }, new List<int> { 2 }, null);
+            MainWindowTests.Call(form, "NnRefreshTrainSets");
+            MainWindowTests.Call(form, "NnPopulateTrainColumns");
             var inputs = MainWindowTests.Field<CheckedListBox>(form, "nnTrainInputs");
             ShowTabOf(inputs);
             for (int i = 0; i < inputs.Items.Count; i++) inputs.SetItemChecked(i, false);

@@ -51,13 +51,6 @@ public class RemainingJobsTests
         return timer;
     }
 
-    static void OpenPage(MainFormV2 form, string page)
-    {
-        MainWindowTests.Tree(form).OfType<Button>().First(b => (b.Tag as string) == page).PerformClick();
-        MainWindowTests.Pump(4000, () => MainWindowTests.Field<string>(form, "currentPageName") == page && !MainWindowTests.Field<bool>(form, "navigationPreparing"));
-        Assert.Equal(page, MainWindowTests.Field<string>(form, "currentPageName"));
-    }
-
     static string StepCsv(double gain)
     {
         var lines = new StringBuilder("time,roll,pitch,yaw\n");
@@ -81,7 +74,7 @@ public class RemainingJobsTests
             File.WriteAllLines(Path.Combine(folder, "分析指标.csv"), new[] { "# WaterRocket Analysis Metrics v1 - derived table, not raw telemetry", "轴/数据,超调量,RMSE", "Roll,1,2" }, new UTF8Encoding(false));
             using (MainFormV2 form = MainWindowTests.OpenMainWindow())
             {
-                OpenPage(form, "数据分析");
+                MainWindowTests.OpenPage(form, "数据分析");
                 TabControl tabs = MainWindowTests.Tree(form).OfType<TabControl>().First(t => t.TabPages.Cast<TabPage>().Any(p => p.Text == "多组数据对比"));
                 tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "多组数据对比");
                 MainWindowTests.Pump(300);
@@ -110,8 +103,8 @@ public class RemainingJobsTests
     {
         using (MainFormV2 form = MainWindowTests.OpenMainWindow())
         {
-            OpenPage(form, "程序设置");
-            OpenPage(form, "地面站介绍");
+            MainWindowTests.OpenPage(form, "程序设置");
+            MainWindowTests.OpenPage(form, "地面站介绍");
             object progress = MainWindowTests.Field<object>(form, "achievements");
             Func<string, bool> has = id => (bool)progress.GetType().GetMethod("Has", Private).Invoke(progress, new object[] { id });
             Assert.True(has("explore_settings"));
@@ -147,14 +140,14 @@ public class RemainingJobsTests
             {
                 NumericUpDown span = MainWindowTests.Field<NumericUpDown>(form, "xSpan"), width = MainWindowTests.Field<NumericUpDown>(form, "waveLineWidth");
                 span.Value = 37; width.Value = 5;
-                OpenPage(form, "程序设置");
+                MainWindowTests.OpenPage(form, "程序设置");
                 using (AnswerDialogs(form, () => scheme, DialogResult.OK))
                     MainWindowTests.Tree(form).OfType<Button>().Single(b => b.Text == "保存工作区方案" && b.Visible).PerformClick();
                 Assert.Contains("XSPAN=37", File.ReadAllLines(scheme));
 
                 span.Value = 12; width.Value = 1;
-                OpenPage(form, "数据波形");
-                OpenPage(form, "程序设置");
+                MainWindowTests.OpenPage(form, "数据波形");
+                MainWindowTests.OpenPage(form, "程序设置");
                 using (AnswerDialogs(form, () => scheme, DialogResult.OK))
                     MainWindowTests.Tree(form).OfType<Button>().Single(b => b.Text == "加载工作区方案" && b.Visible).PerformClick();
                 Assert.Equal(37m, span.Value);

@@ -17,7 +17,7 @@ using static MainWindowTests;
 public class SerialBoardTests
 {
     /// <summary>start-board.sh on a port of its own; disposing stops it, and it stops socat and the board.</summary>
-    sealed class Board : IDisposable
+    internal sealed class Board : IDisposable
     {
         public readonly string Port = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
         readonly Process process;
@@ -41,17 +41,11 @@ public class SerialBoardTests
 
     static Button ButtonNamed(MainFormV2 form, string text) { return Tree(form).OfType<Button>().First(b => b.Text == text); }
 
-    static void ShowPage(MainFormV2 form, string page)
-    {
-        Tree(form).OfType<Button>().First(b => b.Tag as string == page).PerformClick();
-        Pump(4000, () => Field<string>(form, "currentPageName") == page && !Field<bool>(form, "navigationPreparing"));
-    }
-
     /// <summary>串口通讯: 刷新端口 lists the board's port, it is chosen at 115200 and 连接 is pressed.</summary>
-    static void Connect(MainFormV2 form, Board board)
+    internal static void Connect(MainFormV2 form, Board board)
     {
         Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("modemlines"), "run with LD_PRELOAD=$(stubs/board/start-board.sh --shim)");
-        ShowPage(form, "串口通讯");
+        OpenPage(form, "串口通讯");
         ComboBox port = Field<ComboBox>(form, "portBox");
         Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
         Pump(3000, () => port.Items.Contains(board.Port));
@@ -72,7 +66,7 @@ public class SerialBoardTests
         using (MainFormV2 form = OpenMainWindow())
         {
             Connect(form, board);
-            ShowPage(form, "飞控状态");
+            OpenPage(form, "飞控状态");
             Label roll = Field<Label>(form, "liveRoll"), pitch = Field<Label>(form, "livePitch");
             Pump(2000, () => roll.Text.EndsWith("°"));
             string before = roll.Text;
@@ -81,7 +75,7 @@ public class SerialBoardTests
             // The board rocks within ±12° in roll and ±6° in pitch.
             Assert.InRange(Degrees(roll), -12.01, 12.01);
             Assert.InRange(Degrees(pitch), -6.01, 6.01);
-            ShowPage(form, "串口通讯");
+            OpenPage(form, "串口通讯");
             Field<Button>(form, "connectButton").PerformClick();
             Pump(3000, () => Field<Label>(form, "connectionState").Text.StartsWith("● 已断开连接", StringComparison.Ordinal));
             Assert.StartsWith("● 已断开连接", Field<Label>(form, "connectionState").Text);

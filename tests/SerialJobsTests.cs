@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using WaterRocketGroundStation;
 using Xunit;
 using static MainWindowTests;
+using static SerialBoardTests;
 
 /// <summary>
 /// Jobs of the serial page and the settings page that rest on the board's replies: alerts and
@@ -17,61 +18,12 @@ using static MainWindowTests;
 /// </summary>
 public class SerialJobsTests
 {
-    /// <summary>start-board.sh on a port of its own; disposing stops it, and it stops socat and the board.</summary>
-    sealed class Board : IDisposable
-    {
-        public readonly string Port = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        readonly Process process;
-
-        public Board(string options, [CallerFilePath] string testFile = "")
-        {
-            string script = Path.Combine(Path.GetDirectoryName(testFile), "..", "stubs", "board", "start-board.sh");
-            process = Process.Start(new ProcessStartInfo("bash", "\"" + script + "\" " + Port + " " + options)
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            string first = process.StandardOutput.ReadLine();
-            if (first == null || !first.Contains(Port)) { Dispose(); throw new InvalidOperationException("board stand-in did not start: " + process.StandardError.ReadToEnd()); }
-        }
-
-        public void Dispose()
-        {
-            if (!process.HasExited) using (Process kill = Process.Start("kill", "-TERM " + process.Id)) kill.WaitForExit();
-            if (!process.WaitForExit(5000)) process.Kill();
-            process.Dispose();
-        }
-    }
-
-    static object Call(MainFormV2 form, string method, params object[] args)
-    {
-        return typeof(MainFormV2).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
-    }
-
     static Button Visible(MainFormV2 form, string text)
     {
         Button button = Tree(form).OfType<Button>().First(b => b.Text == text && b.Parent != null);
         for (Control c = button; c != null; c = c.Parent) if (c is TabPage && c.Parent is TabControl) ((TabControl)c.Parent).SelectedTab = (TabPage)c;
         Pump(100);
         return button;
-    }
-
-    static void ShowPage(MainFormV2 form, string page)
-    {
-        Tree(form).OfType<Button>().First(b => b.Tag as string == page).PerformClick();
-        Pump(4000, () => Field<string>(form, "currentPageName") == page && !Field<bool>(form, "navigationPreparing"));
-    }
-
-    static void Connect(MainFormV2 form, Board board)
-    {
-        Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("modemlines"), "run with LD_PRELOAD=$(stubs/board/start-board.sh --shim)");
-        ShowPage(form, "串口通讯");
-        ComboBox port = Field<ComboBox>(form, "portBox");
-        Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
-        Pump(3000, () => port.Items.Contains(board.Port));
-        port.SelectedItem = board.Port;
-        Field<ComboBox>(form, "baudBox").Text = "115200";
-        Field<Button>(form, "connectButton").PerformClick();
-        Label state = Field<Label>(form, "connectionState");
-        Pump(6000, () => state.Text.StartsWith("● ANO 帧正常接收", StringComparison.Ordinal));
-        Assert.StartsWith("● ANO 帧正常接收\n" + board.Port, state.Text);
     }
 
     [Fact]
@@ -88,7 +40,7 @@ public class SerialJobsTests
             Assert.True((bool)Call(form, "TryApplyAlertTemplate", args), (string)args[1]);
             Assert.Equal(5.0, Field<double>(form, "alertAngleMaximum"));
 
-            ShowPage(form, "程序设置");
+            OpenPage(form, "程序设置");
             Visible(form, "导入告警模板");
             Field<CheckBox>(form, "alertsEnabledBox").Checked = true;
             Label top = Field<Label>(form, "topAlertStatus");
@@ -120,7 +72,7 @@ public class SerialJobsTests
     {
         using (MainFormV2 form = OpenMainWindow())
         {
-            ShowPage(form, "串口通讯");
+            OpenPage(form, "串口通讯");
             DataGridView grid = Field<DataGridView>(form, "boardParameterGrid");
             Func<string> table = () => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Parameter"].Value + "=" + r.Cells["Value"].Value + ":" + r.Cells["ValueType"].Value));
             Call(form, "AddBoardParameterRow", "TEST_GAIN", "2.5", "test", "自定义", "float");

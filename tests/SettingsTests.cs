@@ -14,11 +14,6 @@ using static MainWindowTests;
 /// </summary>
 public class SettingsTests
 {
-    static object Call(object owner, string name, params object[] arguments)
-    {
-        return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, arguments);
-    }
-
     [Fact]
     public void TheChosenStorageLocationIsRememberedAfterARestart()
     {
@@ -29,7 +24,7 @@ public class SettingsTests
             using (MainFormV2 form = OpenMainWindow())
             {
                 // 更改数据存储位置… hands the picked folder to ChangeStorageLocation.
-                Call(form, "ChangeStorageLocation", chosen);
+                MainWindowTests.Call(form, "ChangeStorageLocation", chosen);
                 form.Close();
                 Pump(300);
             }
@@ -53,7 +48,7 @@ public class SettingsTests
     public void TheCommandButtonEditorRefusesASixteenthCustomButton()
     {
         using (MainFormV2 form = OpenMainWindow())
-        using (var editor = (Form)Call(form, "CreateCommandButtonEditor"))
+        using (var editor = (Form)MainWindowTests.Call(form, "CreateCommandButtonEditor"))
         {
             // 设置发送命令按钮 shows this editor as a dialog.
             editor.Show(form);

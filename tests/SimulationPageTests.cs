@@ -44,13 +44,6 @@ public class SimulationPageTests
         return timer;
     }
 
-    static void Open(MainFormV2 form, string page)
-    {
-        Tree(form).OfType<Button>().Single(b => (b.Tag as string) == page).PerformClick();
-        Pump(4000, () => Field<string>(form, "currentPageName") == page && !Field<bool>(form, "navigationPreparing"));
-        Assert.Equal(page, Field<string>(form, "currentPageName"));
-    }
-
     /// <summary>A button of the current page, with the tabs it sits in selected as a user would.</summary>
     static Button Command(MainFormV2 form, string text)
     {
@@ -74,7 +67,7 @@ public class SimulationPageTests
         {
             var messages = new List<string>();
             Timer answers = AnswerDialogs(() => null, messages);
-            Open(form, "虚拟仿真");
+            OpenPage(form, "虚拟仿真");
             var chart = Field<Chart>(form, "simChart");
             var lamp = Field<Label>(form, "simLamp");
             NumericUpDown[] kp = Field<NumericUpDown[]>(form, "kp");
@@ -168,7 +161,7 @@ public class SimulationPageTests
             {
                 var messages = new List<string>();
                 Timer answers = AnswerDialogs(() => script, messages);
-                Open(form, "虚拟仿真");
+                OpenPage(form, "虚拟仿真");
                 Assert.Equal("/usr/bin/python3", Field<string>(form, "pythonPath"));
                 Command(form, "选择 .py / .m 计算文件").PerformClick();
                 Assert.Equal("外部 Python (.py)", Field<ComboBox>(form, "calculationProgram").Text);
@@ -220,7 +213,7 @@ public class SimulationPageTests
             {
                 var messages = new List<string>();
                 Timer answers = AnswerDialogs(() => obj, messages);
-                Open(form, "程序设置");
+                OpenPage(form, "程序设置");
                 Command(form, "导入 OBJ 模型").PerformClick();
                 Pump(3000, () => !string.IsNullOrEmpty(Field<string>(form, "activeModelPath")));
                 imported = Field<string>(form, "activeModelPath");
@@ -266,7 +259,7 @@ public class SimulationPageTests
                 var messages = new List<string>();
                 string target = Path.Combine(folder, "path.csv");
                 Timer answers = AnswerDialogs(() => target, messages);
-                Open(form, "飞行路径");
+                OpenPage(form, "飞行路径");
                 // Samples enter as the serial parser's do: through the telemetry hub. The live
                 // view takes the newest sample of each UI tick, so they come one tick apart.
                 var hub = Field<TelemetryDataHub>(form, "telemetryHub");

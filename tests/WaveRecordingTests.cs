@@ -43,12 +43,6 @@ public class WaveRecordingTests
         return button;
     }
 
-    static void OpenPage(MainFormV2 form, string page)
-    {
-        MainWindowTests.Tree(form).OfType<Button>().First(b => (b.Tag as string) == page).PerformClick();
-        MainWindowTests.Pump(4000, () => MainWindowTests.Field<string>(form, "currentPageName") == page && !MainWindowTests.Field<bool>(form, "navigationPreparing"));
-    }
-
     /// <summary>Writes samples as the program writes its recordings: (WRW version line,) WriteRawDataHeader, then TeeLine rows.</summary>
     static void WriteRecording(MainFormV2 form, string path, IEnumerable<Sample> samples)
     {
@@ -76,7 +70,7 @@ public class WaveRecordingTests
         {
             using (MainFormV2 form = MainWindowTests.OpenMainWindow())
             {
-                OpenPage(form, "数据波形");
+                MainWindowTests.OpenPage(form, "数据波形");
                 Click(form, "开始实时绘图");
                 // Samples arrive as the parser's do: published on the telemetry hub as live serial data.
                 object hub = MainWindowTests.Field<object>(form, "telemetryHub");
@@ -133,7 +127,7 @@ public class WaveRecordingTests
         {
             using (MainFormV2 form = MainWindowTests.OpenMainWindow())
             {
-                OpenPage(form, "数据波形");
+                MainWindowTests.OpenPage(form, "数据波形");
                 // A WRW file (version line first) and a CSV recording.
                 WriteRecording(form, first, Enumerable.Range(0, 20).Select(i => { var s = new Sample { T = i * 0.1, UpdatedMask = 1 }; s.Angle[0] = i; return s; }));
                 WriteRecording(form, second, Enumerable.Range(0, 30).Select(i => { var s = new Sample { T = 2 + i * 0.1, UpdatedMask = 1 }; s.Angle[0] = -i; return s; }));
@@ -171,7 +165,7 @@ public class WaveRecordingTests
         {
             using (MainFormV2 form = MainWindowTests.OpenMainWindow())
             {
-                OpenPage(form, "数据分析");
+                MainWindowTests.OpenPage(form, "数据分析");
                 // Roll released from 10° settles as 10·e^(-t/0.5) towards its level target, 100 Hz for 5 s.
                 var samples = Enumerable.Range(0, 501).Select(i => { var s = new Sample { T = 40 + i * 0.01, UpdatedMask = 7 }; s.Angle[0] = 10 * Math.Exp(-i * 0.01 / 0.5); return s; }).ToList();
                 WriteRecording(form, file, samples);
