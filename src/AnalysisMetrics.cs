@@ -37,7 +37,7 @@ namespace WaterRocketGroundStation.AnalysisV2
 {
     /// <summary>
     /// Statistics over time series given as (time, value) pairs sorted by time: quantiles, the
-    /// sample standard deviation, linear interpolation and Pearson correlation, and the time shift
+    /// population standard deviation, linear interpolation and Pearson correlation, and the time shift
     /// that lines one series up best with another.
     /// </summary>
     public static class SignalStatistics

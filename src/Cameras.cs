@@ -123,7 +123,7 @@ namespace WaterRocketGroundStation
         internal List<CameraFormat> Formats { get; private set; }
         /// <summary>The format the capture runs in.</summary>
         internal CameraFormat CaptureFormat { get; private set; }
-        /// <summary>When the first frame was captured, the time origin of a recording.</summary>
+        /// <summary>When capture started, the time origin of a recording.</summary>
         internal DateTime CaptureStartedUtc { get; private set; }
         /// <summary>How the recording is encoded; "" for a preview-only session.</summary>
         internal string RecordingCodec { get; private set; }
@@ -234,8 +234,7 @@ namespace WaterRocketGroundStation
     }
 
     /// <summary>
-    /// The type of MainFormV2.cameraTx. The first commit declares that field and never reads or
-    /// writes it, so nothing of this type is used yet.
+    /// The type of MainFormV2.cameraTx, a field that nothing reads or writes.
     /// </summary>
     internal sealed class CamTx
     {

@@ -74,14 +74,14 @@ namespace WaterRocketGroundStation
         {
             if (Format != FormatName) throw Bad("Format必须为 " + FormatName);
             string hex = (HeaderHex ?? "").Replace(" ", "").Replace("-", "");
-            if (hex.Length == 0 || hex.Length % 2 != 0 || hex.Length > 16) throw Bad("HeaderHex无效");
+            if (hex.Length == 0 || hex.Length % 2 != 0) throw Bad("HeaderHex无效");
             byte[] header = new byte[hex.Length / 2];
             for (int i = 0; i < header.Length; i++)
                 if (!byte.TryParse(hex.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out header[i])) throw Bad("HeaderHex无效");
             if (LengthBytes != 1 && LengthBytes != 2) throw Bad("LengthBytes只能为1或2");
             if (LengthEndian != "big" && LengthEndian != "little") throw Bad("LengthEndian只能为big或little");
             if (Checksum != "sum8" && Checksum != "sum8add8" && Checksum != "xor8" && Checksum != "none") throw Bad("Checksum不受支持");
-            if (PayloadOffset < header.Length || PayloadOffset > 64) throw Bad("PayloadOffset超出范围");
+            if (PayloadOffset < header.Length) throw Bad("PayloadOffset超出范围");
             if (IdOffset < 0 || IdOffset >= PayloadOffset) throw Bad("IdOffset超出范围");
             if (LengthOffset < 0 || LengthOffset > PayloadOffset - LengthBytes) throw Bad("LengthOffset超出范围");
             if (Frames == null || Frames.Count == 0 || Frames.Count > 64) throw Bad("Frames数量须为1～64");
@@ -90,7 +90,7 @@ namespace WaterRocketGroundStation
             foreach (CustomTelemetryFrame f in Frames)
             {
                 if (f == null || f.Id < 0 || f.Id > 255 || lookup.ContainsKey(f.Id)) throw Bad("帧Id须为0～255且唯一");
-                if (f.PayloadLength < 1 || f.PayloadLength > 4096 || f.PayloadLength > (LengthBytes == 1 ? 255 : 4096)) throw Bad("PayloadLength超出范围");
+                if (f.PayloadLength < 1 || f.PayloadLength > (LengthBytes == 1 ? 255 : 4096)) throw Bad("PayloadLength超出范围");
                 if (f.Fields == null || f.Fields.Count == 0) throw Bad("帧" + f.Id + "没有字段");
                 fieldCount += f.Fields.Count;
                 if (fieldCount > 256) throw Bad("映射字段超过256个");

@@ -14,12 +14,11 @@ namespace WaterRocketGroundStation
     /// The independent historical replay window: plays a recorded file back in its own window while
     /// the main window keeps receiving live telemetry. The attitude curves of the whole file are
     /// shown with a cursor at the replay time, the readout shows the sample at that time, and the
-    /// time bar scrubs. Playback runs at the chosen speed from a stopwatch, so timer jitter does
-    /// not change the replay rate.
+    /// time bar scrubs. Playback runs from a stopwatch, so timer jitter does not change the
+    /// replay rate.
     /// </summary>
     public class HistoricalReplayForm : StationForm
     {
-        private static readonly double[] Speeds = { 0.25, 0.5, 1, 2, 4, 8 };
         private const int MaximumPlotPoints = 4000;
 
         private readonly List<Sample> samples;
@@ -27,7 +26,6 @@ namespace WaterRocketGroundStation
         private readonly Chart chart = new Chart { Dock = DockStyle.Fill };
         private readonly WaveTimeBar timeBar = new WaveTimeBar { Dock = DockStyle.Bottom, Height = 18 };
         private readonly Button playButton = new Button { Text = "播放", Width = 96, Height = 34, FlatStyle = FlatStyle.Flat };
-        private readonly ComboBox speedBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
         private readonly Label readout = new Label { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
         private readonly Timer playTimer = new Timer { Interval = 33 };
         private readonly Stopwatch clock = new Stopwatch();
@@ -57,9 +55,6 @@ namespace WaterRocketGroundStation
                 ShowPosition();
             };
 
-            foreach (double speed in Speeds) speedBox.Items.Add(speed.ToString("0.##", CultureInfo.InvariantCulture) + "×");
-            speedBox.SelectedIndex = Array.IndexOf(Speeds, 1.0);
-            speedBox.SelectedIndexChanged += delegate { if (clock.IsRunning) { clockBase = position; clock.Restart(); } };
             playButton.BackColor = ThemePalette.ButtonBgDark;
             playButton.FlatAppearance.BorderColor = ThemePalette.ButtonBorderDark;
             playButton.Click += delegate { if (clock.IsRunning) Pause(); else Play(); };
@@ -68,7 +63,6 @@ namespace WaterRocketGroundStation
             var bar = new FlowLayoutPanel { Dock = DockStyle.Left, AutoSize = true, WrapContents = false, Padding = new Padding(8, 6, 8, 6), BackColor = ThemePalette.PanelDark };
             bar.Controls.Add(playButton);
             bar.Controls.Add(new Label { Text = "速度", AutoSize = true, Margin = new Padding(12, 10, 4, 0), ForeColor = ThemePalette.MutedDark });
-            bar.Controls.Add(speedBox);
             var controls = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = ThemePalette.PanelDark };
             readout.ForeColor = ThemePalette.AccentClassicDark;
             readout.Padding = new Padding(12, 0, 0, 0);
@@ -132,8 +126,7 @@ namespace WaterRocketGroundStation
 
         private void Advance()
         {
-            double speed = Speeds[Math.Max(0, speedBox.SelectedIndex)];
-            position = Math.Min(duration, clockBase + clock.Elapsed.TotalSeconds * speed);
+            position = Math.Min(duration, clockBase + clock.Elapsed.TotalSeconds);
             timeBar.SetValue(position);
             ShowPosition();
             if (position >= duration) Pause();

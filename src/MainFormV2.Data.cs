@@ -164,7 +164,7 @@ namespace WaterRocketGroundStation
         /// <summary>The port selector of the parameter sending link.</summary>
         private ComboBox sendPortCombo { get { return portBox; } }
 
-        /// <summary>The board's parameter tree (root per board); the station builds none yet.</summary>
+        /// <summary>The board's parameter tree (a root per board); no page fills it.</summary>
         private readonly TreeView _boardLayout = new TreeView();
 
         /// <summary>The naming template tabs; null while no page builds them.</summary>

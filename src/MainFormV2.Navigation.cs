@@ -66,7 +66,7 @@ namespace WaterRocketGroundStation
             foreach (TabTransitionState state in tabTransitions.Values) state.Finish();
         }
 
-        /// <summary>Q/E and the page shortcuts, as the navigation filter hands them on.</summary>
+        /// <summary>A key the navigation filter hands on (Q/E), handled as the window's own shortcut.</summary>
         private bool CanNavigateFromKeyboard(Keys key)
         {
             KeyEventArgs shortcut = new KeyEventArgs(key);

@@ -48,6 +48,7 @@ namespace WaterRocketGroundStation
         float[] center = new float[3];
         float radius = 1;
         readonly List<double[]> trail = new List<double[]>();
+        int loadGeneration;
 
         public RocketModelControl()
         {
@@ -66,16 +67,18 @@ namespace WaterRocketGroundStation
 
         public void LoadObj(string path)
         {
+            loadGeneration++;
             Apply(Parse(path), path);
         }
 
         /// <summary>
         /// Parses on a worker thread, then shows the model and calls done on the thread that
         /// started the load. While parsing, ModelName says so; a failure is shown in ModelName and
-        /// done is not called.
+        /// done is not called. Only the latest load or clear takes effect.
         /// </summary>
         public void BeginLoadObj(string path, Action done)
         {
+            int load = ++loadGeneration;
             ModelName = "模型加载中…";
             Invalidate();
             SynchronizationContext context = SynchronizationContext.Current;
@@ -86,7 +89,7 @@ namespace WaterRocketGroundStation
                 catch (Exception ex) { failure = ex; }
                 SendOrPostCallback finish = delegate
                 {
-                    if (IsDisposed) return;
+                    if (IsDisposed || load != loadGeneration) return;
                     if (failure != null) { ModelName = "模型读取失败：" + failure.Message; Invalidate(); return; }
                     Apply(mesh, path);
                     if (done != null) done();
@@ -97,6 +100,7 @@ namespace WaterRocketGroundStation
 
         public void ClearModel()
         {
+            loadGeneration++;
             vertices = new float[0][];
             faces = new int[0][];
             Invalidate();

@@ -76,13 +76,13 @@ namespace WaterRocketGroundStation
             catch (UnauthorizedAccessException) { return fallback; }
         }
 
-        /// <summary>The main window calls this once every queued view has been prepared.</summary>
         /// <summary>Puts the intro window back above the main window once that is shown behind it.</summary>
         public void Raise()
         {
             if (!window.IsDisposed) window.BringToFront();
         }
 
+        /// <summary>The main window calls this once every queued view has been prepared.</summary>
         public void SetPrepared()
         {
             if (Prepared) return;

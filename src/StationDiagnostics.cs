@@ -78,17 +78,16 @@ namespace WaterRocketGroundStation
         /// <summary>Runs work off the UI thread; a failure is logged under name and still reaches the awaiting caller.</summary>
         internal static Task Run(Action work, string name)
         {
-            return Task.Run(delegate { Run<int>(() => { work(); return 0; }, name, true); });
+            return Run<int>(() => { work(); return 0; }, name);
         }
 
-        internal static Task<T> Run<T>(Func<T> work, string name) { return Task.Run(() => Run(work, name, true)); }
-
-        private static T Run<T>(Func<T> work, string name, bool timed)
+        internal static Task<T> Run<T>(Func<T> work, string name)
         {
-            var clock = Stopwatch.StartNew();
-            try { return work(); }
-            catch (Exception error) { RecordException(name, error); throw; }
-            finally { ToCurrent(d => d.Write("task", name, null, clock.Elapsed.TotalMilliseconds)); }
+            return Task.Run(() =>
+            {
+                try { return work(); }
+                catch (Exception error) { RecordException(name, error); throw; }
+            });
         }
 
         internal void CaptureSeriousFailure(string stage, Exception error)

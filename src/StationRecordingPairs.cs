@@ -189,11 +189,8 @@ namespace WaterRocketGroundStation
         {
             manifest.Length = new FileInfo(dataPath).Length;
             manifest.Sha256 = Hash(dataPath);
-            string temporary = dataPath + ManifestSuffix + ".tmp";
-            File.WriteAllText(temporary, new JavaScriptSerializer().Serialize(manifest), new UTF8Encoding(false));
-            string target = dataPath + ManifestSuffix;
-            if (File.Exists(target)) File.Delete(target);
-            File.Move(temporary, target);
+            string json = new JavaScriptSerializer().Serialize(manifest);
+            StationAtomicFile.WriteTo(dataPath + ManifestSuffix, temporary => File.WriteAllText(temporary, json, new UTF8Encoding(false)));
         }
 
         private static string Hash(string path)

@@ -24,12 +24,12 @@ namespace WaterRocketGroundStation
 
     /// <summary>
     /// Themed scrolling for the program's scrollable panels, text boxes and lists: each adapted
-    /// control is scrolled by the wheel here, keeps a reserved strip for its vertical bar, and
-    /// can hide that bar while still scrolling.
+    /// control can be scrolled by a wheel step here, keeps a reserved strip for its vertical bar,
+    /// and a list can hide that bar while still scrolling.
     /// </summary>
     internal static class StationScrollReplacement
     {
-        private sealed class Adapter { internal bool Light, HideVertical, Reserve; internal int Frames; }
+        private sealed class Adapter { internal bool HideVertical, Reserve; internal int Frames; }
         private static readonly ConditionalWeakTable<Control, Adapter> adapters = new ConditionalWeakTable<Control, Adapter>();
         private const int WheelStep = 48;
 
@@ -39,26 +39,16 @@ namespace WaterRocketGroundStation
             return c is IStationPixelList || (c is ScrollableControl && ((ScrollableControl)c).AutoScroll) || (box != null && box.Multiline) || c is ListBox;
         }
 
-        private static Adapter Adapt(Control c, bool light)
+        private static Adapter Adapt(Control c)
         {
-            Adapter a = adapters.GetValue(c, delegate(Control key)
-            {
-                key.MouseWheel += delegate(object sender, MouseEventArgs e)
-                {
-                    if (!(key is ScrollableControl) && !(key is IStationPixelList)) return;
-                    if (ScrollWheel(key, e.Delta)) { var handled = e as HandledMouseEventArgs; if (handled != null) handled.Handled = true; }
-                };
-                return new Adapter();
-            });
-            a.Light = light;
-            return a;
+            return adapters.GetValue(c, key => new Adapter());
         }
 
         /// <summary>Adapts root and every scrollable control inside it for the theme.</summary>
         internal static void Apply(Control root, bool light)
         {
             if (root == null) return;
-            foreach (Control c in Tree(root)) if (c == root || Scrollable(c)) Adapt(c, light);
+            foreach (Control c in Tree(root)) if (c == root || Scrollable(c)) Adapt(c);
             SynchronizeVisible(root);
         }
 
@@ -66,15 +56,13 @@ namespace WaterRocketGroundStation
 
         internal static void HideVerticalBar(Control c, bool light)
         {
-            Adapter a = Adapt(c, light); a.HideVertical = true;
-            var panel = c as ScrollableControl;
-            if (panel != null && panel.AutoScroll) { panel.VerticalScroll.Visible = false; }
+            Adapt(c).HideVertical = true;
         }
 
         /// <summary>Keeps the bar's strip at the right edge free, so content never jumps when the bar appears.</summary>
         internal static void ReserveVertical(ScrollableControl panel, bool light)
         {
-            Adapter a = Adapt(panel, light);
+            Adapter a = Adapt(panel);
             if (a.Reserve) return;
             a.Reserve = true;
             panel.Padding = new Padding(panel.Padding.Left, panel.Padding.Top, panel.Padding.Right + SystemInformation.VerticalScrollBarWidth, panel.Padding.Bottom);
@@ -155,15 +143,9 @@ namespace WaterRocketGroundStation
             foreach (Control c in Tree(root)) if (HasAdapter(c) && c.Visible) c.Invalidate();
         }
 
-        /// <summary>After a layout pass, scrolled panels inside root are clamped back into range.</summary>
+        /// <summary>After a layout pass, the pixel lists inside root are clamped back into range.</summary>
         internal static void RestoreVisibleGeometry(Control root)
         {
-            if (root == null) return;
-            foreach (var panel in Tree(root).OfType<ScrollableControl>().Where(p => p.AutoScroll && HasAdapter(p)))
-            {
-                int max = Math.Max(0, panel.DisplayRectangle.Height - panel.ClientSize.Height);
-                if (-panel.AutoScrollPosition.Y > max) panel.AutoScrollPosition = new Point(-panel.AutoScrollPosition.X, max);
-            }
             SynchronizeVisible(root);
         }
 

@@ -39,7 +39,8 @@ namespace WaterRocketGroundStation
     /// .tee and the CSV recordings. All are written by WriteRawDataHeader and TeeLine: optional
     /// comment lines ("# USER_NAMES=..."), the column header, then one comma-separated row per
     /// sample in invariant culture. Columns are found by name, so older files with fewer columns
-    /// read too. The rules follow the main window's table loader.
+    /// read too. Its column and line rules are those of the main window's table loader (LoadTable), which
+    /// also publishes what it reads and so cannot serve the multi-file comparison's worker thread.
     /// </summary>
     public static class TeeReader
     {
