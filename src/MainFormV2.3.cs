@@ -284,6 +284,7 @@ namespace WaterRocketGroundStation {
                 MainFormAnimationLifetime.Stop();
                 try { if (serial.IsOpen) serial.Close(); } catch { }
             };
+            FormClosing += MainFormClosing;
         }
     }
 }

@@ -115,7 +115,8 @@ namespace WaterRocketGroundStation
         /// <summary>
         /// The key names must match those read in LoadNamingSettings. Free-text values are Base64
         /// UTF-8, so separators like '|', ';' and newlines inside them cannot break the line
-        /// format.
+        /// format. A page is built on its first visit; until then the values loaded for its
+        /// controls are the ones written.
         /// </summary>
         private string[] CaptureNamingSettings()
         {
@@ -125,16 +126,16 @@ namespace WaterRocketGroundStation
                 "SimKp=" + Values(kp), "SimKi=" + Values(ki), "SimKd=" + Values(kd), "SimDeadband=" + Values(deadband), "InitialAngle=" + Values(r0, p0, y0),
                 "DesiredAngle=" + Values(desiredAngle), "TargetPosition=" + Values(targetPosition), "PositionKp=" + Values(positionKp), "PositionKi=" + Values(positionKi), "PositionKd=" + Values(positionKd),
                 "VelocityKp=" + Values(velocityKp), "VelocityKi=" + Values(velocityKi), "VelocityKd=" + Values(velocityKd), "Display=" + Values(xSpan, manualY, waveLineWidth, modelFaceLimit, simulationRate, duration), "AutoY=" + autoY.Checked,
-                "CsvFrequency=" + V(csvFrequency.Value), "SerialPort=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(portBox.Text ?? "")), "SerialBaud=" + (baudBox.Text ?? "9600").Trim(), "CommSoftware=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(communicationSoftwarePath.Text ?? "")), "CommAutoStart=" + savedCommunicationAutoStart, "CommAutoStartOptIn=" + savedCommunicationAutoStart, "ModelView=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(modelView.Text ?? "")), "PythonPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(pythonPath ?? "")), "MatlabPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(matlabPath ?? "")),
+                "CsvFrequency=" + V(csvFrequency.Value), "SerialPort=" + Convert.ToBase64String(Encoding.UTF8.GetBytes((baudBox.Items.Count > 0 ? portBox.Text : savedPort) ?? "")), "SerialBaud=" + ((baudBox.Items.Count > 0 ? baudBox.Text : savedBaud) ?? "9600").Trim(), "CommSoftware=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(savedCommunicationSoftwarePath ?? "")), "CommAutoStart=" + savedCommunicationAutoStart, "CommAutoStartOptIn=" + savedCommunicationAutoStart, "ModelView=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(modelView.Text ?? "")), "PythonPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(pythonPath ?? "")), "MatlabPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(matlabPath ?? "")),
                 "ParserMode=" + savedParserMode, "CustomParserProfile=" + EncodeCustomParser(),
-                "ConnectionMode=" + (connectionModeBox.SelectedIndex == 1 ? "multi" : "single"), "AlertsEnabled=" + alertsEnabledBox.Checked, "AlertSoundEnabled=" + alertSoundEnabledBox.Checked, "LightTheme=" + lightThemeActive, "ChoiceWheelSelection=" + savedChoiceWheelSelection, "CommandButtons=" + SerializeCommandButtonConfiguration(), "PwmDisplayNames=" + (string.Join("|", pwmDisplayNames.Select(name => Convert.ToBase64String(Encoding.UTF8.GetBytes(name))))), "MonitorAmbientMotion=" + savedMonitorMotion, "PageAnimations=" + savedPageAnimations, "StartupAnimation=" + startupAnimationBox.Checked, "AutoReconnectTelemetry=" + autoReconnectBox.Checked, "AlertTemplate=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(CurrentAlertTemplateText())),
-                "WaveQuantity=" + Math.Max(0, waveQuantity.SelectedIndex), "WaveMode=" + Math.Max(0, waveMode.SelectedIndex), "WaveVisibility=" + savedWaveVisibility,
+                "ConnectionMode=" + savedConnectionMode, "AlertsEnabled=" + savedAlertsEnabled, "AlertSoundEnabled=" + savedAlertSoundEnabled, "LightTheme=" + lightThemeActive, "ChoiceWheelSelection=" + savedChoiceWheelSelection, "CommandButtons=" + SerializeCommandButtonConfiguration(), "PwmDisplayNames=" + (string.Join("|", pwmDisplayNames.Select(name => Convert.ToBase64String(Encoding.UTF8.GetBytes(name))))), "MonitorAmbientMotion=" + savedMonitorMotion, "PageAnimations=" + savedPageAnimations, "StartupAnimation=" + startupAnimationBox.Checked, "AutoReconnectTelemetry=" + autoReconnectBox.Checked, "AlertTemplate=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(CurrentAlertTemplateText())),
+                "WaveQuantity=" + Math.Max(0, savedWaveQuantity), "WaveMode=" + Math.Max(0, savedWaveMode), "WaveVisibility=" + savedWaveVisibility,
                 "CustomScript=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(customScriptPath ?? "")), "ModelPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(activeModelPath ?? "")),
                 "UserNames=" + string.Join("|", userDataNames.Select(x => Convert.ToBase64String(Encoding.UTF8.GetBytes(x.Text ?? "")))),
                 "UserEnabled=" + string.Join(",", userDataEnabled.Select(x => x.Checked ? "1" : "0")),
-                "AnalysisVisibility=" + string.Join(",", Enumerable.Range(0, analysisVisibility.Items.Count).Select(i => analysisVisibility.GetItemChecked(i) ? "1" : "0")),
-                "BoardParameters=" + string.Join(";", boardParameterGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells["Parameter"].Value) + "=" + Convert.ToString(row.Cells["Value"].Value))),
-                "BoardParameterDefinitions=" + SerializeBoardParameterDefinitions(),
+                "AnalysisVisibility=" + (analysisVisibility.Items.Count == 0 ? savedAnalysisVisibility : string.Join(",", Enumerable.Range(0, analysisVisibility.Items.Count).Select(i => analysisVisibility.GetItemChecked(i) ? "1" : "0"))),
+                "BoardParameters=" + (boardParameterGrid.Columns.Count == 0 ? savedBoardParameters : string.Join(";", boardParameterGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells["Parameter"].Value) + "=" + Convert.ToString(row.Cells["Value"].Value)))),
+                "BoardParameterDefinitions=" + (boardParameterGrid.Columns.Count == 0 ? savedBoardParameterDefinitions : SerializeBoardParameterDefinitions()),
                 "BottomParameters=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("|", bottomParameters))) };
         }
         private void WriteNamingSnapshot(string[] lines, long generation)

@@ -335,15 +335,17 @@ namespace WaterRocketGroundStation
             pageWarmupTimer.Stop();
             resizeTimer.Stop();
             userNameRefreshTimer.Stop();
-            // ConfigureAwait(true) resumes on the UI thread, so the session release, saves and
-            // serial close below run there.
-            await telemetryHub.DisposeAsync().ConfigureAwait(true);
-            ReleaseCollectionSession();
+            // The settings are saved before the await: while a publish is in progress it yields,
+            // and the form goes on closing and disposes the controls the save reads.
             SaveUserData();
             if (startupAnimation != null)
             {
                 SaveStartupAnimationConfiguration(startupAnimation);
             }
+            // ConfigureAwait(true) resumes on the UI thread, so the session release and serial
+            // close below run there.
+            await telemetryHub.DisposeAsync().ConfigureAwait(true);
+            ReleaseCollectionSession();
 
             if (serial != null && serial.IsOpen)
             {

@@ -45,6 +45,46 @@ public class SettingsTests
     }
 
     [Fact]
+    public void APortBaudAndAlertSwitchSurviveACloseWhileASampleIsPublishedAndAStartThatLeavesTheirPagesUnbuilt()
+    {
+        string config;
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            config = Field<string>(form, "namingConfigPath");
+            OpenPage(form, "程序设置");
+            Field<CheckBox>(form, "alertsEnabledBox").Checked = true;
+            // Nothing saves a typed port or baud until the window closes.
+            OpenPage(form, "串口通讯");
+            Field<ComboBox>(form, "portBox").Text = "/dev/ttyWRGS7";
+            Field<ComboBox>(form, "baudBox").Text = "57600";
+            // A sample is still being delivered when the window closes.
+            var hub = Field<TelemetryDataHub>(form, "telemetryHub");
+            var entered = new System.Threading.ManualResetEventSlim();
+            var release = new System.Threading.ManualResetEventSlim();
+            hub.SamplePublished += (sender, e) => { entered.Set(); release.Wait(); };
+            var publishing = System.Threading.Tasks.Task.Run(() => hub.Publish(new Sample(), TelemetrySourceKind.LiveSerial, "/dev/ttyWRGS7"));
+            Assert.True(entered.Wait(5000));
+            form.Close();
+            Pump(300);
+            release.Set();
+            Assert.True(publishing.Wait(5000));
+            Pump(300);
+        }
+        // A start that builds neither the serial nor the settings page, then a close.
+        using (var restarted = new MainFormV2("飞控状态", true))
+        {
+            restarted.Show();
+            Pump(1500);
+            restarted.Close();
+            Pump(300);
+        }
+        string[] lines = File.ReadAllLines(config);
+        Assert.Contains("SerialPort=" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("/dev/ttyWRGS7")), lines);
+        Assert.Contains("SerialBaud=57600", lines);
+        Assert.Contains("AlertsEnabled=True", lines);
+    }
+
+    [Fact]
     public void TheCommandButtonEditorRefusesASixteenthCustomButton()
     {
         using (MainFormV2 form = OpenMainWindow())
