@@ -48,11 +48,13 @@ namespace WaterRocketGroundStation {
             }
             string path = communicationSoftwarePath.Text.Trim();
             if (path.Length == 0) return null;
+            string name = Path.GetFileNameWithoutExtension(path);
             foreach (Process process in Process.GetProcesses()) {
                 try {
-                    // MainModule throws for processes that cannot be inspected; the catch skips
-                    // them.
-                    if (string.Equals(process.MainModule.FileName, path, StringComparison.OrdinalIgnoreCase)) {
+                    // The cheap process name is compared first, so only a process named as the
+                    // imported file has its module read. MainModule throws for processes that
+                    // cannot be inspected; the catch skips them.
+                    if (string.Equals(process.ProcessName, name, StringComparison.OrdinalIgnoreCase) && string.Equals(process.MainModule.FileName, path, StringComparison.OrdinalIgnoreCase)) {
                         communicationSoftware = process;
                         return process;
                     }

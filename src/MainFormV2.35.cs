@@ -159,7 +159,7 @@ namespace WaterRocketGroundStation
             connectButton.Text = reconnectScheduled ? "取消重连" : buttonText;
             if (reconnectScheduled && detail.IndexOf("自动重连", StringComparison.Ordinal) < 0) { serialDetail.Text = detail + "；自动重连中"; }
             if (reconnectScheduled) { connectButton.Enabled = true; }
-            bool active = status.IndexOf("已连接", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("已打开", StringComparison.OrdinalIgnoreCase) >= 0;
+            bool active = status.IndexOf("已连接", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("已打开", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("正常接收", StringComparison.OrdinalIgnoreCase) >= 0;
             // The order of these tests sets the precedence. A connected status that contains "无
             // ANO" is classed as warning, not positive. "连接中" and "正在" win over the failure words.
             string status2 = active && status.IndexOf("无 ANO", StringComparison.OrdinalIgnoreCase) < 0 ? "positive" : status.IndexOf("连接中", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("正在", StringComparison.OrdinalIgnoreCase) >= 0 ? "busy" : status.IndexOf("失败", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("超时", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("暂未", StringComparison.OrdinalIgnoreCase) >= 0 ? "danger" : status.IndexOf("无 ANO", StringComparison.OrdinalIgnoreCase) >= 0 ? "warning" : "normal";

@@ -221,8 +221,9 @@ namespace WaterRocketGroundStation
         private async Task CancelAutomaticReconnect()
         {
             serialReconnectTimer.Stop();
-            // With the port already closed there is nothing to await; only the flags are cleared.
-            if (!serial.IsOpen) { reconnectScheduled = false; pendingReconnectPort = ""; return; }
+            reconnectScheduled = false; pendingReconnectPort = "";
+            // With the port already closed there is nothing to await.
+            if (!serial.IsOpen) return;
             // The close runs through RunSerialOperation and is awaited, so the UI thread does not
             // block on the serial close.
             try { await RunSerialOperation(delegate { serial.Close(); }); SetConnectionState(false, false); }

@@ -134,6 +134,9 @@ namespace WaterRocketGroundStation {
 					connectButton.Enabled = !string.IsNullOrEmpty(pendingReconnectPort);
 					attemptId = ++connectionAttemptId;
 				}
+				// Resetting the flag keeps link-loss recovery from firing until the new link has
+				// delivered telemetry.
+				receivedTelemetrySinceManualConnect = false;
 				SetConnectionUi("● 正在连接\n" + targetPort, Color.DeepSkyBlue,
 							    "状态：正在打开蓝牙串口…", "正在连接…", Color.FromArgb(20, 105, 160));
 				// ReceivedBytesThreshold stays at its default of 1: Mono's setter throws

@@ -83,14 +83,15 @@ namespace WaterRocketGroundStation
     /// <summary>
     /// Which processes hold a port. A helper process walks /proc/[pid]/fd and prints, for each
     /// process with a descriptor on the port's device, one "pid name" line; for each process whose
-    /// descriptors it may not read, a line "denied".
+    /// descriptors it may not read, a line "denied" (a process that ended during the walk is not
+    /// one of them).
     /// </summary>
     internal static class ComPortOwnerQuery
     {
         private const string Script =
             "dev=$(readlink -f $1); " +
             "for d in /proc/[0-9]*/fd; do p=${d#/proc/}; p=${p%/fd}; [ $p = $2 ] && continue; " +
-            "ls $d >/dev/null 2>&1 || { echo denied; continue; }; " +
+            "ls $d >/dev/null 2>&1 || { [ -e $d ] && echo denied; continue; }; " +
             "for f in $d/*; do [ x$(readlink $f 2>/dev/null) = x$dev ] 2>/dev/null && { echo $p $(cat /proc/$p/comm 2>/dev/null); break; }; done; done";
 
         /// <summary>

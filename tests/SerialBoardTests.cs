@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
@@ -81,6 +82,38 @@ public class SerialBoardTests
             Assert.StartsWith("● 已断开连接", Field<Label>(form, "connectionState").Text);
             form.Close();
             Pump(300);
+        }
+    }
+
+    [Fact]
+    public void AManualConnectToASilentPortAfterALiveLinkDoesNotStartLinkLossRecovery()
+    {
+        string silent = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        using (Board board = new Board(""))
+        using (Process pair = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + silent + " pty,raw,echo=0") { UseShellExecute = false }))
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            try
+            {
+                Connect(form, board);
+                Button connect = Field<Button>(form, "connectButton");
+                Label state = Field<Label>(form, "connectionState");
+                connect.PerformClick();
+                Pump(3000, () => state.Text.StartsWith("● 已断开连接", StringComparison.Ordinal));
+                ComboBox port = Field<ComboBox>(form, "portBox");
+                Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
+                Pump(3000, () => port.Items.Contains(silent));
+                port.SelectedItem = silent;
+                connect.PerformClick();
+                // Past the 3 s after which a link that had delivered telemetry counts as lost.
+                Pump(4500);
+                Assert.True(Field<SerialPort>(form, "serial").IsOpen);
+                Assert.False(Field<bool>(form, "reconnectScheduled"));
+                Assert.DoesNotContain("链路异常", Field<TextBoxBase>(form, "communicationLog").Text);
+                form.Close();
+                Pump(300);
+            }
+            finally { pair.Kill(); }
         }
     }
 

@@ -47,22 +47,25 @@ public class SettingsTests
     [Fact]
     public void APortBaudAndAlertSwitchSurviveACloseWhileASampleIsPublishedAndAStartThatLeavesTheirPagesUnbuilt()
     {
-        string config;
+        string config, chosen;
         using (MainFormV2 form = OpenMainWindow())
         {
             config = Field<string>(form, "namingConfigPath");
             OpenPage(form, "程序设置");
             Field<CheckBox>(form, "alertsEnabledBox").Checked = true;
-            // Nothing saves a typed port or baud until the window closes.
+            // Nothing saves a chosen port or baud until the window closes.
             OpenPage(form, "串口通讯");
-            Field<ComboBox>(form, "portBox").Text = "/dev/ttyWRGS7";
+            // The page's own port listing ends first: it puts a listed port in place of one it lacks.
+            ComboBox port = Field<ComboBox>(form, "portBox");
+            Pump(3000, () => port.Items.Count > 0 || Field<Label>(form, "serialDetail").Text.Contains("未发现串口"));
+            port.Text = chosen = "/dev/ttyWRGS7";
             Field<ComboBox>(form, "baudBox").Text = "57600";
             // A sample is still being delivered when the window closes.
             var hub = Field<TelemetryDataHub>(form, "telemetryHub");
             var entered = new System.Threading.ManualResetEventSlim();
             var release = new System.Threading.ManualResetEventSlim();
             hub.SamplePublished += (sender, e) => { entered.Set(); release.Wait(); };
-            var publishing = System.Threading.Tasks.Task.Run(() => hub.Publish(new Sample(), TelemetrySourceKind.LiveSerial, "/dev/ttyWRGS7"));
+            var publishing = System.Threading.Tasks.Task.Run(() => hub.Publish(new Sample(), TelemetrySourceKind.LiveSerial, chosen));
             Assert.True(entered.Wait(5000));
             form.Close();
             Pump(300);
@@ -79,7 +82,7 @@ public class SettingsTests
             Pump(300);
         }
         string[] lines = File.ReadAllLines(config);
-        Assert.Contains("SerialPort=" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("/dev/ttyWRGS7")), lines);
+        Assert.Contains("SerialPort=" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(chosen)), lines);
         Assert.Contains("SerialBaud=57600", lines);
         Assert.Contains("AlertsEnabled=True", lines);
     }
