@@ -296,7 +296,8 @@ namespace WaterRocketGroundStation
 
         private void ClearMultiTeeComparison()
         {
-            teeComparisonWaves.Clear();
+            // Each log goes with its series, titles, area and time bar, as a deletion takes it.
+            while (teeComparisonWaves.Count > 0) RemoveMultiTeeWithoutRebuildingOthers(teeComparisonWaves.Count - 1);
             RefreshMultiTeeFileList(-1);
             RebuildMultiTeeChart();
             LayoutWaveChartSurface();

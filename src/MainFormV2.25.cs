@@ -355,7 +355,10 @@ namespace WaterRocketGroundStation
                     // being replaced.
                     File.Copy(d.FileName, existing, false);
                 }
-                activeModelPath = existing; statusModel.LoadObj(activeModelPath); simModel.LoadObj(activeModelPath);
+                // A model that does not load leaves the current one as it was, and its copy goes.
+                try { statusModel.LoadObj(existing); simModel.LoadObj(existing); }
+                catch { if (!reused) File.Delete(existing); throw; }
+                activeModelPath = existing;
                 UpdateModelStats(); SaveNamingSettings();
                 ShowSuccessNotice(reused ? "该模型已存在，已切换到模型库中的同一模型。" : "模型已复制到地面站模型库，并设为当前模型。");
             } catch(Exception ex) { StationDiagnostics.RecordException("SelectModel", ex); ShowLargeMessage("导入模型失败", ex.Message); }

@@ -93,9 +93,13 @@ namespace WaterRocketGroundStation
         {
             if (nnDatasetList == null || nnDatasetList.IsDisposed) return;
             nnDatasetList.Items.Clear();
-            if (string.IsNullOrEmpty(nnSessionDir) || !Directory.Exists(NnSessionDataDir)) return;
+            nnSharedDatasetList.Items.Clear();
+            nnCurrentLibraryPath.Text = string.IsNullOrEmpty(nnSessionDir) ? "尚未开始模型" : NnSessionDataDir;
+            // The current model's library and the shared library are listed alike.
+            var libraries = new List<KeyValuePair<string, ListBox>> { new KeyValuePair<string, ListBox>(NnSessionDataDir, nnDatasetList), new KeyValuePair<string, ListBox>(NnSharedDatasetDir, nnSharedDatasetList) };
             var ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            foreach (var path in Directory.GetFiles(NnSessionDataDir, "*.json"))
+            foreach (var library in libraries.Where(l => !string.IsNullOrEmpty(l.Key) && Directory.Exists(l.Key)))
+            foreach (var path in Directory.GetFiles(library.Key, "*.json"))
             {
                 try
                 {
@@ -107,7 +111,7 @@ namespace WaterRocketGroundStation
                     string inputText = string.Join(",", NnJson.Arr(meta["input_columns"]).Select(o => o.ToString()).ToArray());
                     string outputText = string.Join(",", NnJson.Arr(meta["output_columns"]).Select(o => o.ToString()).ToArray());
                     string display = meta["name"] + "  |  " + frames + " 帧  |  " + end.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " s  |  输入:" + inputText + "  输出:" + outputText;
-                    nnDatasetList.Items.Add(new NnDatasetItem { Path = path, Text = display });
+                    library.Value.Items.Add(new NnDatasetItem { Path = path, Text = display, Shared = library.Value == nnSharedDatasetList });
                 }
                 catch { }
             }
@@ -254,7 +258,7 @@ namespace WaterRocketGroundStation
                 string target = NnUniqueDatasetPath(NnSharedDatasetDir, Path.GetFileNameWithoutExtension(csv), ".csv");
                 File.Copy(csv, target, false);
                 File.Copy(item.Path, Path.ChangeExtension(target, ".json"), false);
-                NnRefreshTrainSets(); NnPopulateTrainColumns();
+                NnRefreshDatasetList(); NnRefreshTrainSets(); NnPopulateTrainColumns();
                 ShowSuccessNotice("数据集已发布到共享库，其他模型现在可以直接调用：" + Path.GetFileNameWithoutExtension(target));
             }
             catch (Exception ex) { StationDiagnostics.RecordException("神经网络操作", ex); StationMessageBox.Show("发布数据集失败：" + ex.Message, Text); }

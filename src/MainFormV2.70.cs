@@ -89,6 +89,7 @@ namespace WaterRocketGroundStation
                 try
                 {
                     NnCsvImportResult result = await StationDiagnostics.Run<NnCsvImportResult>(() => NnImportCsvFile(open.FileName, headers, timeIndex, timeScale, inputIndices, outputIndices, null), "NnImportSharedCsv");
+                    NnRefreshDatasetList();
                     NnRefreshTrainSets();
                     NnPopulateTrainColumns();
                     NnRefreshTrainSummary();

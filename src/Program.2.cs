@@ -367,10 +367,12 @@ namespace WaterRocketGroundStation {
                 using (StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                     e.Graphics.DrawString(tabs.TabPages[e.Index].Text, tabs.Font, Brushes.White, e.Bounds, format);
             };
+            // The pages join the tabs before they are built, so a layout that runs while a page is
+            // built sees it sized by the tabs and hidden until chosen.
+            tabs.TabPages.Add(collectPage); tabs.TabPages.Add(trainPage); tabs.TabPages.Add(inferPage);
             BuildNnCollectTab(collectPage);
             BuildNnTrainTab(trainPage);
             BuildNnInferTab(inferPage);
-            tabs.TabPages.Add(collectPage); tabs.TabPages.Add(trainPage); tabs.TabPages.Add(inferPage);
 
             p.Controls.Add(tabs); p.Controls.Add(note); p.Controls.Add(title);
             p.Controls.Add(nnSessionLabel); p.Controls.Add(nnPackButton); p.Controls.Add(nnNewModelButton); p.Controls.Add(nnDeleteSessionButton); p.Controls.Add(nnSessionList);

@@ -302,7 +302,7 @@ internal sealed class StationMonitorSurface:Control {
   // before use.
   if(dataFrame==null||dataFrame.Size!=ClientSize){
    if(dataFrame!=null)dataFrame.Dispose();
-   dataFrame=new Bitmap(Width,Height,System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+   dataFrame=new Bitmap(Width,Height,System.Drawing.Imaging.PixelFormat.Format32bppRgb);
    dataFrameDirty=true;
   }
   if(dataFrameDirty){

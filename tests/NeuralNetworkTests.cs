@@ -194,6 +194,23 @@ public class NeuralNetworkTests : IDisposable
     }
 
     [Fact]
+    public void TheTrainingTabLaysOutItsListsLogAndButtonsWhenChosen()
+    {
+        using (MainFormV2 form = MainWindowTests.OpenMainWindow())
+        {
+            MainWindowTests.OpenPage(form, "神经网络训练");
+            var inputs = MainWindowTests.Field<CheckedListBox>(form, "nnTrainInputs");
+            ShowTabOf(inputs);
+            Control sets = MainWindowTests.Field<Control>(form, "nnTrainSets"), log = MainWindowTests.Field<Control>(form, "nnTrainOutput");
+            Assert.False(inputs.Bounds.IntersectsWith(sets.Bounds), inputs.Bounds + " " + sets.Bounds);
+            Assert.False(MainWindowTests.Field<Button>(form, "nnInterruptButton").Bounds.IntersectsWith(MainWindowTests.Field<Button>(form, "nnTrainButton").Bounds));
+            Assert.True(log.Top >= inputs.Bottom && log.Width > 400, log.Bounds.ToString());
+            form.Close();
+            MainWindowTests.Pump(300);
+        }
+    }
+
+    [Fact]
     public void TrainingWithNoInputColumnChosenIsRefusedWithThePageMessage()
     {
         Directory.CreateDirectory(root);

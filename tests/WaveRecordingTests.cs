@@ -119,10 +119,11 @@ public class WaveRecordingTests
     }
 
     [Fact]
-    public void MultiFileComparisonLoadsTwoFilesIntoTheirOwnPlots()
+    public void MultiFileComparisonLoadsTwoFilesIntoTheirOwnPlotsAndAfterClearingOnlyTheNextFile()
     {
         string folder = TempFolder(), first = Path.Combine(folder, "first.wrw"), second = Path.Combine(folder, "second.csv");
-        Timer answer = AnswerFileDialogs(() => "\"" + first + "\" \"" + second + "\"");
+        string pick = "\"" + first + "\" \"" + second + "\"";
+        Timer answer = AnswerFileDialogs(() => pick);
         try
         {
             using (MainFormV2 form = MainWindowTests.OpenMainWindow())
@@ -149,6 +150,15 @@ public class WaveRecordingTests
                 }
                 Assert.Equal(19, waves[0].Samples.Last().Angle[0]);
                 Assert.Equal(-29, waves[1].Samples.Last().Angle[0]);
+
+                // 清空对比, then one file: the chart holds that file's plot alone.
+                Click(form, "清空对比");
+                pick = second;
+                MainWindowTests.Field<Button>(form, "waveMultiImportButton").PerformClick();
+                MainWindowTests.Pump(4000, () => waves.Count == 1 && MainWindowTests.Field<Button>(form, "waveMultiImportButton").Enabled);
+                Assert.Equal(new[] { "MultiTeeArea_" + waves[0].ChartKey }, chart.ChartAreas.Select(a => a.Name).Where(n => n.StartsWith("MultiTeeArea", StringComparison.Ordinal)));
+                Assert.All(chart.Series.Where(s => s.Name.StartsWith("MultiTeeSeries", StringComparison.Ordinal)), s => Assert.StartsWith("MultiTeeSeries_" + waves[0].ChartKey + "_", s.Name));
+                Assert.Single(chart.Titles, t => t.Name.StartsWith("MultiTeeTitle_", StringComparison.Ordinal));
                 form.Close();
                 MainWindowTests.Pump(300);
             }

@@ -7,9 +7,9 @@ ProcessCommunicationLine read it; the board side follows src/Resources/BoardExam
 
 - Telemetry: each tick the frames are computed from a simple moving state (a rocket rocking on
   its stand, turning slowly and drifting round a circle), not replayed: 0xAA 0x01 attitude and
-  altitude, 0xAA 0x02 acceleration, rates and magnetometer, 0xAB 0x21 torque, 0xAA 0x33
-  position, 0xAB 0x07 velocity, 0xAB 0x30 GPS, 0xAA 0xF0 PWM, 0xAA 0x03 remote-control
-  channels and 0xAA 0xF1 to 0xF3 user data.
+  altitude, 0xAA 0x02 acceleration, rates and magnetometer, 0xAB 0x21 torque, 0xAB 0x07
+  velocity, 0xAA 0xF0 PWM, 0xAA 0x03 remote-control channels, 0xAA 0xF1 to 0xF3 user data and,
+  last in each tick, the position: 0xAA 0x33 relative, or with --gps 0xAB 0x30 GPS fixes.
 - Text commands, one line each: GET (WRGS:HELLO, one PARAM line per parameter, PARAMS END),
   SET name=value (stored, echoed as PARAM), ZEROCAL (WRGS:CALIB_STARTED, WRGS:CALIB_STEP:...,
   WRGS:CALIB_DONE two seconds later), YAWZERO (the current heading becomes 0, then
@@ -65,8 +65,9 @@ def wrap180(angle):
 
 
 class Board:
-    def __init__(self, amplitude, initial):
+    def __init__(self, amplitude, initial, gps=False):
         self.amplitude = amplitude
+        self.gps = gps
         self.params = {name: (integer, value) for name, integer, value in PARAMETERS}
         for name, text in initial.items():
             self.store(name, text)
@@ -128,7 +129,6 @@ class Board:
                   -(self.value("Kp_att_pitch") * pitch + self.value("Kd_att_pitch") * rates[1]),
                   -2.0 * rates[2])
         out.append(ab_frame(0x21, struct.pack("<hhhh", i16(torque[0]), i16(torque[1]), 0, i16(torque[2]))))
-        out.append(aa_frame(0x33, struct.pack(">hhh", i16(x * 100), i16(y * 100), i16(altitude * 100))))
         out.append(ab_frame(0x07, struct.pack("<hhh", i16(vx * 100), i16(vy * 100), i16(climb * 100))))
         pwm = []
         for pin, command in (("PE9", roll), ("PE11", pitch), ("PD12", -roll), ("PD13", -pitch)):
@@ -136,10 +136,6 @@ class Board:
             pwm.append(int(round(self.value("PWM_CENTER_%s_US" % pin) + self.value("PWM_AMPLITUDE_%s_US" % pin) * swing)))
         out.append(aa_frame(0xF0, struct.pack(">4H", *[max(0, min(65535, v)) for v in pwm])))
         if self.tick % 5 == 0:
-            latitude = 39.9042 + y / 111320.0
-            longitude = 116.4074 + x / (111320.0 * math.cos(math.radians(39.9042)))
-            out.append(ab_frame(0x30, struct.pack("<hiiihhhh", 0, int(round(longitude * 1e7)), int(round(latitude * 1e7)),
-                                                  int(round(altitude * 100)), i16(vx * 100), i16(vy * 100), i16(climb * 100), 0)))
             channels = [1000, 1500, 1500 + int(100 * math.sin(t)), 1500 + int(80 * math.cos(t)), 1500, 1000, 1000, 1500, 1500, 1500]
             out.append(aa_frame(0x03, struct.pack(">10h", *channels)))
         battery = max(10.5, 12.4 - 0.001 * t)
@@ -147,6 +143,15 @@ class Board:
         temperature = 25.0 + 2.0 * math.sin(2 * math.pi * t / 60)
         for channel, value in ((1, battery), (2, pressure), (3, temperature)):
             out.append(aa_frame(0xF0 + channel, struct.pack(">i", int(round(value * 1000)))))
+        # The station marks a position only on the sample of the frame that carried it and draws
+        # the path from the newest sample of each screen update, so the position frame comes last.
+        if self.gps:
+            latitude = 39.9042 + y / 111320.0
+            longitude = 116.4074 + x / (111320.0 * math.cos(math.radians(39.9042)))
+            out.append(ab_frame(0x30, struct.pack("<hiiihhhh", 0, int(round(longitude * 1e7)), int(round(latitude * 1e7)),
+                                                  int(round(altitude * 100)), i16(vx * 100), i16(vy * 100), i16(climb * 100), 0)))
+        else:
+            out.append(aa_frame(0x33, struct.pack(">hhh", i16(x * 100), i16(y * 100), i16(altitude * 100))))
         return b"".join(out)
 
     def command(self, line):
@@ -191,9 +196,10 @@ def main():
     parser.add_argument("--rate", type=float, default=50.0, help="telemetry ticks per second (default 50)")
     parser.add_argument("--amplitude", type=float, default=20.0, help="roll amplitude in degrees; pitch swings half of it (default 20)")
     parser.add_argument("--param", action="append", default=[], metavar="NAME=VALUE", help="start with this parameter value")
+    parser.add_argument("--gps", action="store_true", help="send GPS fixes (0xAB 0x30) instead of the relative position (0xAA 0x33)")
     args = parser.parse_args()
     initial = dict(item.split("=", 1) for item in args.param)
-    board = Board(args.amplitude, initial)
+    board = Board(args.amplitude, initial, args.gps)
     fd = os.open(args.device, os.O_RDWR | os.O_NOCTTY | os.O_NONBLOCK)
     send(fd, (HELLO + "\r\n").encode("ascii"))
     pending = bytearray()

@@ -7,7 +7,7 @@
 #   stubs/board/start-board.sh [PORT] [board.py options]   runs until Ctrl+C or SIGTERM
 #       PORT defaults to /dev/ttyUSB90 (Mono lists /dev/ttyS*, /dev/ttyUSB*, /dev/ttyACM*;
 #       creating the link there needs root). Options, e.g. --param Kp_att_roll=12.5, --rate 50,
-#       --amplitude 20: see board.py --help.
+#       --amplitude 20, --gps (GPS fixes instead of the relative position): see board.py --help.
 #   stubs/board/start-board.sh --shim                      only builds the shim, prints its path
 #
 # Needs socat, gcc and python3.
