@@ -45,11 +45,13 @@ namespace WaterRocketGroundStation {
 					}
 					ConfigureThemeCombo(portBox);
 				}
+				// The saved port stays as text while it is not listed, as the serial page restores it.
+				bool keepSaved = oldPort.Length > 0 && string.Equals(oldPort, savedPort, StringComparison.OrdinalIgnoreCase);
 				if (portBox.Items.Count > 0) {
-					portBox.Text = portBox.Items.Contains(oldPort) ? oldPort : portBox.Items[0].ToString();
+					portBox.Text = portBox.Items.Contains(oldPort) || keepSaved ? oldPort : portBox.Items[0].ToString();
 					UpdatePortHint();
 				} else {
-					portBox.Text = "";
+					portBox.Text = keepSaved ? oldPort : "";
 					// A missing-port hint must not overwrite the status of a live connection.
 					if (!serial.IsOpen) serialDetail.Text = "状态：未发现串口，请检查蓝牙配对和驱动";
 				}

@@ -73,11 +73,11 @@ public class SettingsTests
             Assert.True(publishing.Wait(5000));
             Pump(300);
         }
-        // A start that builds neither the serial nor the settings page, then a close.
+        // A start closed before its serial and settings pages are built.
         using (var restarted = new MainFormV2("飞控状态", true))
         {
             restarted.Show();
-            Pump(1500);
+            Pump(300);
             restarted.Close();
             Pump(300);
         }
@@ -85,6 +85,18 @@ public class SettingsTests
         Assert.Contains("SerialPort=" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(chosen)), lines);
         Assert.Contains("SerialBaud=57600", lines);
         Assert.Contains("AlertsEnabled=True", lines);
+        // The serial page shows the saved port once its own port listing has ended, though no such port is listed.
+        using (var restarted = new MainFormV2("飞控状态", true))
+        {
+            restarted.Show();
+            OpenPage(restarted, "串口通讯");
+            ComboBox port = Field<ComboBox>(restarted, "portBox");
+            Pump(3000, () => port.Items.Count > 0 || Field<Label>(restarted, "serialDetail").Text.Contains("未发现串口"));
+            Pump(200);
+            Assert.Equal(chosen, port.Text);
+            restarted.Close();
+            Pump(300);
+        }
     }
 
     [Fact]
