@@ -96,10 +96,10 @@ namespace WaterRocketGroundStation
             nnSharedDatasetList.Items.Clear();
             nnCurrentLibraryPath.Text = string.IsNullOrEmpty(nnSessionDir) ? "尚未开始模型" : NnSessionDataDir;
             // The current model's library and the shared library are listed alike.
-            var libraries = new List<KeyValuePair<string, ListBox>> { new KeyValuePair<string, ListBox>(NnSessionDataDir, nnDatasetList), new KeyValuePair<string, ListBox>(NnSharedDatasetDir, nnSharedDatasetList) };
+            var libraries = new[] { Tuple.Create(NnSessionDataDir, nnDatasetList), Tuple.Create(NnSharedDatasetDir, nnSharedDatasetList) };
             var ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            foreach (var library in libraries.Where(l => !string.IsNullOrEmpty(l.Key) && Directory.Exists(l.Key)))
-            foreach (var path in Directory.GetFiles(library.Key, "*.json"))
+            foreach (var library in libraries.Where(l => !string.IsNullOrEmpty(l.Item1) && Directory.Exists(l.Item1)))
+            foreach (var path in Directory.GetFiles(library.Item1, "*.json"))
             {
                 try
                 {
@@ -111,7 +111,7 @@ namespace WaterRocketGroundStation
                     string inputText = string.Join(",", NnJson.Arr(meta["input_columns"]).Select(o => o.ToString()).ToArray());
                     string outputText = string.Join(",", NnJson.Arr(meta["output_columns"]).Select(o => o.ToString()).ToArray());
                     string display = meta["name"] + "  |  " + frames + " 帧  |  " + end.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " s  |  输入:" + inputText + "  输出:" + outputText;
-                    library.Value.Items.Add(new NnDatasetItem { Path = path, Text = display, Shared = library.Value == nnSharedDatasetList });
+                    library.Item2.Items.Add(new NnDatasetItem { Path = path, Text = display });
                 }
                 catch { }
             }

@@ -111,15 +111,9 @@ namespace WaterRocketGroundStation
             EventHandler shape = delegate
             {
                 if (control.Width <= 0 || control.Height <= 0) return;
-                int diameter = Math.Max(1, Math.Min(radius * 2, Math.Min(control.Width, control.Height)));
-                int right = control.Width - 1, bottom = control.Height - 1;
-                using (GraphicsPath path = new GraphicsPath())
+                int fitting = Math.Min(radius, Math.Min(control.Width, control.Height) / 2);
+                using (GraphicsPath path = SettingsFieldPanel.RoundedRectangle(new RectangleF(0, 0, control.Width - 1, control.Height - 1), fitting))
                 {
-                    path.AddArc(0, 0, diameter, diameter, 180, 90);
-                    path.AddArc(Math.Max(0, right - diameter), 0, diameter, diameter, 270, 90);
-                    path.AddArc(Math.Max(0, right - diameter), Math.Max(0, bottom - diameter), diameter, diameter, 0, 90);
-                    path.AddArc(0, Math.Max(0, bottom - diameter), diameter, diameter, 90, 90);
-                    path.CloseFigure();
                     Region old = control.Region;
                     control.Region = new Region(path);
                     if (old != null) old.Dispose();
