@@ -301,7 +301,7 @@ private readonly Label gpsPathText = new Label { Text = "无差分 GPS 数据" }
         private long lastFrameStatusUpdateMs;
         private long lastWaveScaleUpdateMs;
         private long lastWaveRenderRebuildMs;
-        private long lastSampleArrivalMs;
+        private long lastSampleArrivalMs = -1;
         private long lastAlertEvaluationMs;
         private long lastFrameRateCheckMs;
         private int lastFrameRateCount;

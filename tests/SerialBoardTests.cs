@@ -118,6 +118,33 @@ public class SerialBoardTests
     }
 
     [Fact]
+    public void AnOpenPortThatHasNeverDeliveredTelemetryRaisesNoLinkLossAlert()
+    {
+        string silent = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        using (Process pair = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + silent + " pty,raw,echo=0") { UseShellExecute = false }))
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            try
+            {
+                Field<CheckBox>(form, "alertsEnabledBox").Checked = true;
+                OpenPage(form, "串口通讯");
+                ComboBox port = Field<ComboBox>(form, "portBox");
+                Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
+                Pump(3000, () => port.Items.Contains(silent));
+                port.SelectedItem = silent;
+                Field<Button>(form, "connectButton").PerformClick();
+                Pump(2500);
+                Assert.True(Field<SerialPort>(form, "serial").IsOpen);
+                Assert.DoesNotContain("遥测失联", Field<TextBoxBase>(form, "communicationLog").Text);
+                Assert.DoesNotContain("遥测失联", Field<Label>(form, "topAlertStatus").Text);
+                form.Close();
+                Pump(300);
+            }
+            finally { pair.Kill(); }
+        }
+    }
+
+    [Fact]
     public void ReadingParametersFillsTheGridAndASetValueIsStoredByTheBoard()
     {
         using (Board board = new Board("--param Kp_att_roll=12.5"))
