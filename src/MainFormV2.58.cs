@@ -373,38 +373,38 @@ namespace WaterRocketGroundStation
                     }
                     string signature = source.Width + "x" + source.Height + "|" + nnEpochs.Location + "|" + nnValStrategy.Location + "|" + nnValGroups.Location + "|" + nnEnsembles.Location + "|" + nnTrainButton.Location + "|" + nnFilterTimeMax.Location + "|" + nnTrainSets.Location + "|" + nnTrainInputs.Location + "|" + nnTrainOutputs.Location + "|" + StationScrollReplacement.HorizontalSignature(nnTrainSets) + "#" + StationScrollReplacement.HorizontalSignature(nnTrainInputs) + "#" + StationScrollReplacement.HorizontalSignature(nnTrainOutputs) + "|" + inputSelection.Location + "|" + inputSelection.Size + "|" + outputSelection.Location + "|" + outputSelection.Size;
                     if (signature == trainLayoutKey) return;
-                    int three = Math.Min(ScaleX(320), (x - ScaleX(72)) / 3), boost = ScaleY(28);
+                    int three = Math.Min(ScaleX(320), (w - ScaleX(72)) / 3), boost = ScaleY(28);
                     nnEnsembles.SetBounds(x + ScaleX(124), ScaleY(332), ScaleX(120), ScaleY(46)); ensemblesCaption.SetBounds(x, ScaleY(336), ScaleX(96), ScaleY(34));
                     nnValGroups.SetBounds(x + ScaleX(414), ScaleY(332), ScaleX(120), ScaleY(46)); valGroupsCaption.SetBounds(x + ScaleX(290), ScaleY(336), ScaleX(120), ScaleY(34));
                     nnValStrategy.SetBounds(x + ScaleX(832), ScaleY(332), ScaleX(280), ScaleY(46)); strategyCaption.SetBounds(x + ScaleX(546), ScaleY(336), ScaleX(280), ScaleY(34));
-                    nnEpochs.SetBounds(x + ScaleX(1162), ScaleY(332), ScaleX(130), ScaleY(46)); epochsCaption.SetBounds(x + ScaleX(1114), ScaleY(336), ScaleX(110), ScaleY(34));
+                    nnEpochs.SetBounds(x + ScaleX(1230), ScaleY(332), ScaleX(130), ScaleY(46)); epochsCaption.SetBounds(x + ScaleX(1114), ScaleY(336), ScaleX(110), ScaleY(34));
                     baseCaption.SetBounds(x, ScaleY(292), w, ScaleY(34));
                     nnTrainSummary.SetBounds(x, ScaleY(378), w, ScaleY(72));
 
                     // 数据集 / 输入 / 输出列表
-                    nnTrainSets.SetBounds(x, ScaleY(160), Math.Min(ScaleX(700), w), ScaleY(82));
-                    nnTrainInputs.SetBounds(x, ScaleY(268), three, ScaleY(112) + boost);
-                    nnTrainOutputs.SetBounds(x + three + ScaleX(36), ScaleY(268), three, ScaleY(112) + boost);
-                    inputSelection.SetBounds(x, ScaleY(243), three, ScaleY(25));
+                    nnTrainSets.SetBounds(x, ScaleY(160), Math.Min(ScaleX(700), w), ScaleY(82)); setCaption.SetBounds(x, ScaleY(122), Math.Min(ScaleX(700), w), ScaleY(34));
+                    nnTrainInputs.SetBounds(x, ScaleY(532), three, ScaleY(112) + boost); inCaption.SetBounds(x, ScaleY(456), three, ScaleY(34));
+                    nnTrainOutputs.SetBounds(x + three + ScaleX(36), ScaleY(532), three, ScaleY(112) + boost); outCaption.SetBounds(x + three + ScaleX(36), ScaleY(456), three, ScaleY(34));
+                    inputSelection.SetBounds(x, ScaleY(490), three, ScaleY(42));
                     inputSelection.BringToFront();
-                    outputSelection.SetBounds(x + three + ScaleX(36), ScaleY(243), three, ScaleY(25));
+                    outputSelection.SetBounds(x + three + ScaleX(36), ScaleY(490), three, ScaleY(42));
                     outputSelection.BringToFront();
 
                     // 「＋ 添加自定义输入」靠右，与列表不挤住
                     nnAddTrainConst.SetBounds(x + w - ScaleX(314), ScaleY(150), ScaleX(304), ScaleY(66));
                     // 状态行与按钮同高，右侧留出安全距离
-                    nnTrainingState.SetBounds(x, source.Height - ScaleY(91), w - ScaleX(348), ScaleY(66));
+                    nnTrainingState.SetBounds(x, source.Height - ScaleY(91), w - ScaleX(942), ScaleY(66));
                     nnTrainButton.SetBounds(x + w - ScaleX(332), source.Height - ScaleY(96), ScaleX(324), ScaleY(76));
-                    nnAdvancedToggle.SetBounds(x + w / 2 - ScaleX(125), source.Height - ScaleY(96), ScaleX(250), ScaleY(76));
-                    nnInterruptButton.SetBounds(x + three + ScaleX(36), ScaleY(332), three, ScaleY(46));
+                    nnAdvancedToggle.SetBounds(x + w - ScaleX(930), source.Height - ScaleY(96), ScaleX(250), ScaleY(76));
+                    nnInterruptButton.SetBounds(x + w - ScaleX(668), source.Height - ScaleY(96), ScaleX(324), ScaleY(76));
 
                     // 日志在「开始训练」上方
-                    nnTrainOutput.SetBounds(x, ScaleY(518), w, source.Height - ScaleY(618));
+                    nnTrainOutput.SetBounds(x, ScaleY(682), w, Math.Max(ScaleY(40), source.Height - ScaleY(782)));
 
                     // 进度条位于状态行上方
                     nnProgressBar.SetBounds(x, source.Height - ScaleY(166), w - ScaleX(36), ScaleY(28));
-                    var filterSigma = page.Controls.OfType<Control>().FirstOrDefault(c => c is NumericUpDown &&
-                        c.AccessibleName == "异常阈值 σ（0=关闭）");
+                    var filterSigma = page.Controls.OfType<Control>().FirstOrDefault(c => c is Label &&
+                        c.Text == "异常阈值 σ（0=关闭）");
                     if (filterSigma != null)
                     {
                         Control filterMin = page.Controls.OfType<Control>().FirstOrDefault(c => c is NumericUpDown && c.AccessibleName == "数据筛选时间范围 最小值（s）");
@@ -413,12 +413,12 @@ namespace WaterRocketGroundStation
                         int title;
                         if (w >= ScaleX(380))
                         {
-                            title = x + w - ScaleX(380);
-                            nnFilterTimeMax.SetBounds(title + ScaleX(120), controlTop, controlWidth, ScaleY(42));
-                            nnFilterTimeMin.SetBounds(title + ScaleX(128) + controlWidth, controlTop, controlWidth, ScaleY(42));
-                            nnFilterSigma.SetBounds(title + ScaleX(136) + controlWidth * 2, controlTop, controlWidth, ScaleY(42));
-                            nnFilterCaption.SetBounds(title, captionTop, ScaleX(120), ScaleY(34));
-                            filterSigma.SetBounds(title + ScaleX(24) + controlWidth * 2, captionTop, ScaleX(152), ScaleY(34));
+                            title = x + three * 2 + ScaleX(72);
+                            nnFilterTimeMin.SetBounds(title, ScaleY(494), controlWidth, ScaleY(42));
+                            nnFilterTimeMax.SetBounds(title + ScaleX(10) + controlWidth, ScaleY(494), controlWidth, ScaleY(42));
+                            nnFilterSigma.SetBounds(title + ScaleX(36) + controlWidth * 2, ScaleY(494), controlWidth, ScaleY(42));
+                            nnFilterCaption.SetBounds(title, ScaleY(456), ScaleX(10) + controlWidth * 2, ScaleY(34));
+                            filterSigma.SetBounds(title + ScaleX(36) + controlWidth * 2, ScaleY(456), ScaleX(226), ScaleY(34));
                         }
                         else
                         {

@@ -258,7 +258,7 @@ namespace WaterRocketGroundStation
                 string target = NnUniqueDatasetPath(NnSharedDatasetDir, Path.GetFileNameWithoutExtension(csv), ".csv");
                 File.Copy(csv, target, false);
                 File.Copy(item.Path, Path.ChangeExtension(target, ".json"), false);
-                NnRefreshDatasetList(); NnRefreshTrainSets(); NnPopulateTrainColumns();
+                NnRefreshDatasetList(); NnRefreshTrainSets(); NnPopulateTrainColumns(); NnRefreshTrainSummary();
                 ShowSuccessNotice("数据集已发布到共享库，其他模型现在可以直接调用：" + Path.GetFileNameWithoutExtension(target));
             }
             catch (Exception ex) { StationDiagnostics.RecordException("神经网络操作", ex); StationMessageBox.Show("发布数据集失败：" + ex.Message, Text); }

@@ -451,7 +451,7 @@ namespace WaterRocketGroundStation
                     int hzTop = nnDatasetNameBox.Bottom + 10;
                     int hzInputWidth = Math.Max(110, nnHzBox.MinimumSize.Width);
                     hzCaption.SetBounds(rightLeft, hzTop, Math.Max(100, rightWidth - hzInputWidth - 10), Math.Max(44, hzCaption.Font.Height * 2 + 6));
-                    nnHzBox.SetBounds(rightLeft + rightWidth - hzInputWidth, hzTop + 4, hzInputWidth, nnHzBox.PreferredSize.Height);
+                    nnHzBox.SetBounds(rightLeft + rightWidth - hzInputWidth, hzTop + 4, hzInputWidth, nnHzBox.PreferredHeight);
                     int startButtonTop = Math.Max(hzCaption.Bottom, nnHzBox.Bottom) + 8;
                     nnCollectButton.SetBounds(rightLeft, startButtonTop, rightWidth, 46);
                     nnStatus.SetBounds(rightLeft, nnCollectButton.Bottom + 8, rightWidth, 46);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -198,13 +199,44 @@ public class NeuralNetworkTests : IDisposable
     {
         using (MainFormV2 form = MainWindowTests.OpenMainWindow())
         {
+            form.Size = new Size(2556, 1436);
             MainWindowTests.OpenPage(form, "神经网络训练");
+            // 数据收集, the first tab: the 采样频率 spinner is as high as its text.
+            Assert.True(MainWindowTests.Field<NumericUpDown>(form, "nnHzBox").Height >= 20);
             var inputs = MainWindowTests.Field<CheckedListBox>(form, "nnTrainInputs");
             ShowTabOf(inputs);
-            Control sets = MainWindowTests.Field<Control>(form, "nnTrainSets"), log = MainWindowTests.Field<Control>(form, "nnTrainOutput");
-            Assert.False(inputs.Bounds.IntersectsWith(sets.Bounds), inputs.Bounds + " " + sets.Bounds);
-            Assert.False(MainWindowTests.Field<Button>(form, "nnInterruptButton").Bounds.IntersectsWith(MainWindowTests.Field<Button>(form, "nnTrainButton").Bounds));
-            Assert.True(log.Top >= inputs.Bottom && log.Width > 400, log.Bounds.ToString());
+            Control page = inputs.Parent;
+            Assert.Equal(new Size(1974, 1078), page.Size);
+            Control[] shown = page.Controls.Cast<Control>().Where(c => c.Visible).ToArray();
+            foreach (Control c in shown)
+            {
+                Assert.True(page.ClientRectangle.Contains(c.Bounds), c.GetType().Name + " " + c.Text + " " + c.Bounds);
+                foreach (Control other in shown.Where(o => o != c)) Assert.False(c.Bounds.IntersectsWith(other.Bounds), c.Text + " " + c.Bounds + " / " + other.Text + " " + other.Bounds);
+            }
+            form.Close();
+            MainWindowTests.Pump(300);
+        }
+    }
+
+    [Fact]
+    public void PublishingADatasetToTheSharedLibraryCountsItInTheTrainingSummary()
+    {
+        Directory.CreateDirectory(root);
+        string csv = Path.Combine(root, "data.csv");
+        File.WriteAllLines(csv, new[] { "time,u,y", "0,0,1", "0.1,0.5,2" });
+        var messages = new List<string>();
+        using (MainFormV2 form = Open())
+        using (Timer answer = AnswerMessages(form, messages))
+        {
+            MainWindowTests.Field<Button>(form, "nnNewModelButton").PerformClick();
+            MainWindowTests.Call(form, "NnImportCsvFile", csv, new List<string> { "time", "u", "y" }, 0, 1.0, new List<int> { 1 }, new List<int> { 2 }, Prop<string>(form, "NnSessionDataDir"));
+            MainWindowTests.Call(form, "NnRefreshDatasetList");
+            MainWindowTests.Call(form, "NnRefreshTrainSummary");
+            Label summary = MainWindowTests.Field<Label>(form, "nnTrainSummary");
+            Assert.Contains("共享库 0 组", summary.Text);
+            MainWindowTests.Field<ListBox>(form, "nnDatasetList").SelectedIndex = 0;
+            MainWindowTests.Field<Button>(form, "nnShareDataset").PerformClick();
+            Assert.Contains("共享库 1 组", summary.Text);
             form.Close();
             MainWindowTests.Pump(300);
         }
