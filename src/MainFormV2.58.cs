@@ -403,8 +403,7 @@ namespace WaterRocketGroundStation
 
                     // 进度条位于状态行上方
                     nnProgressBar.SetBounds(x, source.Height - ScaleY(166), w - ScaleX(36), ScaleY(28));
-                    var filterSigma = page.Controls.OfType<Control>().FirstOrDefault(c => c is Label &&
-                        c.Text == "异常阈值 σ（0=关闭）");
+                    Control filterSigma = nnFilterSigmaCaption;
                     if (filterSigma != null)
                     {
                         Control filterMin = page.Controls.OfType<Control>().FirstOrDefault(c => c is NumericUpDown && c.AccessibleName == "数据筛选时间范围 最小值（s）");

@@ -199,6 +199,7 @@ public class NeuralNetworkTests : IDisposable
     {
         using (MainFormV2 form = MainWindowTests.OpenMainWindow())
         {
+            // The window of a 2560×1440 screen, whose training tab page is 1974×1078.
             form.Size = new Size(2556, 1436);
             MainWindowTests.OpenPage(form, "神经网络训练");
             // 数据收集, the first tab: the 采样频率 spinner is as high as its text.

@@ -42,17 +42,30 @@ public class SerialBoardTests
 
     static Button ButtonNamed(MainFormV2 form, string text) { return Tree(form).OfType<Button>().First(b => b.Text == text); }
 
-    /// <summary>串口通讯: 刷新端口 lists the board's port, it is chosen at 115200 and 连接 is pressed.</summary>
-    internal static void Connect(MainFormV2 form, Board board)
+    /// <summary>A socat pseudo-terminal pair at a port name of its own; nothing answers on its far end.</summary>
+    static Process SilentPort(out string name)
     {
-        Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("modemlines"), "run with LD_PRELOAD=$(stubs/board/start-board.sh --shim)");
+        name = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        return Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + name + " pty,raw,echo=0") { UseShellExecute = false });
+    }
+
+    /// <summary>串口通讯: 刷新端口 lists the port, it is chosen (at the baud rate, when one is given) and 连接 is pressed.</summary>
+    static void ChooseAndConnect(MainFormV2 form, string name, string baud = null)
+    {
         OpenPage(form, "串口通讯");
         ComboBox port = Field<ComboBox>(form, "portBox");
         Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
-        Pump(3000, () => port.Items.Contains(board.Port));
-        port.SelectedItem = board.Port;
-        Field<ComboBox>(form, "baudBox").Text = "115200";
+        Pump(3000, () => port.Items.Contains(name));
+        port.SelectedItem = name;
+        if (baud != null) Field<ComboBox>(form, "baudBox").Text = baud;
         Field<Button>(form, "connectButton").PerformClick();
+    }
+
+    /// <summary>The board's port at 115200, connected until ANO frames arrive.</summary>
+    internal static void Connect(MainFormV2 form, Board board)
+    {
+        Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("modemlines"), "run with LD_PRELOAD=$(stubs/board/start-board.sh --shim)");
+        ChooseAndConnect(form, board.Port, "115200");
         Label state = Field<Label>(form, "connectionState");
         Pump(6000, () => state.Text.StartsWith("● ANO 帧正常接收", StringComparison.Ordinal));
         Assert.StartsWith("● ANO 帧正常接收\n" + board.Port, state.Text);
@@ -88,9 +101,9 @@ public class SerialBoardTests
     [Fact]
     public void AManualConnectToASilentPortAfterALiveLinkDoesNotStartLinkLossRecovery()
     {
-        string silent = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string silent;
         using (Board board = new Board(""))
-        using (Process pair = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + silent + " pty,raw,echo=0") { UseShellExecute = false }))
+        using (Process pair = SilentPort(out silent))
         using (MainFormV2 form = OpenMainWindow())
         {
             try
@@ -100,11 +113,7 @@ public class SerialBoardTests
                 Label state = Field<Label>(form, "connectionState");
                 connect.PerformClick();
                 Pump(3000, () => state.Text.StartsWith("● 已断开连接", StringComparison.Ordinal));
-                ComboBox port = Field<ComboBox>(form, "portBox");
-                Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
-                Pump(3000, () => port.Items.Contains(silent));
-                port.SelectedItem = silent;
-                connect.PerformClick();
+                ChooseAndConnect(form, silent);
                 // Past the 3 s after which a link that had delivered telemetry counts as lost.
                 Pump(4500);
                 Assert.True(Field<SerialPort>(form, "serial").IsOpen);
@@ -120,19 +129,14 @@ public class SerialBoardTests
     [Fact]
     public void AnOpenPortThatHasNeverDeliveredTelemetryRaisesNoLinkLossAlert()
     {
-        string silent = "/dev/ttyUSBwrgs" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        using (Process pair = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + silent + " pty,raw,echo=0") { UseShellExecute = false }))
+        string silent;
+        using (Process pair = SilentPort(out silent))
         using (MainFormV2 form = OpenMainWindow())
         {
             try
             {
                 Field<CheckBox>(form, "alertsEnabledBox").Checked = true;
-                OpenPage(form, "串口通讯");
-                ComboBox port = Field<ComboBox>(form, "portBox");
-                Tree(form).OfType<Button>().First(b => b.Name == "RefreshSerialPorts").PerformClick();
-                Pump(3000, () => port.Items.Contains(silent));
-                port.SelectedItem = silent;
-                Field<Button>(form, "connectButton").PerformClick();
+                ChooseAndConnect(form, silent);
                 Pump(2500);
                 Assert.True(Field<SerialPort>(form, "serial").IsOpen);
                 Assert.DoesNotContain("遥测失联", Field<TextBoxBase>(form, "communicationLog").Text);
