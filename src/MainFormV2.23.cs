@@ -45,7 +45,7 @@ namespace WaterRocketGroundStation
     geographic=lower.Any(x=>x.Contains("longitude")||x=="lon"||x.Contains("latitude")||x=="lat"||x.Contains("经度")||x.Contains("纬度"));
     if(xi<0||yi<0)throw new InvalidDataException("未识别到 X/Y、East/North 或 Longitude/Latitude 表头。");
    }
-   var points=new List<PointF>();
+   var points=new List<Tuple<double,double>>();
    for(int i=header?1:0;i<lines.Length;i++){
     var fields=split(lines[i]);
     double x,y;
@@ -53,20 +53,20 @@ namespace WaterRocketGroundStation
     // the decimal mark is always '.'.
     if(xi<fields.Length&&yi<fields.Length&&
        double.TryParse(fields[xi],NumberStyles.Float,CultureInfo.InvariantCulture,out x)&&
-       double.TryParse(fields[yi],NumberStyles.Float,CultureInfo.InvariantCulture,out y))points.Add(new PointF((float)x,(float)y));
+       double.TryParse(fields[yi],NumberStyles.Float,CultureInfo.InvariantCulture,out y))points.Add(Tuple.Create(x,y));
    }
    if(points.Count<2)throw new InvalidDataException("没有找到至少两个可识别的路径坐标点。");
    // The first parsed point becomes (0,0), and every returned point is an offset from it.
-   var origin=points[0]; double x0=origin.X,y0=origin.Y;
+   var origin=points[0]; double x0=origin.Item1,y0=origin.Item2;
    if(geographic){
     // Equirectangular approximation around the first point, using the 6378137 m equatorial radius.
     // 0.001° of latitude ≈ 111.3 m north. At an origin latitude of 60°, 0.001° of longitude ≈ 55.7
     // m east. The cosine is taken once at the origin, so east scale does not vary along the path.
     double cosLat=Math.Cos(y0*Math.PI/180);
-    return points.Select(q=>new PointF((float)((q.X-x0)*Math.PI/180*6378137*cosLat),
-     (float)((q.Y-y0)*Math.PI/180*6378137))).ToList();
+    return points.Select(q=>new PointF((float)((q.Item1-x0)*Math.PI/180*6378137*cosLat),
+     (float)((q.Item2-y0)*Math.PI/180*6378137))).ToList();
    }
-   return points.Select(q=>new PointF((float)(q.X-x0),(float)(q.Y-y0))).ToList();
+   return points.Select(q=>new PointF((float)(q.Item1-x0),(float)(q.Item2-y0))).ToList();
   }
   Panel SerialCommunicationPage(){
    var p=Page("串口通讯");

@@ -287,6 +287,14 @@ public class SimulationPageTests
                 Command(form, "导出 GPS CSV").PerformClick();
                 Pump(2000, () => messages.Count > 0);
                 Assert.Contains(messages, m => m.Contains("当前没有差分 GPS"));
+
+                // 上传制导路径: two points 1e-5° of latitude apart lie about 1.11 m apart.
+                target = Path.Combine(folder, "guide.csv");
+                File.WriteAllLines(target, new[] { "longitude,latitude", "114.25,30.5", "114.25,30.50001" });
+                Command(form, "上传制导路径").PerformClick();
+                var guidance = Field<FlightPathControl>(form, "guidancePath");
+                Assert.Equal(2, guidance.Track.Count);
+                Assert.Equal(1e-5 * Math.PI / 180 * 6378137, guidance.Track[1].Y, 2);
                 answers.Stop();
                 form.Close();
                 Pump(300);
