@@ -257,10 +257,12 @@ namespace WaterRocketGroundStation {
             Shown += (_, __) => { if (startupAnimation != null) PresentStartup(); };
             // While the pair final snapshot is still pending, closing is cancelled and waits up to
             // 4 seconds for it. Close is then posted again, so this handler runs a second time and
-            // only gets past this check once the task has completed.
+            // gets past this check once the task has completed or the wait has already run.
+            bool pairFinalWaited = false;
             FormClosing += async (sender, e) => {
-                if ((recordingPairs.AttachWrite || recordingPairs.ExitRecording) && !pairFinalTask.IsCompleted) {
+                if ((recordingPairs.AttachWrite || recordingPairs.ExitRecording) && !pairFinalTask.IsCompleted && !pairFinalWaited) {
                     e.Cancel = true;
+                    pairFinalWaited = true;
                     try {
                         SamplePair pair = await pairFinalTask.WaitAsync(TimeSpan.FromSeconds(4)).ConfigureAwait(true);
                         recordingPairs.RecvFinalSnapshot = pair;
