@@ -29,8 +29,8 @@ namespace WaterRocketGroundStation
             // Copied into a new dictionary because Active is cleared during the test; keeping a
             // reference would lose the originals.
             var oldCursors = new Dictionary<string, System.Windows.Forms.Cursor>(ImportedStationCursors.Active);
-            // Snapshot of the raw settings bytes; when no file existed beforehand nothing is
-            // written back, so any file created by the test run stays.
+            // Snapshot of the raw settings bytes; when no file existed beforehand, any file
+            // created by the test run is removed afterwards.
             byte[] oldSettings = File.Exists(AppearanceConfigPath) ? File.ReadAllBytes(AppearanceConfigPath) : null;
             // One false check makes the whole result false, but every check is still recorded in
             // the report.
@@ -210,6 +210,7 @@ namespace WaterRocketGroundStation
                 foreach (var pair in oldCursors) ImportedStationCursors.Active.Add(pair.Key, pair.Value);
                 ApplyTheme(oldLight);
                 if (oldSettings != null) File.WriteAllBytes(AppearanceConfigPath, oldSettings);
+                else if (File.Exists(AppearanceConfigPath)) File.Delete(AppearanceConfigPath);
             }
             // The report is written after the restore, so it also contains any exception caught
             // above.
