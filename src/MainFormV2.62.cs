@@ -332,6 +332,9 @@ namespace WaterRocketGroundStation
 
         async void MainFormClosing(object sender, FormClosingEventArgs e)
         {
+            // The close is held until the cleanup below has finished, then issued again.
+            FormClosing -= MainFormClosing;
+            e.Cancel = true;
             pageWarmupTimer.Stop();
             resizeTimer.Stop();
             userNameRefreshTimer.Stop();
@@ -351,6 +354,8 @@ namespace WaterRocketGroundStation
             {
                 serial.Close();
             }
+
+            BeginInvoke(new MethodInvoker(Close));
         }
 
         void OnModelViewChanged(object param0, EventArgs param1)
@@ -627,13 +632,13 @@ namespace WaterRocketGroundStation
                     // a multiple of h. The axis is still pinned to t0…t1 below.
                     double t = t0 + i * h;
                     for (int o = 0; o < extraCols.Length; o++)
-                        nnInferChart.Series[o].Points.AddXY(t, cur[extraCols[o]]);
+                        nnInferChart.Series[o].Points.AddXY(t, extraCols[o] >= 0 ? cur[extraCols[o]] : 0.0);
                     if (i < steps)
                     {
                         if (dtIndex >= 0) cur[dtIndex] = h;
                         var pred = mdl.Predict(cur);
                         for (int o = 0; o < extraCols.Length; o++)
-                            cur[extraCols[o]] += pred[o];
+                            if (extraCols[o] >= 0) cur[extraCols[o]] += pred[o];
                     }
                 }
                 nnPredictionBox.Text = "已递推积分 " + steps + " 步（固定步长 h = " + h.ToString("G4", System.Globalization.CultureInfo.InvariantCulture) + " s），从初值出发模拟整条轨迹；与时间 t 的绝对大小无关。";

@@ -195,6 +195,41 @@ public class NeuralNetworkTests : IDisposable
     }
 
     [Fact]
+    public void AnIncrementalModelWithAnOutputThatIsNoInputDrawsItsTrace()
+    {
+        using (MainFormV2 form = Open())
+        {
+            // As nn_training.py writes it for inputs roll and pwm and outputs roll and pitch:
+            // roll is a state, pitch is no input. Each step adds dt to roll and 0 to pitch.
+            string dir = Path.Combine(MainWindowTests.Field<string>(form, "dataDir"), "神经网络模型", "model-1");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "model.json"), @"{
+                'format': 'nn_model_v1', 'mode': 'incremental',
+                'input_columns': ['roll', 'pwm', 'dt'], 'output_columns': ['roll', 'pitch'],
+                'state_columns': ['roll'], 'dt_column': 'dt', 'integrator_step': 0.05,
+                'input_mean': [0, 0, 0], 'input_std': [1, 1, 1], 'output_mean': [0, 0], 'output_std': [1, 1],
+                'activation': 'relu',
+                'networks': [ { 'layers': [ { 'weights': [[0, 0, 1], [0, 0, 0]], 'biases': [0, 0] } ] } ],
+                'val_rmse_total': 0, 'val_r2_total': 1, 'val_groups': [] }".Replace('\'', '"'));
+            var models = MainWindowTests.Field<ComboBox>(form, "nnModelBox");
+            ShowTabOf(models);
+            MainWindowTests.Field<Button>(form, "nnRefreshModels").PerformClick();
+            var boxes = MainWindowTests.Field<TextBox[]>(form, "nnInputBoxes");
+            Assert.Equal(2, boxes.Length);
+            boxes[0].Text = "2";
+            boxes[1].Text = "0";
+            MainWindowTests.Field<NumericUpDown>(form, "nnTraceEnd").Value = 1;
+            MainWindowTests.Field<Button>(form, "nnTraceButton").PerformClick();
+
+            var chart = MainWindowTests.Field<System.Windows.Forms.DataVisualization.Charting.Chart>(form, "nnInferChart");
+            Assert.Equal(21, chart.Series[1].Points.Count);
+            Assert.Equal(3.0, chart.Series[0].Points[20].YValues[0], 9);
+            form.Close();
+            MainWindowTests.Pump(300);
+        }
+    }
+
+    [Fact]
     public void TheTrainingTabLaysOutItsListsLogAndButtonsWhenChosen()
     {
         using (MainFormV2 form = MainWindowTests.OpenMainWindow())
