@@ -141,7 +141,7 @@ namespace WaterRocketGroundStation
 					if(result==DialogResult.OK||result==DialogResult.Yes||result==DialogResult.Retry)dialog.AcceptButton=button;
 					// A lone button, such as OK, also acts as the cancel button so Escape closes
 					// the dialog.
-					if(result==DialogResult.Cancel||result==DialogResult.No||results.Length==1)dialog.CancelButton=button;
+					if(result==DialogResult.Cancel||(result==DialogResult.No&&!results.Contains(DialogResult.Cancel))||results.Length==1)dialog.CancelButton=button;
 				}
 				// Closing with the title bar or Alt+F4 leaves no result; this maps it to No for
 				// YesNo and to Cancel for every other button set, including OK.
