@@ -220,7 +220,7 @@ namespace WaterRocketGroundStation
                     {
                         if (!boardParameterGrid.TryNavigateToCell(boardParameterGrid.Rows[hit.RowIndex].Cells["Parameter"])) { return; }
                         boardParameterGrid.ClearSelection();
-                        boardParameterGrid.Rows[hit.RowIndex].Selected = true;
+                        foreach (DataGridViewCell cell in boardParameterGrid.Rows[hit.RowIndex].Cells) { cell.Selected = true; }
                     }
                 }
                 // A drag can only start from the handle column with the left button; any other
