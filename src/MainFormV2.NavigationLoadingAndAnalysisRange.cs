@@ -50,9 +50,9 @@ public partial class MainFormV2 : StationForm {
                 int dragX=15,firstY=nnSessionList.ItemHeight/2,thirdY=nnSessionList.ItemHeight*2+nnSessionList.ItemHeight/2;
                 // Right button down, mouse move with the right button held, then right button up;
                 // lParam packs y in the high word and x in the low word.
-                V15Mouse(nnSessionList.Handle,0x0204,new IntPtr(2),new IntPtr((firstY<<16)|dragX));
-                V15Mouse(nnSessionList.Handle,0x0200,new IntPtr(2),new IntPtr((thirdY<<16)|dragX));
-                V15Mouse(nnSessionList.Handle,0x0205,IntPtr.Zero,new IntPtr((thirdY<<16)|dragX));
+                SendMouseMessage(nnSessionList.Handle,0x0204,new IntPtr(2),new IntPtr((firstY<<16)|dragX));
+                SendMouseMessage(nnSessionList.Handle,0x0200,new IntPtr(2),new IntPtr((thirdY<<16)|dragX));
+                SendMouseMessage(nnSessionList.Handle,0x0205,IntPtr.Zero,new IntPtr((thirdY<<16)|dragX));
                 Application.DoEvents();
                 expect("rightDragSelectsRangeWithoutRepeatedSessionSwitch", nnSessionList.SelectedItems.Count==3 && ReferenceEquals(nnCurrentSession,nnSessions[0]));
                 var selectedSessions=nnSessionList.SelectedItems.Cast<NnSessionInfo>().ToList();

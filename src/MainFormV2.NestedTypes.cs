@@ -93,9 +93,9 @@ namespace WaterRocketGroundStation
             public string Description;
         }
 
-        private sealed class V14FailingWriter : StreamWriter
+        private sealed class FailingCsvWriter : StreamWriter
         {
-            internal V14FailingWriter() : base(new MemoryStream()) { }
+            internal FailingCsvWriter() : base(new MemoryStream()) { }
             /// <summary>
             /// Only WriteLine(string) throws; Write and the other WriteLine overloads still reach
             /// the underlying MemoryStream.

@@ -41,7 +41,7 @@ namespace WaterRocketGroundStation
                 int removeX=(int)((top.Position.X+top.Position.Width/2f)*waveChart.Width/100f);
                 int removeY=(int)((top.Position.Y+top.Position.Height/2f)*waveChart.Height/100f);
                 IntPtr removeLocation=new IntPtr(removeY<<16|removeX&0xffff);
-                V14MouseMessage(waveChart.Handle,0x0201,new IntPtr(1),removeLocation);V14MouseMessage(waveChart.Handle,0x0202,IntPtr.Zero,removeLocation);
+                SendMouseMessage(waveChart.Handle,0x0201,new IntPtr(1),removeLocation);SendMouseMessage(waveChart.Handle,0x0202,IntPtr.Zero,removeLocation);
                 Application.DoEvents();waveChart.Refresh();Application.DoEvents();
                 observe("nativeMouseDeleteMovesCachedSurvivor",teeComparisonWaves.Count==3&&waveChart.Series.IndexOf(deleted)>=0&&waveChart.PlotPaintCount(MultiAreaName(survivor))==survivorPaints);
                 observe("retainedSeriesKeepValidSharedLegend",waveChart.Series.Where(s=>s.Name.StartsWith("MultiTeeSeries_")).All(s=>s.Legend=="MultiTeeLegend")&&waveChart.Legends.FindByName("MultiTeeLegend")!=null);
@@ -78,7 +78,7 @@ namespace WaterRocketGroundStation
                 observe("invalidNewImportReportsFieldLineAndPreservesOld",rejected&&oldCount==analysisData.Count);
                 File.WriteAllText(badImport,"time,roll,pitch,yaw,rate_roll\n0,0,0,0,NaN\n0,1,0,0,\n1,1,0,0,2\n");
                 observe("equalTimeAndOptionalMissingStayCompatible",LoadTable(badImport).Count==3);
-                csvWriter=new V14FailingWriter();csvRecording=true;csvStartTime=double.NaN;lastCsvSampleT=double.NegativeInfinity;TryWriteRealtimeCsv(new Sample{T=1});
+                csvWriter=new FailingCsvWriter();csvRecording=true;csvStartTime=double.NaN;lastCsvSampleT=double.NegativeInfinity;TryWriteRealtimeCsv(new Sample{T=1});
                 observe("recordingErrorDoesNotEnterSerialRecovery",!csvRecording&&csvWriter==null&&!reconnectScheduled&&recordingStatus.Text.Contains("未写完"));
                 string diagnosticsDirectory=Path.Combine(directory,"diagnostics");
                 StationDiagnostics diagnostics=new StationDiagnostics(GroundStationVersion,diagnosticsDirectory,false);

@@ -593,9 +593,7 @@ private readonly Label gpsPathText = new Label { Text = "无差分 GPS 数据" }
         [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
         static extern int NavigationWindowStyle(IntPtr handle, int index);
         [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        static extern IntPtr V14MouseMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr V15Mouse(IntPtr window, int message, IntPtr w, IntPtr l);
+        static extern IntPtr SendMouseMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
         [DllImport("user32.dll", EntryPoint = "SendMessageW")]
         static extern IntPtr PrintFormulaRange(IntPtr window, int message, IntPtr render, ref FormulaPrintRange range);
         [DllImport("user32.dll", EntryPoint = "ShowWindow")]
