@@ -284,15 +284,14 @@ public partial class MainFormV2 : StationForm
             int busyBefore = telemetry.Count;
             lock (pending)
             {
-                // ParameterSetIntervalMs is reused as the sample count; one UI tick must move all
-                // of them into telemetry, none dropped.
-                for (int i = 0; i < ParameterSetIntervalMs; i++)
+                // One UI tick must move all 500 samples into telemetry, none dropped.
+                for (int i = 0; i < 500; i++)
                 {
                     pending.Enqueue(new Sample { T = 100 + i * 0.002, UpdatedMask = 2 });
                 }
             }
             UiTick(null, EventArgs.Empty);
-            check("busyUiKeepsEveryQueuedSample", telemetry.Count == busyBefore + ParameterSetIntervalMs);
+            check("busyUiKeepsEveryQueuedSample", telemetry.Count == busyBefore + 500);
             // The second tick has nothing queued, so the timer should fall back to its 125 ms idle
             // interval.
             UiTick(null, EventArgs.Empty);
@@ -520,14 +519,14 @@ public partial class MainFormV2 : StationForm
                 AutoSize = true,
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.TopLeft,
-                Margin = new Padding(8, MultiTeeHeaderGapPixels, 10, MultiTeeHeaderGapPixels)
+                Margin = new Padding(8, 18, 10, 18)
             };
             Label title = new BufferedLabel
             {
                 Text = item.Title,
                 AutoSize = true,
                 Dock = DockStyle.Fill,
-                Margin = new Padding(8, MultiTeeHeaderGapPixels, 10, MultiTeeHeaderGapPixels),
+                Margin = new Padding(8, 18, 10, 18),
                 Font = new Font("Microsoft YaHei UI", 12f, FontStyle.Bold)
             };
             Label hint = new BufferedLabel
@@ -535,7 +534,7 @@ public partial class MainFormV2 : StationForm
                 Text = item.Hint,
                 AutoSize = true,
                 Dock = DockStyle.Fill,
-                Margin = new Padding(8, MultiTeeHeaderGapPixels, 8, MultiTeeHeaderGapPixels)
+                Margin = new Padding(8, 18, 8, 18)
             };
             achievementStates.Add(state);
             table.Controls.Add(state, 0, row);

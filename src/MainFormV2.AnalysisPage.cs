@@ -249,7 +249,7 @@ namespace WaterRocketGroundStation
                     // The readout box is at least 190 px wide, grows with the text, and is capped
                     // by the chart width less the header gap. The cap itself never drops below
                     // 190.
-                    float boxW = Math.Min(Math.Max(190, ts.Width + 20), Math.Max(190, waveChart.ClientSize.Width - MultiTeeHeaderGapPixels));
+                    float boxW = Math.Min(Math.Max(190, ts.Width + 20), Math.Max(190, waveChart.ClientSize.Width - 18));
                     float boxH = ts.Height + 14;
                     float boxX = waveMarkerLocation.X + 14;
                     float boxY = waveMarkerLocation.Y + 16;

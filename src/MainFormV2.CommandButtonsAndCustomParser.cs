@@ -218,7 +218,7 @@ namespace WaterRocketGroundStation
             TableLayoutPanel root = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
-                Padding = new Padding(MultiTeeHeaderGapPixels),
+                Padding = new Padding(18),
                 ColumnCount = 1,
                 RowCount = 5
             };

@@ -104,14 +104,14 @@ namespace WaterRocketGroundStation {
             IntPtr receive = IntPtr.Zero, send = IntPtr.Zero;
             long bestArea = -1;
             // Looks for two edit boxes stacked in one column: left edges within
-            // MultiTeeHeaderGapPixels and widths within 30 px of each other. The pair with the
+            // 18 px and widths within 30 px of each other. The pair with the
             // largest combined area wins; its upper box is the receive box and its lower box the
             // send box.
             for (int a = 0; a < edits.Count; a++) {
                 for (int b = a + 1; b < edits.Count; b++) {
                     NativeRect ra = edits[a].Item2, rb = edits[b].Item2;
                     int widthA = ra.Right - ra.Left, widthB = rb.Right - rb.Left;
-                    if (Math.Abs(ra.Left - rb.Left) > MultiTeeHeaderGapPixels || Math.Abs(widthA - widthB) > 30) continue;
+                    if (Math.Abs(ra.Left - rb.Left) > 18 || Math.Abs(widthA - widthB) > 30) continue;
                     var upper = ra.Top <= rb.Top ? edits[a] : edits[b];
                     var lower = ra.Top <= rb.Top ? edits[b] : edits[a];
                     // Boxes with equal tops sit side by side rather than stacked, so they are

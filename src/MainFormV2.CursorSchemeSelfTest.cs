@@ -55,7 +55,7 @@ namespace WaterRocketGroundStation
                 // beside the copy, otherwise moving the source later would break it.
                 assert("themeSchemeCopiesBothFiles", copied != scheme && map.Count == 2 && map.Values.All(File.Exists) && map.Values.All(p => p.StartsWith(Path.GetDirectoryName(copied))));
                 var brightness = new double[2];
-                using (var control = new Panel { Cursor = Cursors.Arrow, Size = new Size(MaxMultiTeeFiles, MaxMultiTeeFiles) })
+                using (var control = new Panel { Cursor = Cursors.Arrow, Size = new Size(64, 64) })
                 {
                     System.Windows.Forms.Cursor armed = null;
                     for (int light = 0; light < 2; light++)
@@ -72,7 +72,7 @@ namespace WaterRocketGroundStation
                         {
                             // Background colour that the arrow never uses, so only drawn cursor
                             // pixels are counted; an empty drawing gives brightness 0.
-                            var gap = Color.FromArgb(MultiTeeSlotGapPixels, 110, 150);
+                            var gap = Color.FromArgb(70, 110, 150);
                             graphics.Clear(gap);
                             ThemeCursors.DrawNativeCursor(graphics, useLight, 0);
                             double total = 0; int count = 0;

@@ -38,7 +38,7 @@ namespace WaterRocketGroundStation
                 var selection=L("选择曲线",12F,cyan);
                 // The cast to DashStyle relies on the combo order Solid, Dash, Dot, DashDot,
                 // DashDotDot matching that enum's first five values.
-                var preview=new Panel{Dock=DockStyle.Fill};preview.Paint+=(o,paint)=>{paint.Graphics.SmoothingMode=SmoothingMode.AntiAlias;using(var pen=new Pen(selected,3F)){pen.DashStyle=(DashStyle)Math.Max(0,dash.SelectedIndex);paint.Graphics.DrawLines(pen,new[]{new Point(16,46),new Point(MultiTeeSlotGapPixels,20),new Point(140,60),new Point(Math.Max(160,preview.Width-16),30)});}};dash.SelectedIndexChanged+=(o,args)=>preview.Invalidate();
+                var preview=new Panel{Dock=DockStyle.Fill};preview.Paint+=(o,paint)=>{paint.Graphics.SmoothingMode=SmoothingMode.AntiAlias;using(var pen=new Pen(selected,3F)){pen.DashStyle=(DashStyle)Math.Max(0,dash.SelectedIndex);paint.Graphics.DrawLines(pen,new[]{new Point(16,46),new Point(70,20),new Point(140,60),new Point(Math.Max(160,preview.Width-16),30)});}};dash.SelectedIndexChanged+=(o,args)=>preview.Invalidate();
                 // Row index maps straight to curves because rows are added in the same order and
                 // sorting is disabled.
                 Func<string[]> selectedKeys=()=>grid.SelectedRows.Cast<DataGridViewRow>().Select(row=>curves[row.Index].Key).ToArray();
@@ -58,7 +58,7 @@ namespace WaterRocketGroundStation
                 Action updateActions=()=>{stage.Enabled=grid.SelectedRows.Count>0&&(useColor.Checked||useDash.Checked);reset.Enabled=grid.SelectedRows.Count>0;};
                 grid.SelectionChanged+=(o,args)=>updateActions();useColor.CheckedChanged+=(o,args)=>updateActions();useDash.CheckedChanged+=(o,args)=>updateActions();
                 var style=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=9,Padding=new Padding(16,0,0,0)};
-                foreach(int h in new[]{36,44,48,44,44,62,MultiTeeTitlePixelHeight,MultiTeeTitlePixelHeight,66})style.RowStyles.Add(new RowStyle(SizeType.Absolute,h));
+                foreach(int h in new[]{36,44,48,44,44,62,54,54,66})style.RowStyles.Add(new RowStyle(SizeType.Absolute,h));
                 style.Controls.Add(selection,0,0);style.Controls.Add(useColor,0,1);style.Controls.Add(pick,0,2);style.Controls.Add(useDash,0,3);style.Controls.Add(dash,0,4);style.Controls.Add(preview,0,5);style.Controls.Add(stage,0,6);style.Controls.Add(reset,0,7);foreach(var button in new[]{pick,stage,reset}){button.Dock=DockStyle.Fill;}var tip=L("Ctrl 追加、Shift 连选。\n先应用到选中曲线，再保存。\n双击读取样式；取消放弃修改。",10F,ThemePalette.MutedDark);tip.AutoSize=false;tip.Dock=DockStyle.Fill;style.Controls.Add(tip,0,8);
                 var work=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2};work.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,62F));work.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,38F));work.Controls.Add(grid,0,0);work.Controls.Add(style,1,0);
                 var selectionTools=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};selectionTools.Controls.Add(B("全选",(o,args)=>grid.SelectAll()));selectionTools.Controls.Add(B("反选",(o,args)=>{foreach(DataGridViewRow row in grid.Rows)row.Selected=!row.Selected;}));selectionTools.Controls.Add(B("清空选择",(o,args)=>grid.ClearSelection()));selectionTools.Controls[0].Width=110;selectionTools.Controls[1].Width=110;selectionTools.Controls[2].Width=160;

@@ -506,7 +506,7 @@ namespace WaterRocketGroundStation
             // The 168 px reserve covers the 150 px box, the 6 px gap, the 8 px left margin and 4
             // px of slack. For example, a 500 px panel gives available 496, a 328 px label, and a
             // box at x = 342.
-            int labelWidth = Math.Max(MultiTeeSlotGapPixels, availableWidth - 168);
+            int labelWidth = Math.Max(70, availableWidth - 168);
             for (int i = 0; i < nnInputBoxes.Length; ++i)
             {
                 // Rows are 48 px apart, so row 2 starts at y = 102.

@@ -70,8 +70,8 @@ namespace WaterRocketGroundStation
   }
   Panel SerialCommunicationPage(){
    var p=Page("串口通讯");
-   Panel left=new Panel{BackColor=panel, Padding=new Padding(MultiTeeHeaderGapPixels), AutoScroll=true},
-    right=new BufferedPanel{BackColor=panel, Padding=new Padding(MultiTeeHeaderGapPixels), AutoScroll=true};
+   Panel left=new Panel{BackColor=panel, Padding=new Padding(18), AutoScroll=true},
+    right=new BufferedPanel{BackColor=panel, Padding=new Padding(18), AutoScroll=true};
    var connectionTitle=L("电路板连接",13,cyan);
    var connectionForm=new TableLayoutPanel{ColumnCount=2,RowCount=6};
    connectionForm.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,145));
@@ -188,7 +188,7 @@ namespace WaterRocketGroundStation
    BindCommandButtons(commandButtons,new[]{readParameters,setParameters,batchColor,removeParameter,zeroCalibration,yawCenterCalibration});
    commandState.AutoSize=false;
    // Enter runs the search, and SuppressKeyPress stops the key from reaching the text box.
-   var logTitle=L("通讯与校准记录",13,cyan);communicationLog.BackColor=Color.FromArgb(5,19,WaveChannelCount);communicationLog.ForeColor=Color.FromArgb(210,235,245);communicationLog.Font=new Font("Microsoft YaHei UI",11.5f);communicationLogSearch.Font=new Font("Microsoft YaHei UI",11.5f);var searchLog=B("查找下一处",SearchCommunicationLog);searchLog.Width=145;communicationLogSearch.KeyDown+=(sender,e)=>{if(e.KeyCode==Keys.Return){SearchCommunicationLog(sender,EventArgs.Empty);e.SuppressKeyPress=true;}};
+   var logTitle=L("通讯与校准记录",13,cyan);communicationLog.BackColor=Color.FromArgb(5,19,31);communicationLog.ForeColor=Color.FromArgb(210,235,245);communicationLog.Font=new Font("Microsoft YaHei UI",11.5f);communicationLogSearch.Font=new Font("Microsoft YaHei UI",11.5f);var searchLog=B("查找下一处",SearchCommunicationLog);searchLog.Width=145;communicationLogSearch.KeyDown+=(sender,e)=>{if(e.KeyCode==Keys.Return){SearchCommunicationLog(sender,EventArgs.Empty);e.SuppressKeyPress=true;}};
    var logSearch=new Panel();
    logSearch.Controls.Add(communicationLogSearch);
    logSearch.Controls.Add(searchLog);
@@ -217,33 +217,33 @@ namespace WaterRocketGroundStation
     right.AutoScrollPosition=Point.Empty;
     left.SetBounds(0,0,leftW,pageH);right.SetBounds(leftW+gap,0,Math.Max(420,pageW-leftW-gap),pageH);
     int cw=Math.Max(300,left.ClientSize.Width-36);
-    softwareTitle.SetBounds(MultiTeeHeaderGapPixels,14,cw,42);
-    softwareActions.SetBounds(MultiTeeHeaderGapPixels,softwareTitle.Bottom+8,cw,120);
+    softwareTitle.SetBounds(18,14,cw,42);
+    softwareActions.SetBounds(18,softwareTitle.Bottom+8,cw,120);
     communicationSoftwareState.SetBounds(22,softwareActions.Bottom+12,cw-8,52);
     externalIoState.SetBounds(22,communicationSoftwareState.Bottom+8,cw-8,46);
     boardIdentityState.SetBounds(22,externalIoState.Bottom+8,cw-8,50);
-    connectionTitle.SetBounds(MultiTeeHeaderGapPixels,boardIdentityState.Bottom+22,cw,42);
+    connectionTitle.SetBounds(18,boardIdentityState.Bottom+22,cw,42);
     connectionForm.Width=cw;
     // Row 4 grows to fit however many rows the wrapped connection buttons need, never below 116
     // px.
     connectionForm.RowStyles[4].Height=Math.Max(116,connectionButtons.GetPreferredSize(new Size(cw,0)).Height+12);
-    connectionForm.SetBounds(MultiTeeHeaderGapPixels,connectionTitle.Bottom+14,cw,(int)connectionForm.RowStyles.Cast<RowStyle>().Sum(row=>row.Height)+14);
+    connectionForm.SetBounds(18,connectionTitle.Bottom+14,cw,(int)connectionForm.RowStyles.Cast<RowStyle>().Sum(row=>row.Height)+14);
     // The last 52 px row of connectionForm holds no control. serialDetail is laid over it rather
     // than added to the table.
     serialDetail.SetBounds(connectionForm.Left+8,connectionForm.Bottom-56,connectionForm.Width-16,50);
     autoReconnectBox.SetBounds(connectionForm.Left+8,connectionForm.Bottom+2,Math.Max(300,connectionForm.Width-16),42);
     int leftContentBottom=autoReconnectBox.Bottom+14;
-    customTextTitle.SetBounds(MultiTeeHeaderGapPixels,leftContentBottom,cw,34);
-    customTextFormat.SetBounds(MultiTeeHeaderGapPixels,leftContentBottom+38,cw,28);
+    customTextTitle.SetBounds(18,leftContentBottom,cw,34);
+    customTextFormat.SetBounds(18,leftContentBottom+38,cw,28);
     // The send button is sized from its bold caption plus 36 px, at least 156. The text box takes
     // the remaining width, at least 120.
-    using(var textFont=new Font("Microsoft YaHei UI",11.5f,FontStyle.Bold)){int sendW=Math.Max(156,TextRenderer.MeasureText(sendCustomText.Text,textFont).Width+36);customBoardText.SetBounds(MultiTeeHeaderGapPixels,leftContentBottom+72,Math.Max(120,cw-sendW-12),36);sendCustomText.SetBounds(MultiTeeHeaderGapPixels+cw-sendW,leftContentBottom+68,sendW,44);customBoardTextState.SetBounds(MultiTeeHeaderGapPixels,leftContentBottom+120,cw,52);left.AutoScrollMinSize=new Size(0,leftContentBottom+190);}
+    using(var textFont=new Font("Microsoft YaHei UI",11.5f,FontStyle.Bold)){int sendW=Math.Max(156,TextRenderer.MeasureText(sendCustomText.Text,textFont).Width+36);customBoardText.SetBounds(18,leftContentBottom+72,Math.Max(120,cw-sendW-12),36);sendCustomText.SetBounds(18+cw-sendW,leftContentBottom+68,sendW,44);customBoardTextState.SetBounds(18,leftContentBottom+120,cw,52);left.AutoScrollMinSize=new Size(0,leftContentBottom+190);}
     int rw=Math.Max(300,right.ClientSize.Width-36);
     pidTitle.Size=new Size(190,46);
-    parameterHeader.SetBounds(MultiTeeHeaderGapPixels,10,rw,56);
+    parameterHeader.SetBounds(18,10,rw,56);
     int parameterHeaderHeight=Math.Max(56,parameterHeader.GetPreferredSize(new Size(rw,0)).Height);parameterHeader.Height=parameterHeaderHeight;
     // Grid height follows half the panel height, clamped to 270–440 px.
-    boardParameterGrid.SetBounds(MultiTeeHeaderGapPixels,parameterHeader.Bottom+4,rw,Math.Min(440,Math.Max(270,right.ClientSize.Height/2-parameterHeaderHeight+56)));
+    boardParameterGrid.SetBounds(18,parameterHeader.Bottom+4,rw,Math.Min(440,Math.Max(270,right.ClientSize.Height/2-parameterHeaderHeight+56)));
     int addTop=boardParameterGrid.Bottom+10;
     addParameter.SetBounds(boardParameterGrid.Right-addParameter.Width,addTop,addParameter.Width,addParameter.Height);
     addParameter.BringToFront();
@@ -254,23 +254,23 @@ namespace WaterRocketGroundStation
     // two rows, commandH 118.
     foreach(Control cmd in commandButtons.Controls){int needed=cmd.Width+cmd.Margin.Horizontal;if(rowW+needed>commandW){rows++;rowW=needed;}else rowW+=needed;}
     int commandH=rows*56+6;
-    commandButtons.SetBounds(MultiTeeHeaderGapPixels,addTop,commandW,commandH);
+    commandButtons.SetBounds(18,addTop,commandW,commandH);
     // Placed below whichever is taller, the command rows or the add button.
     commandState.SetBounds(22,addTop+Math.Max(commandH,addParameter.Height)+4,rw-8,38);
     int logTitleY=addTop+commandH+52;
     // Under 650 px the search box drops to its own row below the log title.
     bool searchOnOwnRow=rw<650;
-    logTitle.SetBounds(MultiTeeHeaderGapPixels,logTitleY,searchOnOwnRow?rw:Math.Max(180,rw-410),34);
-    logSearch.SetBounds(searchOnOwnRow?MultiTeeHeaderGapPixels:Math.Max(210,right.ClientSize.Width-410),searchOnOwnRow?logTitleY+34:logTitleY-5,searchOnOwnRow?Math.Min(392,rw):392,46);
+    logTitle.SetBounds(18,logTitleY,searchOnOwnRow?rw:Math.Max(180,rw-410),34);
+    logSearch.SetBounds(searchOnOwnRow?18:Math.Max(210,right.ClientSize.Width-410),searchOnOwnRow?logTitleY+34:logTitleY-5,searchOnOwnRow?Math.Min(392,rw):392,46);
     int searchButtonActualWidth=Math.Max(164,ReadableButtonWidth(searchLog));
     logSearch.Width=Math.Min(Math.Max(392,searchButtonActualWidth+120),rw-12);
-    logSearch.Left=searchOnOwnRow?MultiTeeHeaderGapPixels:Math.Max(MultiTeeHeaderGapPixels,right.ClientSize.Width-logSearch.Width-30);
+    logSearch.Left=searchOnOwnRow?18:Math.Max(18,right.ClientSize.Width-logSearch.Width-30);
     searchLog.SetBounds(logSearch.Width-searchButtonActualWidth-12,0,searchButtonActualWidth,44);
     communicationLogSearch.SetBounds(0,4,Math.Max(60,searchLog.Left-12),32);
     // Own-row search adds 34 px title plus 46 px search box before the log starts.
     int logTop=logTitleY+(searchOnOwnRow?86:44);
-    communicationLog.SetBounds(MultiTeeHeaderGapPixels,logTop,rw,Math.Max(110,pageH-logTop-MultiTeeSlotGapPixels));
-    protocolHint.SetBounds(MultiTeeHeaderGapPixels,communicationLog.Bottom+8,Math.Min(rw,180),44);
+    communicationLog.SetBounds(18,logTop,rw,Math.Max(110,pageH-logTop-70));
+    protocolHint.SetBounds(18,communicationLog.Bottom+8,Math.Min(rw,180),44);
     // Lets the right panel scroll far enough to reach the shortcut-help button.
     right.AutoScrollMinSize=new Size(0,protocolHint.Bottom+12);
    };

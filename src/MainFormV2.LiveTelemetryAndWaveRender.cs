@@ -253,11 +253,11 @@ namespace WaterRocketGroundStation
             while (waveEnvelopeIndexed < waveTelemetry.Count)
             {
                 int blockIndex = waveEnvelopeIndexed++;
-                if (blockIndex % MaxMultiTeeFiles == 0) waveEnvelopeLevels[0].Add(new WaveEnvelope());
-                AddEnvelopeSample(waveEnvelopeLevels[0][blockIndex / MaxMultiTeeFiles], blockIndex);
-                if (waveEnvelopeIndexed % MaxMultiTeeFiles == 0)
+                if (blockIndex % 64 == 0) waveEnvelopeLevels[0].Add(new WaveEnvelope());
+                AddEnvelopeSample(waveEnvelopeLevels[0][blockIndex / 64], blockIndex);
+                if (waveEnvelopeIndexed % 64 == 0)
                 {
-                    int pair = waveEnvelopeIndexed / MaxMultiTeeFiles;
+                    int pair = waveEnvelopeIndexed / 64;
                     // Binary-counter merge: each completed level-0 block doubles upward while the
                     // block count is even. With block size B, at 4B samples blocks 2 and 3 merge
                     // into level-1 block 1, then level-1 blocks 0 and 1 merge into level-2 block
@@ -284,8 +284,8 @@ namespace WaterRocketGroundStation
             {
                 // Single samples are used until begin sits on a block boundary with at least one
                 // whole block left. This keeps every envelope used fully inside the range.
-                if (begin % MaxMultiTeeFiles != 0 || end - begin < MaxMultiTeeFiles) { AddEnvelopeSample(result, begin++); continue; }
-                int block = begin / MaxMultiTeeFiles, level = 0, span = MaxMultiTeeFiles;
+                if (begin % 64 != 0 || end - begin < 64) { AddEnvelopeSample(result, begin++); continue; }
+                int block = begin / 64, level = 0, span = 64;
                 // Climb while the block is the left half of its parent and the doubled span still
                 // fits. Example: an aligned range of 4B samples uses one level-2 envelope. The
                 // long cast keeps span*2 from overflowing.
@@ -380,9 +380,9 @@ namespace WaterRocketGroundStation
         {
             // Markers appear only when the longest series has 1 to 200 points.
             bool showMarkers = pointCount > 0 && pointCount <= 200;
-            // FastLine is used only above ParameterSetIntervalMs points with no zoomed area.
+            // FastLine is used only above 500 points with no zoomed area.
             // Dashed series always stay Line.
-            bool useLines = pointCount > ParameterSetIntervalMs && !waveChart.ChartAreas.Cast<ChartArea>().Any(a => a.Visible && a.AxisX.ScaleView.IsZoomed);
+            bool useLines = pointCount > 500 && !waveChart.ChartAreas.Cast<ChartArea>().Any(a => a.Visible && a.AxisX.ScaleView.IsZoomed);
             foreach (Series series in waveChart.Series) if (!series.Name.StartsWith("__", StringComparison.Ordinal))
             {
                 series.MarkerStyle = showMarkers ? MarkerStyle.Circle : MarkerStyle.None;

@@ -25,7 +25,7 @@ namespace WaterRocketGroundStation {
         l.SetBounds(16 + (i % 2) * 340, 49 + (i / 2) * 48, 90, 40);
         panel.Controls.Add(l);
         var text = new TextBox { Text = pwmDisplayNames[i], MaxLength = 24, Name = "PwmChannelName" + i, Font = new Font("Microsoft YaHei UI", 12) };
-        text.SetBounds(112 + (i % 2) * 340, MultiTeeTitlePixelHeight + (i / 2) * 48, 215, 34);
+        text.SetBounds(112 + (i % 2) * 340, 54 + (i / 2) * 48, 215, 34);
         panel.Controls.Add(text);
         pwmNameEditors[i] = text;
       }

@@ -329,7 +329,7 @@ namespace WaterRocketGroundStation
             // At a 1000 px chart width the title allows 700 / 13 = 53 characters, kept within
             // 34..88.
             int maxTitleLength = Math.Max(34, Math.Min(88, Math.Max(1, waveChart.Width - 300) / 13));
-            int maxFileLength = Math.Max(MultiTeeHeaderGapPixels, maxTitleLength - quantity.Length);
+            int maxFileLength = Math.Max(18, maxTitleLength - quantity.Length);
             if (file.Length > maxFileLength)
             {
                 // The middle of the name is cut. With a 42-character limit this keeps 27 leading
@@ -409,8 +409,8 @@ namespace WaterRocketGroundStation
             // sample, not the first kept one, and is clamped at 0.
             var valid = item.Samples.Where(sample => SampleUpdatesMultiTeeCurve(sample, item.Quantity, curve)).ToList();
             // The point budget scales with viewport width: 1000 px gives 1250 points, capped at
-            // 2200. It never drops below ParameterSetIntervalMs.
-            int targetPoints = Math.Max(ParameterSetIntervalMs, Math.Min(2200, (int)(waveChartViewport.ClientSize.Width * 1.25)));
+            // 2200. It never drops below 500.
+            int targetPoints = Math.Max(500, Math.Min(2200, (int)(waveChartViewport.ClientSize.Width * 1.25)));
             foreach (int index in LttbIndices(valid, targetPoints, x => x.T, x => MultiTeeValue(x, item.Quantity, curve)))
                 series.Points.AddXY(Math.Max(0, valid[index].T - firstTime), MultiTeeValue(valid[index], item.Quantity, curve));
         }

@@ -27,7 +27,7 @@ namespace WaterRocketGroundStation
             List<int> inputIndices = new List<int>();
             List<int> outputIndices = new List<int>();
             double timeScale = 1;
-            using (Form dialog = new StationForm { Text = "选择 CSV 训练列", StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(900, 650), MinimumSize = new Size(760, 560), BackColor = Color.FromArgb(5, 19, WaveChannelCount), ForeColor = Color.White })
+            using (Form dialog = new StationForm { Text = "选择 CSV 训练列", StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(900, 650), MinimumSize = new Size(760, 560), BackColor = Color.FromArgb(5, 19, 31), ForeColor = Color.White })
             {
                 Label intro = new Label { Text = "选择时间列，并分别勾选要加入训练集的输入列与输出列。原始列名会保留为界面显示名，数据存入共享库后可被所有模型调用。", AutoSize = false, ForeColor = Color.White, Font = new Font("Microsoft YaHei UI", 12f), TextAlign = ContentAlignment.MiddleLeft };
                 ComboBox timeBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Microsoft YaHei UI", 12f) };

@@ -236,7 +236,7 @@ namespace WaterRocketGroundStation
                 var label = Caption(names[i]); label.AutoSize = false; label.Dock = DockStyle.Fill; label.TextAlign = ContentAlignment.MiddleLeft;
                 editors[i] = editor;
                 table.Controls.Add(label, 0, i + 1); table.Controls.Add(editor, 1, i + 1);
-                table.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)Math.Max(MultiTeeTitlePixelHeight, editor.PreferredSize.Height + MultiTeeHeaderGapPixels)));
+                table.RowStyles.Add(new RowStyle(SizeType.Absolute, (float)Math.Max(54, editor.PreferredSize.Height + 18)));
             }
             panel.Controls.Add(table); dialog.Controls.Add(panel); dialog.Controls.Add(bottom);
             dialog.BackColor = this.bg; dialog.ForeColor = this.ForeColor;

@@ -130,7 +130,7 @@ namespace WaterRocketGroundStation
                 form.ClientSize = new Size(430, 200);
                 form.BackColor = Color.FromArgb(4, 14, 25); form.ForeColor = Color.White;
                 form.Font = new Font("Microsoft YaHei UI", 12);
-                var nameLabel = new Label { Text = "参数名称（如：重量、风速、发射角）", Location = new Point(22, MultiTeeHeaderGapPixels), AutoSize = true, ForeColor = Color.White };
+                var nameLabel = new Label { Text = "参数名称（如：重量、风速、发射角）", Location = new Point(22, 18), AutoSize = true, ForeColor = Color.White };
                 var nameBox = new TextBox { Location = new Point(22, 46), Width = 386, Font = new Font("Microsoft YaHei UI", 11) };
                 var valLabel = new Label { Text = "参数值（训练时该组数据共享此值）", Location = new Point(22, 82), AutoSize = true, ForeColor = Color.White };
                 var valBox = new TextBox { Location = new Point(22, 110), Width = 386, Font = new Font("Microsoft YaHei UI", 11) };

@@ -40,7 +40,7 @@ private bool PageTransitionSelfTest(string directory)
         int fontChanges = 0;
         Label label = new Label { Text = "真实控件字体保持稳定", AutoSize = true,
             ForeColor = Color.White, Font = new Font("Microsoft YaHei UI", 11f),
-            Location = new Point(20, MultiTeeSlotGapPixels) };
+            Location = new Point(20, 70) };
         // The cover must never change the font of the real label beneath it; this count is checked
         // once the repeat transition finishes.
         label.FontChanged += delegate { fontChanges++; };

@@ -172,7 +172,7 @@ namespace WaterRocketGroundStation
             layout.Controls.Add(typeHeader,0,4);layout.Controls.Add(typeButtons,1,4);layout.SetColumnSpan(typeButtons,2);
             card.Tag=Tuple.Create(parameter,textValue,caption,type);
             card.Controls.Add(layout);entries.Controls.Add(card);
-            ApplyThemeToControl(card,lightThemeActive);layout.BackColor=Color.Transparent;remove.ForeColor=Color.White;remove.BackColor=lightThemeActive?Color.FromArgb(190,51,51):Color.FromArgb(139,45,53);remove.FlatAppearance.BorderColor=lightThemeActive?Color.FromArgb(158,WaveChannelCount,WaveChannelCount):Color.FromArgb(221,91,101);remove.FlatAppearance.BorderSize=1;SyncSmoothButtonBase(remove);updateTypeChoice();
+            ApplyThemeToControl(card,lightThemeActive);layout.BackColor=Color.Transparent;remove.ForeColor=Color.White;remove.BackColor=lightThemeActive?Color.FromArgb(190,51,51):Color.FromArgb(139,45,53);remove.FlatAppearance.BorderColor=lightThemeActive?Color.FromArgb(158,31,31):Color.FromArgb(221,91,101);remove.FlatAppearance.BorderSize=1;SyncSmoothButtonBase(remove);updateTypeChoice();
             card.MouseWheel+=scrollEntries;layout.MouseWheel+=scrollEntries;new ToolTip().SetToolTip(remove,"删除这一组参数");
             refreshEntryCards();
             entriesScroll.ScrollBy(int.MaxValue);

@@ -136,7 +136,7 @@ namespace WaterRocketGroundStation
             }
             var help=L("右键按住拖动可批量勾选或取消；前缀可编辑，花括号内保留真实参数名，保存时读取当时的值。",11,MutedText);
             help.Dock=DockStyle.Fill;help.AutoSize=false;
-            var shell=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(MultiTeeHeaderGapPixels),ColumnCount=1,RowCount=8};
+            var shell=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(18),ColumnCount=1,RowCount=8};
             foreach(int h in new[]{64,100,60,0,32,116,140,58})
                 shell.RowStyles.Add(h==0?new RowStyle(SizeType.Percent,100):new RowStyle(SizeType.Absolute,h));
             shell.Controls.Add(help,0,0);shell.Controls.Add(options,0,1);shell.Controls.Add(actions,0,2);shell.Controls.Add(grid,0,3);

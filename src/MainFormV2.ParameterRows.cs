@@ -121,8 +121,8 @@ namespace WaterRocketGroundStation
         private void StyleBoardParameterGrid(bool light)
         {
             if (boardParameterGrid.Columns.Count == 0) return;
-            boardParameterGrid.BackgroundColor = light ? Color.FromArgb(244, 247, 249) : Color.FromArgb(2,10,MultiTeeHeaderGapPixels);
-            boardParameterGrid.GridColor = light ? Color.FromArgb(153, 171, 181) : Color.FromArgb(MultiTeeHeaderGapPixels, 48, 67);
+            boardParameterGrid.BackgroundColor = light ? Color.FromArgb(244, 247, 249) : Color.FromArgb(2,10,18);
+            boardParameterGrid.GridColor = light ? Color.FromArgb(153, 171, 181) : Color.FromArgb(18, 48, 67);
             boardParameterGrid.ColumnHeadersDefaultCellStyle.BackColor = light ? Color.FromArgb(215,231,239) : Color.FromArgb(5,29,45);
             boardParameterGrid.ColumnHeadersDefaultCellStyle.ForeColor = light ? Color.FromArgb(14, 55, 76) : Color.White;
             boardParameterGrid.ColumnHeadersDefaultCellStyle.SelectionBackColor = boardParameterGrid.ColumnHeadersDefaultCellStyle.BackColor;
@@ -132,7 +132,7 @@ namespace WaterRocketGroundStation
             boardParameterGrid.DefaultCellStyle.SelectionForeColor = light ? Color.FromArgb(12, 28, 38) : Color.White;
             foreach (DataGridViewRow row in boardParameterGrid.Rows) {
                 string category = Convert.ToString(row.Tag);
-                Color background = light ? (category == "姿态" ? Color.FromArgb(235,242,246) : category == "PWM幅度" ? Color.FromArgb(228,235,243) : Color.FromArgb(229,240,235)) : (category == "姿态" ? Color.FromArgb(5,27,39) : category == "PWM幅度" ? Color.FromArgb(13,22,41) : Color.FromArgb(8,WaveChannelCount,29));
+                Color background = light ? (category == "姿态" ? Color.FromArgb(235,242,246) : category == "PWM幅度" ? Color.FromArgb(228,235,243) : Color.FromArgb(229,240,235)) : (category == "姿态" ? Color.FromArgb(5,27,39) : category == "PWM幅度" ? Color.FromArgb(13,22,41) : Color.FromArgb(8,31,29));
                 row.DefaultCellStyle.BackColor = background;
                 row.DefaultCellStyle.ForeColor = light ? Color.FromArgb(12, 28, 38) : Color.FromArgb(232,245,250);
                 row.DefaultCellStyle.SelectionBackColor = boardParameterGrid.DefaultCellStyle.SelectionBackColor;

@@ -121,7 +121,7 @@ namespace WaterRocketGroundStation {
 					if (!switching) {
 						SetConnectionUi("● 已断开连接\n" + previousPort, Color.OrangeRed,
 									    "状态：串口已断开连接（" + previousPort + "）",
-									    "重新连接", Color.FromArgb(15, MaxMultiTeeFiles, 91));
+									    "重新连接", Color.FromArgb(15, 64, 91));
 						return;
 					}
 				}

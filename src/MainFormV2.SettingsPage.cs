@@ -113,7 +113,7 @@ namespace WaterRocketGroundStation
 
          FlowLayoutPanel statsRow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
          modelFaceLimit.DecimalPlaces = 0;
-         modelFaceLimit.Increment = ParameterSetIntervalMs;
+         modelFaceLimit.Increment = 500;
          modelFaceLimit.Width = 130;
          Button applyFaceLimit = B("应用显示面数量", delegate
          {
@@ -399,7 +399,7 @@ namespace WaterRocketGroundStation
          AddSettingsCategory(categories, "计算与通讯",
             new Control[] { modelRows, communicationSection, communicationRows }, delegate(int width)
          {
-            int modelBottom = LayoutSettingsGroup(modelRows, 0, width) + MultiTeeHeaderGapPixels;
+            int modelBottom = LayoutSettingsGroup(modelRows, 0, width) + 18;
             communicationSection.SetBounds(14, modelBottom, width - 28, 30);
             return modelBottom + 52 + LayoutSettingsGroup(communicationRows, modelBottom + 36, width);
          });
@@ -417,7 +417,7 @@ namespace WaterRocketGroundStation
             // panel sits to its right.
             bool wideData = width >= 1000;
             int gridWidth = wideData
-               ? (int)((width - MultiTeeHeaderGapPixels) * 0.6)
+               ? (int)((width - 18) * 0.6)
                : width;
             // Every input row is at least 47 px and tracks the tallest name box plus 24 px. The
             // header row stays at 44 px.
@@ -430,8 +430,8 @@ namespace WaterRocketGroundStation
             users.SetBounds(0, 0, gridWidth, dataSectionHeight);
             uh.SetBounds(16, 12, gridWidth - 32, 32);
             userForm.SetBounds(16, 60, gridWidth - 32, gridHeight);
-            int metricsLeft = wideData ? gridWidth + MultiTeeHeaderGapPixels : 0;
-            int metricsWidth = wideData ? width - gridWidth - MultiTeeHeaderGapPixels : width;
+            int metricsLeft = wideData ? gridWidth + 18 : 0;
+            int metricsWidth = wideData ? width - gridWidth - 18 : width;
             analysisVisibility.IntegralHeight = false;
             // The list height is at least 350 px, with each item counted at the larger of
             // ItemHeight and the font height plus 8. For example, 10 items at 46 px give 468.
@@ -440,14 +440,14 @@ namespace WaterRocketGroundStation
             // The pixel extent reported by the list can raise the height further.
             listHeight = Math.Max(listHeight, ((IStationPixelList)analysisVisibility).PixelExtent + 16);
             int metricsHeight = listHeight + 130;
-            metrics.SetBounds(metricsLeft, wideData ? 0 : dataSectionHeight + MultiTeeHeaderGapPixels,
+            metrics.SetBounds(metricsLeft, wideData ? 0 : dataSectionHeight + 18,
                metricsWidth, metricsHeight);
             mh.SetBounds(16, 12, metricsWidth - 32, 32);
-            formulaGuide.SetBounds(16, MultiTeeTitlePixelHeight, Math.Min(300, metricsWidth - 32), 44);
+            formulaGuide.SetBounds(16, 54, Math.Min(300, metricsWidth - 32), 44);
             analysisVisibility.SetBounds(16, 114, metricsWidth - 32, listHeight);
             int dataContentBottom = (wideData
                ? Math.Max(dataSectionHeight, metricsHeight)
-               : dataSectionHeight + MultiTeeHeaderGapPixels + metricsHeight) + 20;
+               : dataSectionHeight + 18 + metricsHeight) + 20;
             // PWM visibility is worked out again on every layout from savedParserMode, so changing
             // the parser mode takes effect on the next relayout.
             if (savedParserMode != "extended")

@@ -47,10 +47,10 @@ namespace WaterRocketGroundStation
             {
                 // Example: a client height of 700 gives (700-72-54)/10 = 57, capped to 48. The
                 // spare is 700-90-480 = 130, so the gap is 130/9 = 14, limited by
-                // MultiTeeHeaderGapPixels and never below 7.
+                // 18 and never below 7.
                 int buttonHeight = Math.Min(48, Math.Max(30, (navigation.ClientSize.Height - 72 - (navigationButtons.Count - 1) * 6) / navigationButtons.Count));
                 int spare = Math.Max(0, navigation.ClientSize.Height - 90 - navigationButtons.Count * buttonHeight);
-                int gap = Math.Max(7, Math.Min(MultiTeeHeaderGapPixels, spare / Math.Max(1, navigationButtons.Count - 1)));
+                int gap = Math.Max(7, Math.Min(18, spare / Math.Max(1, navigationButtons.Count - 1)));
                 int top = 60;
                 foreach (Button button in navigationButtons)
                 {
@@ -104,7 +104,7 @@ namespace WaterRocketGroundStation
             topLinkStatus.BorderStyle = topFrameStatus.BorderStyle = topRecordStatus.BorderStyle = topDataMode.BorderStyle = topAlertStatus.BorderStyle = BorderStyle.FixedSingle;
             // This overrides the shared border set just above, for the frame card only.
             topFrameStatus.BorderStyle = BorderStyle.None;
-            topLinkStatus.BackColor = topFrameStatus.BackColor = topRecordStatus.BackColor = topDataMode.BackColor = topAlertStatus.BackColor = Color.FromArgb(34, 49, MaxMultiTeeFiles);
+            topLinkStatus.BackColor = topFrameStatus.BackColor = topRecordStatus.BackColor = topDataMode.BackColor = topAlertStatus.BackColor = Color.FromArgb(34, 49, 64);
             topLinkStatus.Tag = topFrameStatus.Tag = topRecordStatus.Tag = topDataMode.Tag = topAlertStatus.Tag = clock.Tag = "status-card";
             topLinkStatus.Dock = topFrameStatus.Dock = topRecordStatus.Dock = topDataMode.Dock = topAlertStatus.Dock = clock.Dock = DockStyle.Fill;
             topLinkStatus.Margin = topFrameStatus.Margin = topRecordStatus.Margin = topDataMode.Margin = topAlertStatus.Margin = clock.Margin = new Padding(3, 2, 3, 2);
@@ -147,7 +147,7 @@ namespace WaterRocketGroundStation
                 // The strip takes 68% of the width, clamped to 900..1120. Example: a width of 1400
                 // gives 952. The brand gets the rest, but never less than 250.
                 int stripWidth = Math.Min(1120, Math.Max(900, (int)(title.ClientSize.Width * 0.68)));
-                topTelemetry.SetBounds(Math.Max(0, title.ClientSize.Width - stripWidth - 16), 8, stripWidth, Math.Max(MaxMultiTeeFiles, title.ClientSize.Height - MultiTeeHeaderGapPixels));
+                topTelemetry.SetBounds(Math.Max(0, title.ClientSize.Width - stripWidth - 16), 8, stripWidth, Math.Max(64, title.ClientSize.Height - 18));
                 int brandWidth = Math.Max(250, title.ClientSize.Width - stripWidth - 46);
                 brand.SetBounds(22, 3, brandWidth, 51);
                 missionCaption.SetBounds(24, 61, brandWidth, 30);

@@ -94,7 +94,7 @@ namespace WaterRocketGroundStation
             var guidanceForm = new TableLayoutPanel
             {
                 ColumnCount = 4, RowCount = 12, Dock = DockStyle.Fill,
-                BackColor = Color.FromArgb(9, 34, MultiTeeTitlePixelHeight), Padding = new Padding(6),
+                BackColor = Color.FromArgb(9, 34, 54), Padding = new Padding(6),
                 Font = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold)
             };
             guidanceForm.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 34));
@@ -273,7 +273,7 @@ namespace WaterRocketGroundStation
             simVisibility.ItemCheck += (_, __) => QueueSimulationVisibilityUpdate();
             settings.Controls.Add(form);
             SetupSimulationChart();
-            var run = new Panel { BackColor = Color.FromArgb(9, 34, MultiTeeTitlePixelHeight), Padding = new Padding(8) };
+            var run = new Panel { BackColor = Color.FromArgb(9, 34, 54), Padding = new Padding(8) };
             var primaryRun = new FlowLayoutPanel
             {
                 FlowDirection = FlowDirection.LeftToRight,

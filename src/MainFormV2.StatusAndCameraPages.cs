@@ -32,7 +32,7 @@ htitle.SetBounds(14,10,Math.Max(100,hbox.ClientSize.Width-28),30);liveFlightMode
 // The horizon is a square of side min(width-44, 620, max(260, 38% of height)); a 470x900 client
 // gives 342. The grid and the 3x3 trend tiles stack below it, so statusTrends needs at least nine
 // entries.
-int d=Math.Min(Math.Min(hbox.ClientSize.Width-44,620),Math.Max(260,(int)(hbox.ClientSize.Height*.38)));liveHorizon.SetBounds((hbox.ClientSize.Width-d)/2,52,d,d);int gy=52+d+22;int gh=210;statusGrid.SetBounds(MultiTeeHeaderGapPixels,gy,Math.Max(100,hbox.ClientSize.Width-36),gh);int ty=gy+gh+12;int th=Math.Max(90,hbox.ClientSize.Height-ty-MultiTeeHeaderGapPixels);trends.SetBounds(MultiTeeHeaderGapPixels,ty,Math.Max(100,hbox.ClientSize.Width-36),th);int tw=Math.Max(80,(trends.ClientSize.Width-12)/3), tgap=Math.Max(20,(trends.ClientSize.Height-12)/3);for(int i=0;i<9;i++)statusTrends[i].SetBounds((i%3)*(tw+6),(i/3)*(tgap+6),tw,tgap);
+int d=Math.Min(Math.Min(hbox.ClientSize.Width-44,620),Math.Max(260,(int)(hbox.ClientSize.Height*.38)));liveHorizon.SetBounds((hbox.ClientSize.Width-d)/2,52,d,d);int gy=52+d+22;int gh=210;statusGrid.SetBounds(18,gy,Math.Max(100,hbox.ClientSize.Width-36),gh);int ty=gy+gh+12;int th=Math.Max(90,hbox.ClientSize.Height-ty-18);trends.SetBounds(18,ty,Math.Max(100,hbox.ClientSize.Width-36),th);int tw=Math.Max(80,(trends.ClientSize.Width-12)/3), tgap=Math.Max(20,(trends.ClientSize.Height-12)/3);for(int i=0;i<9;i++)statusTrends[i].SetBounds((i%3)*(tw+6),(i/3)*(tgap+6),tw,tgap);
 // SplitterDistance must stay between Panel1MinSize and Height minus Panel2MinSize, or
 // SplitContainer throws. So the 180 px minimums are set only when the split is taller than 430 px.
 // A distance outside 220..Height-188 is reset to 58%; for example, at Height 600 it becomes 348.
@@ -78,7 +78,7 @@ private void SetupStatusGrid(){if(statusGrid.Columns.Count>0)return;
     statusGrid.DefaultCellStyle.Alignment=DataGridViewContentAlignment.MiddleCenter;statusGrid.DefaultCellStyle.Padding=new Padding(6);
     statusGrid.DefaultCellStyle.SelectionBackColor=Color.FromArgb(14,103,137);statusGrid.DefaultCellStyle.SelectionForeColor=Color.White;
     // FromArgb throws unless every component is within 0-255, which this constant must satisfy.
-    statusGrid.AlternatingRowsDefaultCellStyle.BackColor=Color.FromArgb(12,34,MultiTeeTitlePixelHeight);statusGrid.Font=new Font("Microsoft YaHei UI",12f);
+    statusGrid.AlternatingRowsDefaultCellStyle.BackColor=Color.FromArgb(12,34,54);statusGrid.Font=new Font("Microsoft YaHei UI",12f);
     statusGrid.ColumnHeadersHeight=48;statusGrid.RowTemplate.Height=52;
     statusGrid.Columns.Add("item","真实飞控物理量");
     statusGrid.Columns.Add("x","X / Roll");

@@ -26,7 +26,7 @@ namespace WaterRocketGroundStation
                 // The row is at least 76 px. Text width excludes 235 px plus the panel margins and
                 // never goes below 120 px.
                 group.RowStyles[rowIndex].Height = Math.Max(76,
-                    FlowContentHeight(tools, Math.Max(120, width - 235 - tools.Margin.Horizontal)) + MultiTeeHeaderGapPixels);
+                    FlowContentHeight(tools, Math.Max(120, width - 235 - tools.Margin.Horizontal)) + 18);
             }
             if (group.Name == "SettingsComputationRows" || group.Name == "SettingsCommunicationRows")
             {

@@ -39,11 +39,7 @@ namespace WaterRocketGroundStation
                 if (stateKey == "positive")
                 {
                     backColor = Color.FromArgb(218, 242, 226);
-                    // The blue channel comes from MultiTeeSlotGapPixels (70), so editing that
-                    // layout constant also changes this colour. Other channels below likewise use
-                    // MaxMultiTeeFiles, MultiTeeTitlePixelHeight, MultiTeeHeaderGapPixels and
-                    // WaveChannelCount.
-                    borderColor = Color.FromArgb(30, 121, MultiTeeSlotGapPixels);
+                    borderColor = Color.FromArgb(30, 121, 70);
                     hoverColor = Color.FromArgb(197, 233, 210);
                     downColor = Color.FromArgb(174, 220, 193);
                 }
@@ -89,16 +85,16 @@ namespace WaterRocketGroundStation
                 else if (stateKey == "warning")
                 {
                     backColor = Color.FromArgb(156, 91, 13);
-                    borderColor = Color.FromArgb(244, 172, MultiTeeSlotGapPixels);
-                    hoverColor = Color.FromArgb(181, 108, MultiTeeHeaderGapPixels);
+                    borderColor = Color.FromArgb(244, 172, 70);
+                    hoverColor = Color.FromArgb(181, 108, 18);
                     downColor = Color.FromArgb(126, 71, 8);
                 }
                 else if (stateKey == "danger")
                 {
                     backColor = Color.FromArgb(150, 45, 45);
                     borderColor = Color.FromArgb(242, 108, 108);
-                    hoverColor = Color.FromArgb(174, MultiTeeTitlePixelHeight, MultiTeeTitlePixelHeight);
-                    downColor = Color.FromArgb(119, WaveChannelCount, WaveChannelCount);
+                    hoverColor = Color.FromArgb(174, 54, 54);
+                    downColor = Color.FromArgb(119, 31, 31);
                 }
                 else if (stateKey == "busy")
                 {
@@ -179,21 +175,21 @@ namespace WaterRocketGroundStation
                     backColor = Color.FromArgb(124, 44, 51);
                     borderColor = Color.FromArgb(239, 104, 115);
                     hoverColor = Color.FromArgb(149, 52, 60);
-                    downColor = Color.FromArgb(98, WaveChannelCount, 38);
+                    downColor = Color.FromArgb(98, 31, 38);
                 }
                 else if (stateKey == "busy")
                 {
                     backColor = Color.FromArgb(12, 83, 120);
                     borderColor = Color.FromArgb(57, 191, 235);
                     hoverColor = Color.FromArgb(16, 103, 145);
-                    downColor = Color.FromArgb(8, MaxMultiTeeFiles, 94);
+                    downColor = Color.FromArgb(8, 64, 94);
                 }
                 else
                 {
                     backColor = Color.FromArgb(10, 48, 66);
-                    borderColor = Color.FromArgb(WaveChannelCount, 143, 174);
+                    borderColor = Color.FromArgb(31, 143, 174);
                     hoverColor = Color.FromArgb(14, 67, 88);
-                    downColor = Color.FromArgb(7, 38, MultiTeeTitlePixelHeight);
+                    downColor = Color.FromArgb(7, 38, 54);
                 }
             }
 
@@ -202,7 +198,7 @@ namespace WaterRocketGroundStation
             bool isSettings = Convert.ToString(button.Tag) == "settings-button";
             if (isSettings && stateKey == "normal")
             {
-                backColor = light ? Color.FromArgb(232, 242, 247) : Color.FromArgb(14, MultiTeeTitlePixelHeight, 72);
+                backColor = light ? Color.FromArgb(232, 242, 247) : Color.FromArgb(14, 54, 72);
             }
             button.BackColor = backColor;
             button.ForeColor = foreColor;
@@ -232,7 +228,7 @@ namespace WaterRocketGroundStation
             {
                 foreground = light ? Color.FromArgb(25, 45, 56) : Color.FromArgb(220, 240, 247);
                 background = light ? Color.White : Color.FromArgb(7, 29, 42);
-                alternateBackground = light ? Color.FromArgb(244, 247, 249) : Color.FromArgb(9, 38, MultiTeeTitlePixelHeight);
+                alternateBackground = light ? Color.FromArgb(244, 247, 249) : Color.FromArgb(9, 38, 54);
                 selectedBackground = light ? Color.FromArgb(216, 235, 242) : Color.FromArgb(10, 85, 111);
                 headerBackground = light ? Color.FromArgb(230, 237, 241) : Color.FromArgb(10, 51, 69);
             }
@@ -241,7 +237,7 @@ namespace WaterRocketGroundStation
             // dark.
             grid.BackgroundColor = light
                 ? Color.FromArgb(244, 247, 249)
-                : smoothUi ? Color.FromArgb(3, MultiTeeHeaderGapPixels, 28) : Color.FromArgb(5, 19, WaveChannelCount);
+                : smoothUi ? Color.FromArgb(3, 18, 28) : Color.FromArgb(5, 19, 31);
             grid.GridColor = light
                 ? Color.FromArgb(192, 205, 212)
                 : smoothUi ? Color.FromArgb(20, 66, 84) : Color.FromArgb(35, 75, 100);

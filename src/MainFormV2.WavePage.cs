@@ -286,7 +286,7 @@ private Panel WavePage()
 		                // height, so the two cannot overlap.
 		                waveScrollPanel.SetBounds(0,Math.Max(top+splitterWidth+200,H-bottomReserve), Math.Max(200,W-settingsWidth-splitterWidth), bottomReserve);
 		                int joinWidth = Math.Min(520,Math.Max(300,waveChartViewport.Width-80));
-		                waveMultiImportStatus.SetBounds(waveChartViewport.Left+Math.Max(20,(waveChartViewport.Width-joinWidth)/2),waveChartViewport.Top+MultiTeeHeaderGapPixels,joinWidth,76);
+		                waveMultiImportStatus.SetBounds(waveChartViewport.Left+Math.Max(20,(waveChartViewport.Width-joinWidth)/2),waveChartViewport.Top+18,joinWidth,76);
 		                waveMultiImportState.SetBounds(14, 7, joinWidth - 28, 28); waveMultiImportProgress.SetBounds(14, 41, joinWidth - 28, 20);
 		                waveMultiImportStatus.BringToFront();
 		                // The toggle sits just left of the open panel, or against the right edge

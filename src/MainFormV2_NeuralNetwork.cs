@@ -261,7 +261,7 @@ namespace WaterRocketGroundStation
             // Text and rate changes are saved immediately. Only the checked-list changes need
             // deferral.
             nnDatasetNameBox.TextChanged += (obj, itemArgs) => NnSaveCollectConfig();
-            nnHzBox = D(20, 1, ParameterSetIntervalMs, 1, 0);
+            nnHzBox = D(20, 1, 500, 1, 0);
             nnHzBox.ValueChanged += (obj, itemArgs) => NnSaveCollectConfig();
             nnCollectButton = B("开始收集", NnStartCollection);
             nnStatus = L("未开始收集", 12f, Color.Silver);
@@ -425,7 +425,7 @@ namespace WaterRocketGroundStation
                     // 1000, pairWidth is 320, rightLeft is 675 and rightWidth is 310.
                     int pairWidth = (pageWidth - 40) / 3, rightLeft = 15 + 2 * (pairWidth + 10), rightWidth = pageWidth - rightLeft - 15;
                     int captionHeight = Math.Max(32, inCaption.Font.Height + 8);
-                    int paramButtonsHeight = Math.Max(44, nnRefreshParams.Font.Height + MultiTeeHeaderGapPixels); // 按钮随字号增长且保留额外呼吸间距。
+                    int paramButtonsHeight = Math.Max(44, nnRefreshParams.Font.Height + 18); // 按钮随字号增长且保留额外呼吸间距。
                     // The add and delete buttons are stacked when their readable widths plus the
                     // gap exceed one column.
                     bool stackParamButtons = ReadableButtonWidth(nnAddInputConst) + ReadableButtonWidth(nnDelInputConst) + 8 > pairWidth;
