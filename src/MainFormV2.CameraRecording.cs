@@ -124,7 +124,7 @@ public partial class MainFormV2 : StationForm {
         cameraFileState.ForeColor = ThemePalette.SuccessDark;
         return true;
       } catch (Exception ex) {
-        StationDiagnostics.RecordException("SendMessage", ex);
+        StationDiagnostics.RecordException("StartCameraRecording", ex);
         // Reopen a preview-only session only if the old one was already disposed. If the failure
         // came earlier, for example a cancelled file choice, the original session is still open.
         if (wasDirectShow && cameraDirectShowSession == null && !cameraDisconnecting) {

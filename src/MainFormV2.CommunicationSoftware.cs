@@ -294,7 +294,7 @@ namespace WaterRocketGroundStation {
                 communicationSoftwareState.Text = "外部通讯软件：已启动，正在识别窗口、连接状态与收发控件"; communicationSoftwareState.ForeColor = Color.DeepSkyBlue;
                 AppendCommunicationLog((automatic ? "自动" : "手动") + "启动外部通讯软件。");
             } catch (Exception exception) {
-                StationDiagnostics.RecordException("IsNullOrEmpty", exception);
+                StationDiagnostics.RecordException("StartCommunicationSoftware", exception);
                 // The process that did not start is dropped, so later checks of the tool do not throw.
                 communicationSoftware = null;
                 communicationSoftwareState.Text = "外部通讯软件：启动失败"; communicationSoftwareState.ForeColor = Color.OrangeRed;
@@ -363,7 +363,7 @@ namespace WaterRocketGroundStation {
                 AppendCommunicationLog("发送失败（命令通道未连接）：" + command);
                 return false;
             } catch (Exception exception) {
-                StationDiagnostics.RecordException("ReferenceEquals", exception);
+                StationDiagnostics.RecordException("SendBoardCommand", exception);
                 commandState.Text = "命令发送失败：" + exception.Message; commandState.ForeColor = Color.OrangeRed;
                 AppendCommunicationLog(commandState.Text); return false;
             }

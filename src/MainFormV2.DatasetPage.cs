@@ -165,7 +165,7 @@ namespace WaterRocketGroundStation
      }
      catch(Exception ex)
      {
-      StationDiagnostics.RecordException("Equals", ex);
+      StationDiagnostics.RecordException("DatasetPage", ex);
       // Record the load error but continue; do not show a modal popup for
       // every file failure.  A single summary message will be displayed
       // after the scan completes.

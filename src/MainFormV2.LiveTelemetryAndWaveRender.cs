@@ -106,7 +106,7 @@ namespace WaterRocketGroundStation
                 SetRecordingFeedback("WRW 已完整保存：" + Path.GetFileName(file), false);
                 ShowSuccessNotice("当前已绘波形已保存：\n" + file);
             }
-            catch (Exception ex) { StationDiagnostics.RecordException("Any", ex); SetRecordingFeedback("WRW 保存失败，原文件保留：" + ex.Message, true); StationMessageBox.Show("无法保存当前 WRW 波形：" + ex.Message, Text); }
+            catch (Exception ex) { StationDiagnostics.RecordException("SaveCurrentTee", ex); SetRecordingFeedback("WRW 保存失败，原文件保留：" + ex.Message, true); StationMessageBox.Show("无法保存当前 WRW 波形：" + ex.Message, Text); }
         }
         void StopLiveWavePlotting()
         {

@@ -205,7 +205,7 @@ namespace WaterRocketGroundStation
             }
             catch (Exception error)
             {
-                StationDiagnostics.RecordException("Equals", error);
+                StationDiagnostics.RecordException("QueryComPortOwner", error);
                 ShowLargeMessage("查询占用程序", "无法完成查询：" + error.Message);
             }
             finally
@@ -275,7 +275,7 @@ namespace WaterRocketGroundStation
                 Task openTask = StationDiagnostics.Run(delegate
                 {
                     try { candidate.Open(); }
-                    catch (Exception ex) { StationDiagnostics.RecordException("Any", ex); openError = ex; }
+                    catch (Exception ex) { StationDiagnostics.RecordException("OpenCandidateSerial", ex); openError = ex; }
                 }, "OpenCandidateSerial");
                 // The 2-second pause always elapses, even when Open finishes sooner. The open
                 // result is only examined in the continuation.

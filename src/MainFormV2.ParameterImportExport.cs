@@ -91,7 +91,7 @@ namespace WaterRocketGroundStation
                     // Strict UTF-8 decoding throws on invalid byte sequences, just as bad Base64
                     // does. Both surface as a description format error.
                     try { imported.Description = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(raw2)); }
-                    catch (Exception ex) { StationDiagnostics.RecordException("TryGetValue", ex); throw new InvalidDataException(name + " 的说明格式无效。", ex); }
+                    catch (Exception ex) { StationDiagnostics.RecordException("ParseImportedBoardParameters", ex); throw new InvalidDataException(name + " 的说明格式无效。", ex); }
                 }
                 int position;
                 // A repeated name keeps the slot of its first occurrence, but the later line's

@@ -56,7 +56,7 @@ namespace WaterRocketGroundStation {
 					if (!serial.IsOpen) serialDetail.Text = "状态：未发现串口，请检查蓝牙配对和驱动";
 				}
 			} catch (Exception ex) {
-				StationDiagnostics.RecordException("OrderByDescending", ex);
+				StationDiagnostics.RecordException("RefreshPorts", ex);
 				if (!formClosing && !IsDisposed && token == portRefreshId)
 					serialDetail.Text = "状态：刷新串口失败：" + ex.Message;
 			} finally {
@@ -194,7 +194,7 @@ namespace WaterRocketGroundStation {
 				ActivateSerialCandidate(candidate, targetPort, attemptId);
 				return;
 			} catch (Exception ex) {
-				StationDiagnostics.RecordException("Any", ex);
+				StationDiagnostics.RecordException("ToggleConnection", ex);
 				// An id of 0 means the failure came before any attempt began (missing port, bad
 				// baud text), so the UI is always updated.
 				if (attemptId == 0 || attemptId == connectionAttemptId) {
@@ -262,7 +262,7 @@ namespace WaterRocketGroundStation {
 				ApplyWaveScale();
 				// Files with one sample or none give no achievement ticket.
 				achievementWaveTicket = imported.Count > 1 ? achievementTicket : -1;
-			} catch (Exception ex) { StationDiagnostics.RecordException("SetTrack", ex); StationMessageBox.Show("读取失败：" + ex.Message, Text); }
+			} catch (Exception ex) { StationDiagnostics.RecordException("LoadTee", ex); StationMessageBox.Show("读取失败：" + ex.Message, Text); }
 			finally { if (control != null && !control.IsDisposed) { control.Text = oldText; control.Enabled = true; } }
 		}
 	}

@@ -87,7 +87,7 @@ namespace WaterRocketGroundStation
             // below runs instead.
             if(!guided&&calculationProgram.SelectedIndex>0&&!string.IsNullOrEmpty(customScriptPath))
                 try{ simulation.AddRange(calculationProgram.SelectedIndex==2?RunMatlabSimulation():RunPythonSimulation()); }
-                catch(Exception ex){ StationDiagnostics.RecordException("IsNullOrEmpty",ex); StationMessageBox.Show((calculationProgram.SelectedIndex==2?"MATLAB/Octave":"Python")+" 计算失败，将回退内置程序：\n"+ex.Message,Text); }
+                catch(Exception ex){ StationDiagnostics.RecordException("RunSimulation",ex); StationMessageBox.Show((calculationProgram.SelectedIndex==2?"MATLAB/Octave":"Python")+" 计算失败，将回退内置程序：\n"+ex.Message,Text); }
             // This is also reached when a script succeeds but returns no rows.
             if(simulation.Count==0){
                 double[] dis={(double)r0.Value,(double)p0.Value,(double)y0.Value};

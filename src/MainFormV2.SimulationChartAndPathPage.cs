@@ -135,7 +135,7 @@ namespace WaterRocketGroundStation
                     perturbationSummary.Text = perturbations.Count == 0 ? "未设置微扰" : "已设置 " + perturbations.Count + " 组：" + string.Join("、", perturbations.Take(4).Select(x => x.Time.ToString("0.##") + " s")) + (perturbations.Count > 4 ? "…" : "");
                     dialog.DialogResult = DialogResult.OK; dialog.Close();
                     }
-                    catch (Exception ex) { StationDiagnostics.RecordException("IsNaN", ex); StationMessageBox.Show(ex.Message, "微扰设置", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+                    catch (Exception ex) { StationDiagnostics.RecordException("OpenPerturbationSettings", ex); StationMessageBox.Show(ex.Message, "微扰设置", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 };
                 dialog.Controls.Add(grid); dialog.Controls.Add(bottom); dialog.Controls.Add(header);
                 ApplyThemeToControl(dialog, lightThemeActive);
@@ -290,7 +290,7 @@ namespace WaterRocketGroundStation
                     float xRange = loaded.Max(x => x.X) - loaded.Min(x => x.X), yRange = loaded.Max(x => x.Y) - loaded.Min(x => x.Y);
                     guidanceInfo.Text = Path.GetFileName(dialog.FileName) + "    " + loaded.Count + " 点    X 范围 " + xRange.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " m    Y 范围 " + yRange.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " m";
                 }
-                catch (Exception ex) { StationDiagnostics.RecordException("FromArgb", ex); ShowLargeMessage("制导路径", "读取失败：\r\n" + ex.Message); }
+                catch (Exception ex) { StationDiagnostics.RecordException("LoadGuidancePath", ex); ShowLargeMessage("制导路径", "读取失败：\r\n" + ex.Message); }
             }); upload.Width = 195;
             var clearGuidance = B("清空制导路径", (sender, e) => { guidancePath.Track.Clear(); guidancePath.Invalidate(); guidanceInfo.Text = "尚未上传制导路径。"; }); clearGuidance.Width = 195;
             guideTools.Controls.Add(upload); guideTools.Controls.Add(clearGuidance); guideTools.Controls.Add(guidanceInfo);

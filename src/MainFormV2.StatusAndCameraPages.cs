@@ -211,7 +211,7 @@ private void ToggleCameraConnection(object sender,EventArgs e){if(cameraConfigur
         SendMessage(cameraCaptureWindow,WM_CAP_SET_SCALE,(IntPtr)1,IntPtr.Zero);SendMessage(cameraCaptureWindow,WM_CAP_SET_PREVIEWRATE,(IntPtr)33,IntPtr.Zero);SendMessage(cameraCaptureWindow,WM_CAP_SET_PREVIEW,(IntPtr)1,IntPtr.Zero);
         ResizeCameraPreview();cameraDeviceBox.Enabled=false;cameraLegacyMode.Enabled=false;cameraConnectButton.Text="断开摄像头";SetButtonState(cameraConnectButton,"positive");
         cameraState.Text="● 摄像头已连接 · 实时预览中";cameraState.ForeColor=ThemePalette.SuccessDark;RecordAchievement("camera");
-    }catch(Exception ex){StationDiagnostics.RecordException("SendMessage",ex);DisconnectCamera();
+    }catch(Exception ex){StationDiagnostics.RecordException("ToggleCameraConnection",ex);DisconnectCamera();
         string guidance=ex is UnauthorizedAccessException?"Windows 拒绝了摄像头访问。请关闭其他地面站窗口、系统相机、微信和会议软件，并在‘设置 → 隐私和安全性 → 相机’中允许桌面应用访问相机。":"请关闭相机、微信、会议软件等可能占用摄像头的程序后重试。若设备是老式采集卡，可再尝试旧摄像头兼容模式（VFW）。";
         string message="无法连接摄像头："+ex.Message+"\r\n\r\n"+guidance+(ex is UnauthorizedAccessException?"\r\n\r\n是否现在打开 Windows 相机权限设置？":"");
         // Only an access-denied error offers Yes/No to open the camera privacy page; other errors

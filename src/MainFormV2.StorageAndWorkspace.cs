@@ -275,7 +275,7 @@ namespace WaterRocketGroundStation
                 }
                 catch (Exception ex)
                 {
-                    StationDiagnostics.RecordException("Exists", ex);
+                    StationDiagnostics.RecordException("InitializeStorageLocation", ex);
                     storageLocationError = "已保存的位置不可用，暂用程序目录；请重新选择。原因：" + ex.Message;
                 }
             }
