@@ -158,12 +158,12 @@ namespace WaterRocketGroundStation
             return label.Font.Size >= 10.4f;
         }
 
-        void OnUserNameRefreshTick(object param0, EventArgs param1)
+        void OnUserNameRefreshTick(object sender, EventArgs e)
         {
             FlushUserDataNames();
         }
 
-        void OnFormClosedCleanup(object param0, FormClosedEventArgs param1)
+        void OnFormClosedCleanup(object sender, FormClosedEventArgs e)
         {
             // The timer is stopped before it is disposed so that no tick can run against a
             // disposed timer.
@@ -172,7 +172,7 @@ namespace WaterRocketGroundStation
             FinishPageTransitions();
         }
 
-        void OnMinimizeFinishTransitions(object param0, EventArgs param1)
+        void OnMinimizeFinishTransitions(object sender, EventArgs e)
         {
             if (WindowState == FormWindowState.Minimized)
             {
@@ -180,7 +180,7 @@ namespace WaterRocketGroundStation
             }
         }
 
-        void FinishTransitionsWhenStarted(object param0, EventArgs param1)
+        void FinishTransitionsWhenStarted(object sender, EventArgs e)
         {
             if (startupFirstFrameReady)
             {
@@ -188,7 +188,7 @@ namespace WaterRocketGroundStation
             }
         }
 
-        void ResumeSimulationClock(object param0, EventArgs param1)
+        void ResumeSimulationClock(object sender, EventArgs e)
         {
             // The playback clock is restarted only while simulation playback is running.
             if (simulationTimer.Enabled)
@@ -197,7 +197,7 @@ namespace WaterRocketGroundStation
             }
         }
 
-        void OnResizeTimerTick(object param0, EventArgs param1)
+        void OnResizeTimerTick(object sender, EventArgs e)
         {
             // This is a one-shot debounce tick, so the timer is stopped first.
             resizeTimer.Stop();
@@ -217,7 +217,7 @@ namespace WaterRocketGroundStation
             QueueViewWarmup();
         }
 
-        void OnPageWarmupTimerTick(object param0, EventArgs param1)
+        void OnPageWarmupTimerTick(object sender, EventArgs e)
         {
             pageWarmupTimer.Stop();
             try
@@ -249,7 +249,7 @@ namespace WaterRocketGroundStation
             }
         }
 
-        void OnFormResize(object param0, EventArgs param1)
+        void OnFormResize(object sender, EventArgs e)
         {
             if (formClosing || monitorBoundsChanging)
             {
@@ -275,7 +275,7 @@ namespace WaterRocketGroundStation
             }
         }
 
-        void OnFormResizeEnd(object param0, EventArgs param1)
+        void OnFormResizeEnd(object sender, EventArgs e)
         {
             if (formClosing || monitorBoundsChanging)
             {
@@ -308,12 +308,12 @@ namespace WaterRocketGroundStation
             return e.Handled;
         }
 
-        void RemoveNavigationFilter(object param0, EventArgs param1)
+        void RemoveNavigationFilter(object sender, EventArgs e)
         {
             System.Windows.Forms.Application.RemoveMessageFilter(navigationFilter);
         }
 
-        void DeferWarmupAndRestoreGeometry(object param0, EventArgs param1)
+        void DeferWarmupAndRestoreGeometry(object sender, EventArgs e)
         {
             // Page warmup is held off for 650 ms after this event, measured on the navigation
             // clock.
@@ -358,16 +358,16 @@ namespace WaterRocketGroundStation
             BeginInvoke(new MethodInvoker(Close));
         }
 
-        void OnModelViewChanged(object param0, EventArgs param1)
+        void OnModelViewChanged(object sender, EventArgs e)
         {
             // The status view and the simulation view always share the same model view mode.
             statusModel.ViewMode = simModel.ViewMode = modelView.Text;
             statusModel.Invalidate(); simModel.Invalidate();
         }
 
-        void OnNamingInputChanged(object param0, EventArgs param1) { UpdateNamingPreview(); }
+        void OnNamingInputChanged(object sender, EventArgs e) { UpdateNamingPreview(); }
 
-        void OnThemeChanged(object param0, EventArgs param1)
+        void OnThemeChanged(object sender, EventArgs e)
         {
             ApplyTheme(themeBox.SelectedIndex == 1);
             SaveNamingSettings();
@@ -668,7 +668,7 @@ namespace WaterRocketGroundStation
             nnInferChart.ChartAreas[0].AxisY.Minimum = double.NaN; nnInferChart.ChartAreas[0].AxisY.Maximum = double.NaN;
         }
 
-        void ToggleCommunicationAutoStart(object param0, EventArgs param1)
+        void ToggleCommunicationAutoStart(object sender, EventArgs e)
         {
             savedCommunicationAutoStart = !savedCommunicationAutoStart;
             autoStartCommunicationSoftware.Text = "自动打开通讯软件：" +

@@ -104,7 +104,7 @@ namespace WaterRocketGroundStation
                 grid.Columns.Add(new DataGridViewButtonColumn { Name = "remove", HeaderText = "操作", Text = "删除", UseColumnTextForButtonValue = true, FlatStyle = FlatStyle.Flat });
                 foreach (var item in perturbations.OrderBy(x => x.Time))
                     grid.Rows.Add(item.Time.ToString("F2"), item.Angles[0].ToString("F2"), item.Angles[1].ToString("F2"), item.Angles[2].ToString("F2"));
-                add.Click += (param0, param1) =>
+                add.Click += (_, __) =>
                 {
                 double next = grid.Rows.Count == 0 ? 5 : Math.Min(120, CellDouble(grid.Rows[grid.Rows.Count - 1].Cells[0].Value, 0) + 5);
                 grid.Rows.Add(next.ToString("F2"), "0.00", "0.00", "0.00");
@@ -114,12 +114,12 @@ namespace WaterRocketGroundStation
                 var save = B("", null); var cancel = B("", null);
                 save.Width = cancel.Width = 145; save.Dock = DockStyle.Right; cancel.Dock = DockStyle.Right;
                 bottom.Controls.Add(save); bottom.Controls.Add(cancel);
-                cancel.Click += (param0, param1) =>
+                cancel.Click += (_, __) =>
                 {
                     dialog.DialogResult = DialogResult.Cancel;
                 dialog.Close();
                 };
-                save.Click += (param0, param1) =>
+                save.Click += (_, __) =>
                 {
                     try
                     {
@@ -255,7 +255,7 @@ namespace WaterRocketGroundStation
                 TextRenderer.DrawText(draw.Graphics, tabs.TabPages[draw.Index].Text, tabs.Font, draw.Bounds, tabText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             };
             bool pathTabsResizing = false;
-            tabs.Resize += (param0, param1) =>
+            tabs.Resize += (_, __) =>
             {
                 if (pathTabsResizing) return;
             pathTabsResizing = true;
@@ -313,8 +313,8 @@ namespace WaterRocketGroundStation
                 }
                 finally { pathLayoutRunning = false; }
             };
-            live.Resize += (param0, param1) => layout();
-            guidance.Resize += (param0, param1) => layout();
+            live.Resize += (_, __) => layout();
+            guidance.Resize += (_, __) => layout();
             layout();
             return p;
         }
