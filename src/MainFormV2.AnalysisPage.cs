@@ -247,7 +247,7 @@ namespace WaterRocketGroundStation
                     {
                     SizeF ts = g.MeasureString(waveMarkerReadout, font);
                     // The readout box is at least 190 px wide, grows with the text, and is capped
-                    // by the chart width less the header gap. The cap itself never drops below
+                    // by the chart width less 18 px. The cap itself never drops below
                     // 190.
                     float boxW = Math.Min(Math.Max(190, ts.Width + 20), Math.Max(190, waveChart.ClientSize.Width - 18));
                     float boxH = ts.Height + 14;

@@ -338,8 +338,7 @@ namespace WaterRocketGroundStation
             pageWarmupTimer.Stop();
             resizeTimer.Stop();
             userNameRefreshTimer.Stop();
-            // The settings are saved before the await: while a publish is in progress it yields,
-            // and the form goes on closing and disposes the controls the save reads.
+            // The settings are saved first, while every control they read still stands.
             SaveUserData();
             if (startupAnimation != null)
             {

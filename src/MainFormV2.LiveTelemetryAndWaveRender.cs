@@ -253,11 +253,11 @@ namespace WaterRocketGroundStation
             while (waveEnvelopeIndexed < waveTelemetry.Count)
             {
                 int blockIndex = waveEnvelopeIndexed++;
-                if (blockIndex % 64 == 0) waveEnvelopeLevels[0].Add(new WaveEnvelope());
-                AddEnvelopeSample(waveEnvelopeLevels[0][blockIndex / 64], blockIndex);
-                if (waveEnvelopeIndexed % 64 == 0)
+                if (blockIndex % WaveEnvelopeBlockSize == 0) waveEnvelopeLevels[0].Add(new WaveEnvelope());
+                AddEnvelopeSample(waveEnvelopeLevels[0][blockIndex / WaveEnvelopeBlockSize], blockIndex);
+                if (waveEnvelopeIndexed % WaveEnvelopeBlockSize == 0)
                 {
-                    int pair = waveEnvelopeIndexed / 64;
+                    int pair = waveEnvelopeIndexed / WaveEnvelopeBlockSize;
                     // Binary-counter merge: each completed level-0 block doubles upward while the
                     // block count is even. With block size B, at 4B samples blocks 2 and 3 merge
                     // into level-1 block 1, then level-1 blocks 0 and 1 merge into level-2 block
@@ -284,8 +284,8 @@ namespace WaterRocketGroundStation
             {
                 // Single samples are used until begin sits on a block boundary with at least one
                 // whole block left. This keeps every envelope used fully inside the range.
-                if (begin % 64 != 0 || end - begin < 64) { AddEnvelopeSample(result, begin++); continue; }
-                int block = begin / 64, level = 0, span = 64;
+                if (begin % WaveEnvelopeBlockSize != 0 || end - begin < WaveEnvelopeBlockSize) { AddEnvelopeSample(result, begin++); continue; }
+                int block = begin / WaveEnvelopeBlockSize, level = 0, span = WaveEnvelopeBlockSize;
                 // Climb while the block is the left half of its parent and the doubled span still
                 // fits. Example: an aligned range of 4B samples uses one level-2 envelope. The
                 // long cast keeps span*2 from overflowing.

@@ -129,6 +129,8 @@ private readonly Label gpsPathText = new Label { Text = "无差分 GPS 数据" }
         /// this many entries.
         /// </summary>
         private const int WaveChannelCount = 31;
+        /// <summary>Samples in one level-0 block (B) of the wave envelope index.</summary>
+        private const int WaveEnvelopeBlockSize = 64;
         /// <summary>
         /// User-facing help text for the parser modes and the custom JSON template. The limits it
         /// lists (frames, mapped fields, payload bytes, checksum kinds) are what users are told, so
