@@ -116,7 +116,7 @@ namespace WaterRocketGroundStation
             if(customValue){value.Enter+=delegate{valueFrame.Invalidate();};value.Leave+=delegate{valueFrame.Invalidate();};}
             Label valueCaption=customValue?L("变量值",12,TextPrimary):null;
             Label error=L("",11,Color.OrangeRed);error.Name="InputValidationError";error.AutoSize=false;
-            Button ok=B(customValue?"添加变量":"打包模型"),cancel=B("");cancel.DialogResult=DialogResult.Cancel;
+            Button ok=B(customValue?"添加变量":"打包模型"),cancel=B("取消");cancel.DialogResult=DialogResult.Cancel;
             ok.Name="InputConfirm";cancel.Name="InputCancel";
             TextBox nameEditor=name,valueEditor=value;
             ok.Click+=delegate{

@@ -17,7 +17,8 @@ namespace WaterRocketGroundStation
             open.Title = "导入 CSV 到神经网络共享数据集库";
             if (open.ShowDialog(this) != DialogResult.OK) return;
             string headerLine;
-            using (StreamReader reader = new StreamReader(open.FileName, Encoding.UTF8, true)) headerLine = reader.ReadLine();
+            try { using (StreamReader reader = new StreamReader(open.FileName, Encoding.UTF8, true)) headerLine = reader.ReadLine(); }
+            catch (Exception ex) { StationDiagnostics.RecordException("神经网络操作", ex); StationMessageBox.Show("导入 CSV 失败：" + ex.Message, Text); return; }
             if (string.IsNullOrWhiteSpace(headerLine)) { StationMessageBox.Show("CSV 文件没有表头。", Text); return; }
             List<string> headers = NnParseCsvLine(headerLine);
             if (headers.Count < 2) { StationMessageBox.Show("CSV 至少需要时间列和一个数据列。", Text); return; }

@@ -372,7 +372,7 @@ namespace WaterRocketGroundStation
                         return;
                     }
                     string signature = source.Width + "x" + source.Height + "|" + nnEpochs.Location + "|" + nnValStrategy.Location + "|" + nnValGroups.Location + "|" + nnEnsembles.Location + "|" + nnTrainButton.Location + "|" + nnFilterTimeMax.Location + "|" + nnTrainSets.Location + "|" + nnTrainInputs.Location + "|" + nnTrainOutputs.Location + "|" + StationScrollReplacement.HorizontalSignature(nnTrainSets) + "#" + StationScrollReplacement.HorizontalSignature(nnTrainInputs) + "#" + StationScrollReplacement.HorizontalSignature(nnTrainOutputs) + "|" + inputSelection.Location + "|" + inputSelection.Size + "|" + outputSelection.Location + "|" + outputSelection.Size;
-                    if (signature == trainLayoutKey) return;
+                    if (signature == trainLayoutKey) { trainLayoutPasses = 0; return; }
                     int three = Math.Min(ScaleX(320), (w - ScaleX(72)) / 3), boost = ScaleY(28);
                     nnEnsembles.SetBounds(x + ScaleX(124), ScaleY(332), ScaleX(120), ScaleY(46)); ensemblesCaption.SetBounds(x, ScaleY(336), ScaleX(96), ScaleY(34));
                     nnValGroups.SetBounds(x + ScaleX(414), ScaleY(332), ScaleX(120), ScaleY(46)); valGroupsCaption.SetBounds(x + ScaleX(290), ScaleY(336), ScaleX(120), ScaleY(34));

@@ -76,9 +76,10 @@ namespace WaterRocketGroundStation
                         object value = first.Cells[i].Value; first.Cells[i].Value = second.Cells[i].Value; second.Cells[i].Value = value;
                         object tag = first.Cells[i].Tag; first.Cells[i].Tag = second.Cells[i].Tag; second.Cells[i].Tag = tag;
                     }
+                    bool selected = first.Selected; first.Selected = second.Selected; second.Selected = selected;
                 };
-                if (direction < 0) { for (int i = 1; i < grid.Rows.Count; i++) if (grid.Rows[i].Selected) swap(i,i-1); }
-                else { for (int i = grid.Rows.Count - 2; i >= 0; i--) if (grid.Rows[i].Selected) swap(i,i+1); }
+                if (direction < 0) { for (int i = 1; i < grid.Rows.Count; i++) if (grid.Rows[i].Selected && !grid.Rows[i-1].Selected) swap(i,i-1); }
+                else { for (int i = grid.Rows.Count - 2; i >= 0; i--) if (grid.Rows[i].Selected && !grid.Rows[i+1].Selected) swap(i,i+1); }
                 refresh();
             };
             grid.Paint += delegate(object sender, PaintEventArgs e) {
@@ -110,7 +111,7 @@ namespace WaterRocketGroundStation
                 if (canDrag && Math.Abs(start.Y - e.Y) > SystemInformation.DragSize.Height) {
                     var rows = new List<DataGridViewRow>();
                     foreach (DataGridViewRow row in grid.SelectedRows) rows.Add(row);
-                    rows.Sort((a,b)=>a.Index-b.Index); grid.DoDragDrop(rows, DragDropEffects.Move);
+                    rows.Sort((a,b)=>a.Index-b.Index); grid.DoDragDrop(rows, DragDropEffects.Move); canDrag = false;
                 } else if (e.Button == MouseButtons.Right && hit.RowIndex >= 0 && (grid.CurrentCell == null || grid.CurrentCell.RowIndex != hit.RowIndex)) {
                     grid.CurrentCell = grid.Rows[hit.RowIndex].Cells[0];
                 }
@@ -351,12 +352,12 @@ namespace WaterRocketGroundStation
                 add.AccessibleName="增加一组参数输入"; add.Width=158; add.Height=52; add.Dock=DockStyle.Left;
                 SetButtonState(add,"positive");
                 var cancel=B("取消",delegate { dialog.DialogResult=DialogResult.Cancel; });
-                var confirm=B("",null);
+                var confirm=B("确认添加",null);
                 confirm.Width=152; cancel.Width=124; confirm.Height=cancel.Height=52; confirm.Dock=DockStyle.Right; cancel.Dock=DockStyle.Right;
                 SetButtonState(confirm,"positive");
                 confirm.Click+=delegate {
+                    var added=new List<DataGridViewRow>();
                     try {
-                        var added=new List<DataGridViewRow>();
                         foreach (Control control in entries.Controls) {
                             var name=(TextBox)control.Tag.GetType().GetProperty("Name").GetValue(control.Tag,null); var type=(ComboBox)name.Tag; var valueBox=(TextBox)type.Tag; var remark=(TextBox)control.Tag.GetType().GetProperty("Remark").GetValue(control.Tag,null);
                             if (String.IsNullOrWhiteSpace(name.Text) || !System.Text.RegularExpressions.Regex.IsMatch(name.Text.Trim(),"^[A-Za-z][A-Za-z0-9_]{0,63}$"))
@@ -373,7 +374,7 @@ namespace WaterRocketGroundStation
                         CaptureBoardParameterOrder(); SaveNamingSettings();
                         ScrollParameterGridToBottom();
                         dialog.DialogResult=DialogResult.OK;
-                    } catch (FormatException ex) { ShowLargeMessage("新增调试参数",ex.Message); }
+                    } catch (FormatException ex) { foreach (var row in added) boardParameterGrid.Rows.Remove(row); ShowLargeMessage("新增调试参数",ex.Message); }
                 };
                 var footer=new Panel {Dock=DockStyle.Fill,Padding=new Padding(8,12,8,7)};
                 footer.Controls.Add(confirm); footer.Controls.Add(cancel); footer.Controls.Add(add);

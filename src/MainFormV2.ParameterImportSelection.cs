@@ -125,7 +125,7 @@ namespace WaterRocketGroundStation
             options.Controls.Add(GridCaption("开头格式"),0,1);options.Controls.Add(prefix,1,1);
             options.Controls.Add(GridCaption("末尾格式"),2,1);options.Controls.Add(suffix,3,1);
             var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};
-            var apply=B("",null);var cancel=B("取消",(s,e)=>dialog.DialogResult=DialogResult.Cancel);
+            var apply=B("应用命名格式",null);var cancel=B("取消",(s,e)=>dialog.DialogResult=DialogResult.Cancel);
             apply.Name="ApplyBatchNaming";apply.Width=185;cancel.Width=120;apply.Height=cancel.Height=44;
             buttons.Controls.Add(apply);buttons.Controls.Add(cancel);
             var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};

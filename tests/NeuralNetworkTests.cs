@@ -15,7 +15,8 @@ using Xunit;
 /// <summary>
 /// The 神经网络训练 page driven through its own handlers: a dataset imported into the shared
 /// library, trained by nn_training.py under the Python saved in the settings, and used by the
-/// inference page; and training refused when no input column is chosen.
+/// inference page; a CSV that cannot be read, the custom-variable dialog left by its cancel button,
+/// and training refused when no input column is chosen.
 /// </summary>
 public class NeuralNetworkTests : IDisposable
 {
@@ -243,12 +244,79 @@ public class NeuralNetworkTests : IDisposable
             ShowTabOf(inputs);
             Control page = inputs.Parent;
             Assert.Equal(new Size(1974, 1078), page.Size);
-            Control[] shown = page.Controls.Cast<Control>().Where(c => c.Visible).ToArray();
-            foreach (Control c in shown)
+            Action fits = delegate
             {
-                Assert.True(page.ClientRectangle.Contains(c.Bounds), c.GetType().Name + " " + c.Text + " " + c.Bounds);
-                foreach (Control other in shown.Where(o => o != c)) Assert.False(c.Bounds.IntersectsWith(other.Bounds), c.Text + " " + c.Bounds + " / " + other.Text + " " + other.Bounds);
-            }
+                Control[] shown = page.Controls.Cast<Control>().Where(c => c.Visible).ToArray();
+                foreach (Control c in shown)
+                {
+                    Assert.True(page.ClientRectangle.Contains(c.Bounds), c.GetType().Name + " " + c.Text + " " + c.Bounds);
+                    foreach (Control other in shown.Where(o => o != c)) Assert.False(c.Bounds.IntersectsWith(other.Bounds), c.Text + " " + c.Bounds + " / " + other.Text + " " + other.Bounds);
+                }
+            };
+            fits();
+            // The window resized again and again, then made smaller: the tab follows it.
+            for (int i = 0; i < 6; i++) { form.Size = new Size(2556 - 200 * (i % 2), 1436 - 100 * (i % 2)); MainWindowTests.Pump(200); }
+            form.Size = new Size(2200, 1300);
+            MainWindowTests.Pump(200);
+            Assert.NotEqual(new Size(1974, 1078), page.Size);
+            fits();
+            form.Close();
+            MainWindowTests.Pump(300);
+        }
+    }
+
+    [Fact]
+    public void TheCustomVariableDialogOfDataCollectionIsLeftByItsCancelButton()
+    {
+        using (MainFormV2 form = Open())
+        {
+            MainWindowTests.Field<Button>(form, "nnNewModelButton").PerformClick();
+            var inputs = MainWindowTests.Field<CheckedListBox>(form, "nnInputList");
+            int before = inputs.Items.Count;
+            string caption = null;
+            var press = new Timer { Interval = 50 };
+            press.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "添加自定义变量" && f.Visible);
+                if (dialog == null) return;
+                press.Stop();
+                Button cancel = MainWindowTests.Tree(dialog).OfType<Button>().Single(b => b.Name == "InputCancel");
+                caption = cancel.Text;
+                cancel.PerformClick();
+            };
+            press.Start();
+            MainWindowTests.Field<Button>(form, "nnAddInputConst").PerformClick();
+            press.Dispose();
+            Assert.Equal("取消", caption);
+            Assert.Equal(before, inputs.Items.Count);
+            form.Close();
+            MainWindowTests.Pump(300);
+        }
+    }
+
+    [Fact]
+    public void ACsvFileThatCannotBeReadIsReportedByTheImport()
+    {
+        var messages = new List<string>();
+        using (MainFormV2 form = Open())
+        using (Timer answer = AnswerMessages(form, messages))
+        {
+            // 导入 CSV 到共享库 with a file whose reading fails (here /proc/self/mem), typed into the file dialog.
+            var pick = new Timer { Interval = 50 };
+            pick.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "导入 CSV 到神经网络共享数据集库" && f.Visible);
+                if (dialog == null) return;
+                pick.Stop();
+                MainWindowTests.Tree(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = "/proc/self/mem";
+                MainWindowTests.Tree(dialog).OfType<Button>().First(b => b.Text == "Open").PerformClick();
+            };
+            pick.Start();
+            MainWindowTests.Field<Button>(form, "nnImportCsv").PerformClick();
+            MainWindowTests.Pump(2000, () => messages.Count > 0);
+            pick.Dispose();
+            Assert.Single(messages);
+            Assert.StartsWith("导入 CSV 失败：", messages[0]);
             form.Close();
             MainWindowTests.Pump(300);
         }

@@ -13,7 +13,7 @@ using static SerialBoardTests;
 
 /// <summary>
 /// Jobs of the serial page and the settings page that rest on the board's replies: alerts and
-/// their template, the parameter scheme, and calibration. The board tests need the modem-line
+/// their template, the parameter scheme, adding and ordering parameters, and calibration. The board tests need the modem-line
 /// shim preloaded: LD_PRELOAD=$(stubs/board/start-board.sh --shim).
 /// </summary>
 public class SerialJobsTests
@@ -90,6 +90,94 @@ public class SerialJobsTests
             object parameters = Call(form, "ParseImportedBoardParameters", scheme);
             Assert.Equal(1, Call(form, "ApplyImportedParameters", parameters));
             Assert.Equal(before, table());
+            form.Close();
+            Pump(300);
+        }
+    }
+
+    [Fact]
+    public void TwoParametersAddedTogetherLandOnlyWhenBothAreValid()
+    {
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            OpenPage(form, "串口通讯");
+            DataGridView grid = Field<DataGridView>(form, "boardParameterGrid");
+            Func<string[]> names = () => grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Parameter"].Value).ToArray();
+            int before = grid.Rows.Count;
+            // 新增调试参数 with two entries, the second's integer value mistyped, confirmed, the
+            // refusal answered, the value mended and confirmed again.
+            var messages = new List<string>();
+            string[] afterRefusal = null;
+            int step = 0;
+            var drive = new Timer { Interval = 100 };
+            drive.Tick += delegate
+            {
+                Form[] open = Application.OpenForms.Cast<Form>().Where(f => f.Visible && f != form).ToArray();
+                Form message = open.FirstOrDefault(f => Tree(f).OfType<TextBox>().Any(t => t.Multiline && t.ReadOnly));
+                if (message != null)
+                {
+                    messages.Add(Tree(message).OfType<TextBox>().First(t => t.Multiline && t.ReadOnly).Text);
+                    message.DialogResult = Tree(message).OfType<Button>().First(b => b.DialogResult != DialogResult.None).DialogResult;
+                    return;
+                }
+                Form dialog = open.FirstOrDefault(f => f.Text == "新增调试参数");
+                if (dialog == null) return;
+                Button confirm = Tree(dialog).OfType<Button>().Single(b => b.Text == "确认添加");
+                if (step == 0)
+                {
+                    Tree(dialog).OfType<Button>().Single(b => b.Text == "+  添加参数").PerformClick();
+                    TextBox[] entries = Tree(dialog).OfType<TextBox>().Where(t => t.Text == "NewParam").ToArray();
+                    entries[0].Text = "FIRST_P";
+                    entries[1].Text = "SECOND_P";
+                    ((TextBox)((ComboBox)entries[1].Tag).Tag).Text = "x2";
+                }
+                else if (step == 1)
+                {
+                    afterRefusal = names();
+                    ((TextBox)((ComboBox)Tree(dialog).OfType<TextBox>().Single(t => t.Text == "SECOND_P").Tag).Tag).Text = "2";
+                }
+                else { dialog.DialogResult = DialogResult.Cancel; return; }
+                step++;
+                dialog.BeginInvoke(new MethodInvoker(confirm.PerformClick));
+            };
+            drive.Start();
+            Call(form, "AddBoardParameter", null, EventArgs.Empty);
+            drive.Dispose();
+            Assert.Equal(new[] { "参数数值无效：SECOND_P" }, messages.ToArray());
+            Assert.Equal(before, afterRefusal.Length);
+            Assert.Equal(new[] { "FIRST_P", "SECOND_P" }, names().Skip(before).ToArray());
+            form.Close();
+            Pump(300);
+        }
+    }
+
+    [Fact]
+    public void CtrlUpInTheOrderDialogMovesTheSelectedRowsAndTheSelectionWithThem()
+    {
+        using (MainFormV2 form = OpenMainWindow())
+        {
+            OpenPage(form, "串口通讯");
+            using (var dialog = (Form)Call(form, "CreateParameterOrderDialog"))
+            {
+                // 参数排序 shows this dialog; Ctrl+Up on a chosen row, twice.
+                dialog.Show(form);
+                Pump(200);
+                DataGridView grid = Tree(dialog).OfType<DataGridView>().Single(g => g.Name == "ParameterOrderGrid");
+                Func<string> order = () => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Take(3).Select(r => r.Cells["Parameter"].Value + (r.Selected ? "*" : "")));
+                string[] top = grid.Rows.Cast<DataGridViewRow>().Take(3).Select(r => (string)r.Cells["Parameter"].Value).ToArray();
+                MethodInfo keyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+                Action ctrlUp = () => keyDown.Invoke(grid, new object[] { new KeyEventArgs(Keys.Control | Keys.Up) });
+                grid.ClearSelection();
+                grid.Rows[2].Selected = true;
+                ctrlUp();
+                ctrlUp();
+                Assert.Equal(top[2] + "*," + top[0] + "," + top[1], order());
+                // With the two top rows chosen, neither can rise and they keep their order.
+                grid.Rows[1].Selected = true;
+                ctrlUp();
+                Assert.Equal(top[2] + "*," + top[0] + "*," + top[1], order());
+                dialog.Close();
+            }
             form.Close();
             Pump(300);
         }

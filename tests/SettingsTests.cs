@@ -9,8 +9,8 @@ using Xunit;
 using static MainWindowTests;
 
 /// <summary>
-/// Program settings: one that must survive a restart, the command-button limit, and the
-/// self-test start of the program.
+/// Program settings: one that must survive a restart, the command-button limit, the batch naming
+/// editor, and the self-test start of the program.
 /// </summary>
 public class SettingsTests
 {
@@ -113,6 +113,25 @@ public class SettingsTests
             DataGridView grid = Tree(editor).OfType<DataGridView>().Single(g => g.Name == "CommandButtonDefinitions");
             Assert.Equal(15, grid.Rows.Cast<DataGridViewRow>().Count(r => Convert.ToString(r.Cells["Kind"].Value) == "自定义发送"));
             Assert.Contains(Tree(editor).OfType<Label>(), l => l.Text == "自定义按钮已达到 15 个上限。");
+            editor.Close();
+            form.Close();
+            Pump(300);
+        }
+    }
+
+    [Fact]
+    public void TheBatchNamingEditorsLabelledApplyButtonSetsTheNamingFormat()
+    {
+        using (MainFormV2 form = OpenMainWindow())
+        using (var editor = (Form)MainWindowTests.Call(form, "CreateParameterNamingEditor"))
+        {
+            // 按参数表批量编辑 shows this editor as a dialog.
+            editor.Show(form);
+            Pump(200);
+            TextBox template = Tree(editor).OfType<TextBox>().Single(t => t.Name == "NamingBatchTemplate");
+            template.Text = "{datetime}_试验";
+            Tree(editor).OfType<Button>().Single(b => b.Text == "应用命名格式").PerformClick();
+            Assert.Equal("{datetime}_试验", Field<TextBox>(form, "namingTemplate").Text);
             editor.Close();
             form.Close();
             Pump(300);
