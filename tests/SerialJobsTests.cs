@@ -13,8 +13,8 @@ using static SerialBoardTests;
 
 /// <summary>
 /// Jobs of the serial page and the settings page that rest on the board's replies: alerts and
-/// their template, the parameter scheme, adding and ordering parameters, and calibration. The board tests need the modem-line
-/// shim preloaded: LD_PRELOAD=$(stubs/board/start-board.sh --shim).
+/// their template, the parameter scheme, adding and ordering parameters, and calibration. The
+/// board tests need the modem-line shim preloaded: LD_PRELOAD=$(stubs/board/start-board.sh --shim).
 /// </summary>
 public class SerialJobsTests
 {
